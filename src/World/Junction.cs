@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+
+namespace WelneLia.Core.World;
+
+/// <summary>
+/// One approach to a junction: the node traffic comes <em>from</em>,
+/// the direction it travels, its signal group, and whether it must stop.
+/// </summary>
+public sealed class Approach
+{
+    /// <summary>
+    /// Group chooses which part of the signal cycle applies; MustStop marks an approach that has to
+    /// halt even when free.
+    /// </summary>
+    public int    FromNode;
+    public Microsoft.Xna.Framework.Vector2 Direction;
+    public int    Group;
+    public bool   MustStop;
+}
+
+/// <summary>
+/// A junction node with its position, approaches and control.
+/// </summary>
+public sealed class Junction
+{
+    public int    Node;
+    public Microsoft.Xna.Framework.Vector2 Position;
+    public List<Approach> Approaches = new();
+    public JunctionControl Control;
+
+    /// <summary>Where in the signal cycle this junction reads the clock.</summary>
+    public float  PhaseOffset;
+}
