@@ -51,6 +51,9 @@ public sealed partial class PointerInput
     /// <summary>Whether the host is a mobile device whose idle pointer is reported from the last touch.</summary>
     public bool IsMobile { get; set; }
 
+    /// <summary>Whether the pointer is driven by touch, which is so on a mobile host.</summary>
+    public bool IsTouchDriven => IsMobile;
+
     private static MouseState _current;
 
     public MouseState Update(MouseState mouse, System.Collections.Generic.IReadOnlyList<TouchLocation> touches, double elapsedSeconds)

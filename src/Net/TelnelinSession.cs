@@ -204,8 +204,8 @@ public sealed class TelnelinSession
     {
         // Every request goes to the same base URL and carries the apikey header; auth and data
         // calls differ only in path and bearer token.
-        HttpRequestMessage req = new(method, "https://your-project.supabase.example" + pathAndQuery);
-        req.Headers.Add("apikey", "YOUR_SUPABASE_PUBLISHABLE_KEY");
+        HttpRequestMessage req = new(method, AppConfig.SupabaseUrl + pathAndQuery);
+        req.Headers.Add("apikey", AppConfig.SupabaseAnonKey);
         if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
         return req;
     }

@@ -54,6 +54,6 @@ public static class Layout
         => new Rectangle(Width - margin - width, y, width, height);
 
     public static Rectangle CenterH(int width, int height, int y) => new Rectangle(CenterX - width / 2, y, width, height);
-    public static Rectangle Panel(int preferredWidth, int height, int y, int sideMargin = 40)
+    public static Rectangle Panel(int preferredWidth, int height, int y = 40, int sideMargin = 40)
         => CenterH(Math.Min(preferredWidth, Width - 2 * sideMargin), height, y);
 }
