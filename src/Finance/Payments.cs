@@ -62,6 +62,9 @@ public static class Payments
         return null;
     }
 
+    /// <summary>Whether any form of payment would clear <paramref name="cost"/>.</summary>
+    public static bool CanAfford(SaveModel save, double cost) => Resolve(save, cost) != null;
+
     /// <summary>What a job paid the day before actually does to the player: a charge or a cash payout.</summary>
     public static void Settle(SaveModel save, double net, string memo, string category)
     {

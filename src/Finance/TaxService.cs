@@ -170,10 +170,10 @@ namespace WelneLia.Core.Finance
                     r.Penalty = Money.Round(r.Owed * LateOwedPenaltyRate);
                     r.Owed += r.Penalty;
                 }
-                // If the balance will not cover it, the charge falls back to VisaDebit rather than
-                // the preferred method.
+                // If the balance will not cover it, the charge falls back to the debit card rather
+                // than the preferred method.
                 var income = Payments.Charge(save, (double)r.Owed, $"Income tax {year + 1}",
-                    Payments.CanAfford(save, (double)r.Owed) ? Payments.PreferredMethod(save) : PayMethod.VisaDebit, "Fees");
+                    Payments.CanAfford(save, (double)r.Owed) ? Payments.PreferredMethod(save) : PayMethod.Debit, "Fees");
                 // On a declined charge the return is not added, so the player can file again
                 // later; by then a penalty may apply.
                 if (!income.Approved)

@@ -582,7 +582,7 @@ namespace WelneLia.Core.Scenes
             // must change together.
             if (!Payments.CanAfford(save, 5))
             {
-                ShowFeedback(Payments.PreferredMethod(save) == PaymentMethod.Cash ? "Not enough cash for a snack" : "Your card was declined");
+                ShowFeedback(Payments.PreferredMethod(save) == PayMethod.Cash ? "Not enough cash for a snack" : "Your card was declined");
                 return;
             }
             HealthService.Eat(save, 8);

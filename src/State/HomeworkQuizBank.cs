@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using WelneLia.Core.Data;
 
 namespace WelneLia.Core.State;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WelneLia.Core.Data;
 
 namespace WelneLia.Core.State;
 
