@@ -2,6 +2,9 @@ using System.Text.Json;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
+using WelneLia.Core.State;
+using WelneLia.Core.Time;
+using WelneLia.Core.World;
 
 namespace WelneLia.Core.Audio;
 
@@ -92,6 +95,26 @@ public static class AudioService
             SetBeds(new Dictionary<string, float>());
         }
         PlayMusic(music, 1f);
+    }
+
+    /// <summary><see cref="SetLocation"/> with day or night read off the game clock.</summary>
+    public static void SetLocationFromClock(string location)
+    {
+        GameClock clock = GameState.Instance.Clock;
+        SetLocation(location, DayNightCycle.Evaluate(clock.Hour + clock.Minute / 60.0).Night);
+    }
+
+    /// <summary>
+    /// Enters a venue: its own music cue ("@town" takes the town's day or night cue, none when it
+    /// has no music) and its ambience beds.
+    /// </summary>
+    public static void SetScene(Soundscape scape, float night)
+    {
+        _location = "scene:" + scape.Style;
+        _musicScale = _ambienceScale = 1f;
+        string? music = scape.Music == "@town" ? "town" + (night >= 0.5f ? "_night" : "_day") : scape.Music;
+        PlayMusic(music, scape.MusicVolume);
+        SetBeds(scape.Beds.ToDictionary(b => b.Name, b => b.Volume));
     }
 
     public static void SetMusicScale(float scale) { _musicScale = scale; ApplyLevels(); }

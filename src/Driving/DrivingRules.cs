@@ -7,18 +7,6 @@ using Microsoft.Xna.Framework;
 namespace WelneLia.Core.Driving
 {
     /// <summary>
-    /// One violation that can be recorded, with the demerit points and the fine it carries.
-    /// </summary>
-    public sealed class ViolationDef
-    {
-        public string Code { get; set; } = "";
-        public string Label { get; set; } = "";
-        public string Rule { get; set; } = "";
-        public int Points { get; set; }
-        public double Fine { get; set; }
-    }
-
-    /// <summary>
     /// The rule book the DMV teaches from (Content/Driving/rules_us.json). Ages, the point
     /// thresholds and the fees differ between states, which is what the "State" setting changes.
     /// </summary>
@@ -73,10 +61,8 @@ namespace WelneLia.Core.Driving
         public double ReinstatementFee { get; set; } = 100.0;
 
         public double FuelPrice { get; set; } = 3.50;     // dollars per US gallon
-        /// <summary>
-        /// Miles gained per fuel unit; the comment on FuelPrice gives its money unit.
-        /// </summary>
-        public double MilesPerUnit { get; set; } = 0.02;  // miles per fuel unit
+        /// <summary>Miles counted for each world unit driven, for fuel use.</summary>
+        public double MilesPerUnit { get; set; } = 0.02;
         public double LowFuelShare { get; set; } = 0.15;
 
         public int RenewalReminderDays { get; set; } = 28;

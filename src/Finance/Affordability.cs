@@ -2,10 +2,6 @@ using WelneLia.Core.State;
 
 namespace WelneLia.Core.Finance;
 
-public sealed record AffordabilityLine(string Label, string Needed, string Have, bool Ok);
-
-public sealed record AffordabilityResult(bool Approved, IReadOnlyList<AffordabilityLine> Lines, string Summary);
-
 /// <summary>
 /// The approval ladder. The player decides for themselves, but can ask to be
 /// told where the lines fall.

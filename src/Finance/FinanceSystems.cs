@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
-using WelneLia.Core.Content;
 using WelneLia.Core.Driving;
 using WelneLia.Core.Jobs;
 using WelneLia.Core.School;

@@ -1,4 +1,3 @@
-using WelneLia.Core.Property;
 using WelneLia.Core.State;
 
 namespace WelneLia.Core.Finance;

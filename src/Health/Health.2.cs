@@ -274,7 +274,7 @@ public static class HealthService
         // enumerated. Each cancelled shift adds its own note.
         foreach (var slot in ShiftService.Active(save).Where(s => s.StartMinute >= startOfDay && s.StartMinute < startOfDay + 1440).ToList())
         {
-            ShiftService.Cancel(save, slot, freeOfCharge: true);
+            ShiftService.Cancel(save, slot, sick: true);
             notes.Add("your shift was cancelled without penalty");
         }
 
@@ -423,7 +423,7 @@ public static class MedicalService
         // The bill id includes the day, so there is at most one flu bill per day. It is due 7 days
         // later, which matches the message below.
         BillService.AddBill(save, "bill_flu_" + today, "Urgent care after the flu",
-            due, today + 7, 336, false, null, "Health", isUnplanned: true);
+            due, today + 7, 336, false, null, "Health", oneTime: true);
         NotificationCenter.Post(save, NotificationKind.Bill, "A bill from urgent care",
             "Your flu got worse and you went to urgent care. The visit cost " + Finance.Money.Format(ComplicationCost) +
             ". " + (plan == null ? "You have no health insurance, so you pay all of it. "

@@ -4,8 +4,12 @@ namespace WelneLia.Core.Jobs
     public sealed record ChoiceTask(string Title, string Prompt, string[] Options, int Correct, string Lesson)
         : WorkTask(Title, Prompt, Lesson)
     {
+        public string[] Options { get; set; } = Options;
+
+        public int Correct { get; set; } = Correct;
+
         /// <summary>What each option looks like in the 3D view (figure, desk, till, vehicle), one per option, when a task shows the floor.</summary>
-        public string[]? OptionSprites { get; init; }
+        public string[]? OptionSprites { get; set; }
 
         /// <summary>The models in the view and the poses playing, when the options are just descriptions and the floor should show the subject.</summary>
         public (string SpriteId, int PoseIndex)[]? Show { get; init; }

@@ -16,6 +16,15 @@ public sealed record JobDef(
     public JobLevel Level(int level) => Levels[Math.Clamp(level, 1, Levels.Length) - 1];
 }
 
+/// <summary>One rung of a job: its title, hourly pay, the hours at the level below needed to reach it, and the task it teaches.</summary>
+public sealed record JobLevel(string Title, decimal HourlyPay, int HoursRequired, string Task);
+
+/// <summary>Where an application stands. Submitted, InterviewInvited and Offered are the open stages.</summary>
+public enum ApplicationStage { Submitted, InterviewInvited, Offered, Hired, Rejected, Expired }
+
+/// <summary>A booked shift, then how it went.</summary>
+public enum ShiftStatus { Booked, Done, Late, Missed, Cancelled }
+
 public static class JobCatalog
 {
     /// <summary>

@@ -4,6 +4,8 @@ using WelneLia.Core.State;
 
 namespace WelneLia.Core.Jobs;
 
+public enum ReminderKind { Work, School }
+
 /// <summary>A due school or shift reminder, shown as a modal alert with Go and Skip.</summary>
 public sealed record Reminder(ReminderKind Kind, string Id, string Title, string Body, string Lot, long StartMinute);
 

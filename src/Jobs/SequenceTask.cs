@@ -1,5 +1,8 @@
 namespace WelneLia.Core.Jobs;
 
+/// <summary>What a sequence strip is drawn as: a shelf of slots, a bag, a burger on a plate, a cup, or a display plan.</summary>
+public enum SequenceStyle { Shelf, Bag, Burger, Cup, Display }
+
 /// <summary>Drop the items in ascending rank.</summary>
 /// <param name="Ranks">per item, the order it belongs in; smaller comes first</param>
 public sealed record SequenceTask(string Title, string Prompt,

@@ -262,7 +262,7 @@ public static class ShiftService
         double shiftScore = Math.Clamp(taskScore * 100 * NeedsSystem.PerformanceMultiplier(save) - (wasLate ? LateGraceMinutes : 0), 0, 100);
 
         // A late shift is still paid, but its status keeps the lateness on record.
-        slot.Status = wasLate ? ShiftStatus.PaidLate : ShiftStatus.Completed;
+        slot.Status = wasLate ? ShiftStatus.Late : ShiftStatus.Done;
         slot.Score = (int)Math.Round(shiftScore);
         slot.Pay = pay;
 

@@ -7,5 +7,5 @@ public abstract record WorkTask(string Title, string Prompt, string Lesson)
     public double TimeLimit { get; init; } = 30;
 
     /// <summary>The customer involved, if any.</summary>
-    public string? Customer { get; init; }
+    public string? Customer { get; set; }
 }

@@ -11,6 +11,13 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace WelneLia.Core.Scenes;
 
+/// <summary>Where the bank screen was opened: online from home or at the branch in town.</summary>
+public enum BankingMode
+{
+    Online,
+    Branch,
+}
+
 /// <summary>
 /// Banking screen. The same screen serves the bank branch in town (cash, paper cheques, opening accounts)
 /// and online banking at home. The rules live in WelneLia.Core.Finance.Bank, so the screen only has to

@@ -95,11 +95,11 @@ namespace WelneLia.Core.Scenes
             }
         }
 
-        protected void Text(string text, int x, int y, Color color)
+        protected void Text(string text, int x, int y, Color? color = null)
         {
             _draw.Add(sb =>
             {
-                sb.DrawString(Font, text, new Vector2(x, y), color);
+                sb.DrawString(Font, text, new Vector2(x, y), color ?? Theme.Text);
                 LayoutAudit.Text(Font, text, x, y);
             });
         }
@@ -128,11 +128,11 @@ namespace WelneLia.Core.Scenes
         protected void TextRight(string text, int right, int y, Color color)
             => Text(text, right - (int)Font.MeasureString(text).X, y, color);
 
-        protected int Wrapped(string text, int x, int y, int width, Color color)
+        protected int Wrapped(string text, int x, int y, int width, Color? color = null)
         {
             const int gap = 4;
             var lines = TextWrap.Lines(Font, text, width);
-            _draw.Add(sb => TextWrap.Draw(sb, Font, text, x, y, width, color, gap));
+            _draw.Add(sb => TextWrap.Draw(sb, Font, text, x, y, width, color ?? Theme.Text, gap));
             // The returned height is lines × (LineSpacing + 4): three lines at spacing 20 give 72.
             return lines.Count * (Font.LineSpacing + gap);
         }
@@ -170,7 +170,7 @@ namespace WelneLia.Core.Scenes
 
         protected void Say(BankResult r) { Message = r.Message; MessageGood = r.Ok; }
 
-        protected void Say(string text, bool good) { Message = text; MessageGood = good; }
+        protected void Say(string text, bool positive = true) { Message = text; MessageGood = positive; }
 
         /// <summary>Standard screen chrome on <see cref="PanelBounds"/>: title, subtitle and a
         /// Back button that saves and returns to the previous screen.</summary>

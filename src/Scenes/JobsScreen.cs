@@ -355,7 +355,7 @@ namespace WelneLia.Core.Scenes
                 Text("A coworker needs cover", x, y, Theme.Warning);
                 y += Font.LineSpacing + 6;
                 var row = new Rectangle(x, y, w, 40);
-                Card(row, accent: true);
+                Card(row, highlight: true);
                 Text($"{ShiftService.Describe(c.StartMinute, c.Hours)}   {job.Employer}   +{0.25m:P0} pay", row.X + 16, row.Y + 9, Theme.Text);
                 if (Btn("cva" + c.Id, "Cover it", new Rectangle(row.Right - 250, row.Y + 3, 120, 34), ButtonStyle.Primary))
                     Say(ProgressionService.AcceptCover(save, c).Message, true);
@@ -782,7 +782,7 @@ namespace WelneLia.Core.Scenes
             if (under18)
             {
                 var permit = new Rectangle(x, y, w, 104);
-                Card(permit, accent: !save.Jobs.WorkPermit);
+                Card(permit, highlight: !save.Jobs.WorkPermit);
                 Text("1. Work permit", permit.X + 16, permit.Y + 10, Theme.Text);
                 Wrapped("Workers under 18 need a work permit (working papers). A parent signs the form, and it tells the employer your age and hours limit. It is free.",
                     permit.X + 16, permit.Y + 12 + Font.LineSpacing + 4, permit.Width - 250, Theme.TextMuted);
@@ -796,7 +796,7 @@ namespace WelneLia.Core.Scenes
             }
 
             var w4 = new Rectangle(x, y, w, 128);
-            Card(w4, accent: !save.Finance.W4.Filed);
+            Card(w4, highlight: !save.Finance.W4.Filed);
             Text((under18 ? "2" : "1") + ". Form W-4 (tax withholding)", w4.X + 16, w4.Y + 10, Theme.Text);
             Wrapped("Your employer uses this form to decide how much income tax to take from each paycheque. Single is right for most workers. Claim exempt only if you expect to owe no tax this year.",
                 w4.X + 16, w4.Y + 12 + Font.LineSpacing + 4, w4.Width - 440, Theme.TextMuted);

@@ -108,7 +108,7 @@ namespace WelneLia.Core.Scenes
             // that code.
             await AccountService.LinkAgentAsync();
 
-            Entitlement entitlement = await AccountService.LoadAccountAsync(forceRefresh: true);
+            Entitlement entitlement = await AccountService.LoadAccountAsync(claimMonthly: true);
             if (entitlement == null)
                 return new FlowResult(Next.Message, "Couldn't load your account. Check your connection and try again.");
 

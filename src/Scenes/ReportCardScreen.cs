@@ -98,7 +98,7 @@ public sealed class ReportCardScreen : ImmediateScreen
             // only advances for drawn rows.
             if (def is null) continue;
             var row = new Rectangle(x, y, w, 56);
-            Card(row, selected: false);
+            Card(row, highlight: false);
             Text(def.Name + (def.Core ? "" : "  (elective)"), row.X + 14, row.Y + 6, Theme.Text);
             var parts = new[]
             {

@@ -7,6 +7,13 @@ using Microsoft.Xna.Framework;
 
 namespace WelneLia.Core.School;
 
+/// <summary>The class ids of classes.json that the code names.</summary>
+public static class ClassIds
+{
+    public const string English = "english", Math = "math", Science = "science", Social = "social",
+        PE = "pe", Health = "health", Spanish = "spanish", CS = "cs", Business = "business";
+}
+
 public static class ClassCatalog
 {
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };

@@ -3,6 +3,9 @@ using System.Linq;
 
 namespace WelneLia.Core.School;
 
+/// <summary>What a course step is: a lesson, a unit test or final, or a review once all is done.</summary>
+public enum StepKind { Lesson, Test, Review }
+
 public sealed record CourseStep(
     StepKind Kind, int LessonIndex, string TestKey, string Label, int[] Units, int QuestionCount);
 

@@ -1,7 +1,7 @@
 namespace WelneLia.Core.School;
 
 /// <summary>Which app a promo is for. Picks the download URL.</summary>
-public enum PromoApp { Main, MathsGame }
+public enum PromoApp { TelnelinApp, MathsGame }
 
 /// <summary>
 /// One promotional interstitial the player can meet while browsing the app:

@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace WelneLia.Core.School;
 
+/// <summary>How a class day's checkpoint is played.</summary>
+public enum CheckFormat { Quiz, RapidFire, Memory, Battle, Practical, Activity }
+
 /// <summary>Slice 21 — which generator format drives a class day's checkpoint.</summary>
 public static class CheckFormats
 {

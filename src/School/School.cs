@@ -23,7 +23,8 @@ public sealed class SchoolDayLog
 }
 
 /// <summary>How hard the school work is.</summary>
-public enum DifficultySetting { Slower, Standard, Faster }
+/// Auto (the default) follows each class's own level; the others fix it at 1, 2 or 3.
+public enum DifficultySetting { Auto, Easy, Medium, Hard }
 
 /// <summary>The student's enrolment, gradebooks and school history.</summary>
 public sealed class SchoolState

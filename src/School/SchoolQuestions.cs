@@ -243,6 +243,9 @@ public sealed class QuizRun
     }
 }
 
+/// <summary>The gradebook category a score counts toward.</summary>
+public enum ScoreKind { Homework, Quiz, Test }
+
 public sealed class ScoreEntry
 {
     public ScoreKind Kind { get; set; }
@@ -294,6 +297,9 @@ public sealed class ClassRecord
     public List<SeriesResult> Results { get; set; } = new();
     public int ActiveSeries { get; set; }
 }
+
+/// <summary>Where a homework assignment stands; new ones are pending.</summary>
+public enum AssignmentStatus { Pending, Done, Missed }
 
 /// <summary>One homework assignment for a lesson of a class.</summary>
 public sealed class Assignment

@@ -309,8 +309,8 @@ public static class SchoolService
         // school began are never closed. The 400-day limit keeps a long gap between checks from
         // running thousands of loops. Past that limit the remaining days are left for a later
         // call.
-        for (int day = System.Math.Max(school.LastClosedDay + 1, school.StartDay);
-             day <= today && day - school.LastClosedDay < 400; day++)
+        int first = System.Math.Max(school.LastClosedDay + 1, school.StartDay);
+        for (int day = first; day <= today && day - first < 400; day++)
         {
             // Today closes only once the clock reaches noon, the same minute MarkPresent stops
             // counting arrivals. Closing a morning still in progress would record the day as

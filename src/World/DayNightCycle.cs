@@ -73,8 +73,8 @@ public static class DayNightCycle
             Direction:    dir,
             LightColor:   Vector3.Lerp(a.Light,   b.Light,   t),
             Ambient:      Vector3.Lerp(a.Ambient, b.Ambient, t),
-            SkyColor:     Color.Lerp(a.Sky, b.Sky, t),
-            NightFactor:  MathHelper.Lerp(a.Night, b.Night, t));
+            Sky:          Color.Lerp(a.Sky, b.Sky, t),
+            Night:        MathHelper.Lerp(a.Night, b.Night, t));
     }
 
     // Maps the palette's own ambient+light span onto a float multiplier

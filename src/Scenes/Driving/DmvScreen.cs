@@ -275,7 +275,7 @@ public sealed class DmvScreen : QuizScreenBase
         if (_result.Length > 0)
         {
             Rectangle result = new Rectangle(a.X, y, a.Width, 96);
-            Card(result, false, highlight: !_resultPassed);
+            Card(result, highlight: !_resultPassed);
             Wrapped(_result, result.X + 16, result.Y + 12, result.Width - 32, Theme.Text);
             y += result.Height + 12;
         }
@@ -332,7 +332,7 @@ public sealed class DmvScreen : QuizScreenBase
     {
         // QuizFrame returns true only once the test is finished; the scoring below then runs a
         // single time, because _run is cleared.
-        if (!QuizFrame(_run, area, "Finish the test", allowReview: true))
+        if (!QuizFrame(_run, area, "Finish the test"))
             return;
 
         double percent = _run.Percent;

@@ -39,8 +39,8 @@ public sealed class ClinicScreen : ImmediateScreen
             ? "A check-up costs a little now and can spot problems early."
             : $"You have {ill.Name.ToLowerInvariant()}. A doctor gets you well sooner.")
             + (quote.PlanName.Length > 0
-                ? $" Your {quote.PlanName} plan: you pay a {Money.Format(quote.YouPay)} copay instead of {Money.Format(quote.FullPrice)}."
-                : $" You have no health insurance, so you pay the full {Money.Format(quote.FullPrice)}.");
+                ? $" Your {quote.PlanName} plan: you pay a {Money.FormatDouble(quote.YouPay)} copay instead of {Money.FormatDouble(quote.FullPrice)}."
+                : $" You have no health insurance, so you pay the full {Money.FormatDouble(quote.FullPrice)}.");
         // Height comes from the wrapped line count of head, so long plan names grow the card. It
         // is never under 80 px.
         int cardH = Font.LineSpacing + 22 + (TextWrap.Lines(Font, head, textW).Count * (Font.LineSpacing + 4));
@@ -50,7 +50,7 @@ public sealed class ClinicScreen : ImmediateScreen
         Wrapped(head, card.X + 16, card.Y + 10 + Font.LineSpacing + 6, textW, Theme.TextMuted);
         // The button shows the copay that applies. Without a plan, YouPay is what the player is
         // charged.
-        if (Btn("doctor", "Visit  " + Money.Format(quote.YouPay),
+        if (Btn("doctor", "Visit  " + Money.FormatDouble(quote.YouPay),
             new Rectangle(card.Right - 250, card.Y + (card.Height / 2) - 24, 230, 48), ButtonStyle.Primary))
         {
             Say(MedicalService.SeeDoctor(save), true);
@@ -71,7 +71,7 @@ public sealed class ClinicScreen : ImmediateScreen
             Text(item.Name, row.X + 16, row.Y + 8, Theme.Text);
             Wrapped(item.Blurb, row.X + 16, row.Y + 8 + Font.LineSpacing + 2, textBox, Theme.TextMuted);
             // The button id includes item.Id, so each row's button is told apart.
-            if (Btn("buy" + item.Id, "Buy  " + Money.Format(item.Price),
+            if (Btn("buy" + item.Id, "Buy  " + Money.FormatDouble(item.Price),
                 new Rectangle(row.Right - 190, row.Y + (row.Height / 2) - 22, 170, 44), ButtonStyle.Secondary))
             {
                 Say(MedicalService.Buy(save, item.Id), true);

@@ -60,7 +60,7 @@ public sealed class GroceryScreen : ImmediateScreen
         SaveModel save = GameState.Instance.Save;
         var p = PanelBounds;
         int x = p.X + 30, w = p.Width - 60;
-        if (!Frame($"Grocery store   Cash {Money.Format(save.Wallet)}", ""))
+        if (!Frame($"Grocery store   Cash {Money.FormatDouble(save.Wallet)}", ""))
         {
             return;
         }
@@ -95,7 +95,7 @@ public sealed class GroceryScreen : ImmediateScreen
             // Drawing is deferred, so key and icon are copied into locals for the lambda.
             AddDraw(sb => SpriteDraw.Fit(sb, key, icon));
             Text(it.Name, card.X + cardH - 28, card.Y + 5, Theme.Text);
-            Text(Money.Format(it.Price), card.X + cardH - 28, card.Y + 5 + Font.LineSpacing, Theme.Success);
+            Text(Money.FormatDouble(it.Price), card.X + cardH - 28, card.Y + 5 + Font.LineSpacing, Theme.Success);
             int onHand = Cooking.Count(save, it.Id);
             Text(onHand > 0 ? it.Amount(onHand) : (it.Fridge ? "Fridge" : "Pantry"),
                 card.X + cardH - 28, card.Y + 5 + (Font.LineSpacing * 2), onHand > 0 ? Theme.Warning : Theme.TextMuted);

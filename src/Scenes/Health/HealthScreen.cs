@@ -81,7 +81,7 @@ public sealed class HealthScreen : ImmediateScreen
             // the text stay inside the card; four wrapped lines add 4 * (LineSpacing + 4).
             int height = Font.LineSpacing + 20 + TextWrap.Lines(Font, advice, boxWidth).Count * (Font.LineSpacing + 4) + 52;
             var box = new Rectangle(x, y, w, height);
-            Card(box, accent: true);
+            Card(box, highlight: true);
             Text("You are sick: " + sick.Name, box.X + 16, box.Y + 10, Theme.Text);
             int textY = box.Y + 10 + Font.LineSpacing + 6;
             textY += Wrapped(advice, box.X + 16, textY, boxWidth, Theme.TextMuted) + 6;

@@ -161,7 +161,7 @@ public sealed class KitchenScreen : ImmediateScreen
             task = new ChoiceTask($"Prep: {r.Name}", r.Question, r.Options, r.Correct, r.Tip) { TimeLimit = 25 };
         else
             task = new TimingTask($"Cook: {r.Name}", "Stop the marker in the green zone: not raw, not burnt.",
-                Cooking.Zone(save, r).lo, Cooking.Zone(save, r).hi,
+                Cooking.Zone(save, r).Min, Cooking.Zone(save, r).Max,
                 Cooking.Speed(save, r), r.Tip) { TimeLimit = 40 };
 
         Text(task.Title, x, y, Theme.Text);

@@ -94,7 +94,7 @@ public sealed class ChangeView : WorkView
         if (_give.UpdateAndCheckClicked() && _given.Count > 0) Hand();
     }
 
-    public override System.Collections.Generic.IEnumerable<(Point Pointer, bool Down)> DebugScript(bool mistakes = false)
+    public override System.Collections.Generic.IEnumerable<(Point position, bool isDown)> DebugScript(bool mistakes = false)
     {
         yield return (Point.Zero, false);
         // Greedy big pieces first; a wrong run adds five cents so the review shows a miss.

@@ -61,7 +61,7 @@ public sealed class ChoiceView : WorkView
         }
     }
 
-    public override System.Collections.Generic.IEnumerable<(Point Pointer, bool Down)> DebugScript(bool mistakes = false)
+    public override System.Collections.Generic.IEnumerable<(Point position, bool isDown)> DebugScript(bool mistakes = false)
     {
         yield return (Point.Zero, false);
         // A mistaken run picks the next option, wrapping to the first.
@@ -101,7 +101,7 @@ public sealed class ChoiceView : WorkView
         for (int i = 0; i < _rects.Length; i++)
         {
             Rectangle r = _rects[i];
-            Color fill = i == _hover ? Theme.SurfaceRaised.Multiply(1.5f) : Theme.SurfaceRaised;
+            Color fill = i == _hover ? Theme.Multiply(Theme.SurfaceRaised, 1.5f) : Theme.SurfaceRaised;
             // Painted buttons, so an answer reads as the same button you can press.
             if (!UiSkin.DrawSliced(sb, "btn_small", r, fill))
                 Fill(sb, r, fill);

@@ -129,7 +129,7 @@ public sealed class MatchView : WorkView
         if (_matched.All(m => m)) FinishSoon(0.6);
     }
 
-    public override System.Collections.Generic.IEnumerable<(Point Pointer, bool Down)> DebugScript(bool mistakes = false)
+    public override System.Collections.Generic.IEnumerable<(Point position, bool isDown)> DebugScript(bool mistakes = false)
     {
         yield return (Point.Zero, false);
         for (int i = 0; i < _homes.Length; i++)

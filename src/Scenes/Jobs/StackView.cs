@@ -517,6 +517,6 @@ public sealed class StackView : WorkView
     void DrawContainerFront(SpriteBatch sb)
     {
         if (_t.Style == SequenceStyle.Bag)
-            Sprite(sb, "bag_front", _bagRect, outline: false);
+            Sprite(sb, "bag_front", _bagRect, fit: false);
     }
 }

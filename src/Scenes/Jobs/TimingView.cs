@@ -43,7 +43,7 @@ public sealed class TimingView : WorkView
 
     // Stop just inside the golden zone; for the mistakes route, stop at the
     // raw end of the bar instead.
-    public override System.Collections.Generic.IEnumerable<(Point finger, bool tapped)>
+    public override System.Collections.Generic.IEnumerable<(Point position, bool isDown)>
         DebugScript(bool mistakes = false)
     {
         yield return (Point.Zero, false);
@@ -87,7 +87,7 @@ public sealed class TimingView : WorkView
         SmallText(sb, "Burnt", new Rectangle(_bar.Right - 80, _bar.Bottom + 10, 80, 22), UI.Theme.Danger, 0.9f);
         // slider/basket
         int mx = _bar.X + (int)(_bar.Width * _pos);
-        Sprite(sb, "fry_basket", new Rectangle(mx - 40, _bar.Y - 90, 80, 80), null, center: true);
+        Sprite(sb, "fry_basket", new Rectangle(mx - 40, _bar.Y - 90, 80, 80), null, fit: true);
         Fill(sb, new Rectangle(mx - 2, _bar.Y - 10, 4, _bar.Height + 20), Color.White);
         _stop.Draw(sb, Font);
         SmallText(sb, "Space also stops it", new Rectangle(Play.Center.X - 100, Play.Y + 296, 200, 20), UI.Theme.TextMuted, 0.75f, center: true);

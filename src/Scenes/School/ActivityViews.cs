@@ -96,7 +96,7 @@ public sealed class PaceRunView : WorkView
         var onX = _bar.X + (int)(_bar.Width * _pace);
         var inZone = _pace >= ZoneLow && _pace <= ZoneHigh;
         Fill(sb, new Rectangle(onX - 4, _bar.Y - 10, 8, _bar.Height + 20), inZone ? WelneLia.Core.UI.Theme.Success : WelneLia.Core.UI.Theme.Warning);
-        SmallText(sb, "Heart rate zone", new Rectangle(zone.X - 40, _bar.Bottom + 8, zone.Width + 80, 22), WelneLia.Core.UI.Theme.Success, centered: true);
+        SmallText(sb, "Heart rate zone", new Rectangle(zone.X - 40, _bar.Bottom + 8, zone.Width + 80, 22), WelneLia.Core.UI.Theme.Success, center: true);
         SmallText(sb, "Too slow", new Rectangle(_bar.X, _bar.Bottom + 8, 120, 22), WelneLia.Core.UI.Theme.TextMuted);
         SmallText(sb, "Too fast", new Rectangle(_bar.Right - 120, _bar.Bottom + 8, 120, 22), WelneLia.Core.UI.Theme.Danger);
 
@@ -198,9 +198,9 @@ public sealed class FreeThrowView : WorkView
         Outline(sb, _bar, WelneLia.Core.UI.Theme.TextMuted * 0.7f, 2);
         var onX = _bar.X + (int)(_bar.Width * _pos);
         Fill(sb, new Rectangle(onX - 4, _bar.Y - 10, 8, _bar.Height + 20), Color.White);
-        SmallText(sb, $"Shot {System.Math.Min(_shot + 1, Shots)} of {Shots}     Made {_made}", new Rectangle(_bar.X, _bar.Y - 54, _bar.Width, 24), WelneLia.Core.UI.Theme.Text, 1f, centered: true);
+        SmallText(sb, $"Shot {System.Math.Min(_shot + 1, Shots)} of {Shots}     Made {_made}", new Rectangle(_bar.X, _bar.Y - 54, _bar.Width, 24), WelneLia.Core.UI.Theme.Text, 1f, center: true);
         if (_flashTime > 0)
-            SmallText(sb, _flash, new Rectangle(_bar.X, _bar.Bottom + 14, _bar.Width, 28), _flash == "Swish!" ? WelneLia.Core.UI.Theme.Success : WelneLia.Core.UI.Theme.Danger, 1.1f, centered: true);
+            SmallText(sb, _flash, new Rectangle(_bar.X, _bar.Bottom + 14, _bar.Width, 28), _flash == "Swish!" ? WelneLia.Core.UI.Theme.Success : WelneLia.Core.UI.Theme.Danger, 1.1f, center: true);
         _shoot.Draw(sb, Font);
         // Shot tracker squares.
         for (var i = 0; i < Shots; i++)

@@ -466,7 +466,7 @@ public sealed class ClassSessionScreen : QuizScreenBase
             Assignment hw = save.School.Homework.LastOrDefault(h =>
                 h.ClassId == s.ClassId && h.LessonIndex == s.LessonIndex);
             // Mentions homework only when this lesson set some that is still open.
-            if (hw != null && hw.Status == HomeworkStatus.Assigned)
+            if (hw != null && hw.Status == AssignmentStatus.Pending)
             {
                 homeworkNote = " Homework set: due " + DayName(hw.DueDay) + ".";
             }

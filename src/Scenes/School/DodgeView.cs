@@ -67,7 +67,7 @@ public sealed class DodgeView : WorkView
         if (_balls.All(b => b.Gone)) FinishSoon(0.4);
     }
 
-    public override IEnumerable<(Point Pointer, bool Pressed)> DebugScript(bool mistakes = false)
+    public override IEnumerable<(Point, bool)> DebugScript(bool mistakes = false)
     {
         yield return (Point.Zero, false);
         while (!Done)

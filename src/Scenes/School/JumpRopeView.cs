@@ -71,7 +71,7 @@ public sealed class JumpRopeView : WorkView
     /// <summary>0..1 position of the rope over a turn. 0.5 is when it passes under your feet.</summary>
     private double Phase => _cycle / Period;
 
-    public override IEnumerable<(Point Pointer, bool Pressed)> DebugScript(bool mistakes = false)
+    public override IEnumerable<(Point, bool)> DebugScript(bool mistakes = false)
     {
         yield return (Point.Zero, false);
         while (!Done)

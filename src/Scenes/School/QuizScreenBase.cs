@@ -362,7 +362,7 @@ public abstract class QuizScreenBase : ImmediateScreen
             bool picked = s.Choice == i;
             var style = !s.Submitted
                 ? (picked ? ButtonStyle.Primary : ButtonStyle.Secondary)
-                : i == s.Q.Correct ? ButtonStyle.Primary
+                : i == s.CorrectIndex ? ButtonStyle.Primary
                 : picked ? ButtonStyle.Danger
                 : ButtonStyle.Secondary;
             if (Btn("opt" + i, s.Options[i], new Rectangle(x, y + i * 54, Math.Min(w, 760), 46), style, !s.Submitted))
@@ -535,6 +535,30 @@ public abstract class QuizScreenBase : ImmediateScreen
         if (!game.Done) return false;
         Wrapped($"All pairs found in {game.Turns} turns.", x, area.Bottom - 40, area.Width - 220, Theme.Success);
         return Btn("mem_done", "Finish", new Rectangle(area.Right - 180, area.Bottom - 54, 180, 48), ButtonStyle.Primary);
+    }
+
+    /// <summary>Draws the rapid fire run, one claim at a time, true or false, with its verdict;
+    /// returns true once every claim is answered.</summary>
+    protected bool RapidFireFrame(RapidFireRun run, Rectangle area, double dt)
+    {
+        RapidFireRun.Item? item = run.Current;
+        if (item == null) return true;
+        int x = area.X, y = area.Y;
+        Text($"Claim {run.Index + 1} of {run.Items.Count}     Right: {run.CorrectCount}", x, y, Theme.TextMuted);
+        y += Font.LineSpacing + 6;
+        y += Wrapped(item.Text, x, y, area.Width, Theme.Text) + 12;
+        if (run.LastCorrect is not { } right)
+        {
+            if (Btn("rf_true", "True", new Rectangle(x, y, 200, 48), ButtonStyle.Primary)) run.Answer(true);
+            if (Btn("rf_false", "False", new Rectangle(x + 212, y, 200, 48), ButtonStyle.Secondary)) run.Answer(false);
+            return false;
+        }
+        Wrapped((right ? "Correct! " : "Not quite. ") + "The answer: " + item.Explain, x, y, area.Width - 200,
+            right ? Theme.Success : Theme.Warning);
+        if (Btn("rf_next", run.Index == run.Items.Count - 1 ? "Finish" : "Next",
+                new Rectangle(area.Right - 180, area.Bottom - 54, 180, 48), ButtonStyle.Primary))
+            run.Next();
+        return run.Finished;
     }
 
     /// <summary>Draws the readiness boss battle; returns true once it is over.</summary>

@@ -227,7 +227,7 @@ public sealed class SchoolDayScreen : ImmediateScreen
 
         foreach (var pr in day)
         {
-            if (pr.Kind != WelneLia.Core.School.PeriodKind.Lesson || log.Attended.Contains(pr.Index) || AutoTried.Contains(pr.Index)
+            if (pr.Kind != WelneLia.Core.School.PeriodKind.Class || log.Attended.Contains(pr.Index) || AutoTried.Contains(pr.Index)
                 || WelneLia.Core.School.SchoolService.CannotAttend(save, pr.Index) != null)
             {
                 continue;

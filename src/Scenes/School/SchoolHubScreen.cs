@@ -66,7 +66,7 @@ public sealed class SchoolHubScreen : ImmediateScreen
                 // Card height follows the wrapped line count, using the same width as the text
                 // drawn inside it, so long tips never spill.
                 int th = TextWrap.Lines(Font, tip.Message, w - 28).Count * (Font.LineSpacing + 4);
-                Card(new Rectangle(lx, y, w, th + 16), false, highlighted: true);
+                Card(new Rectangle(lx, y, w, th + 16), highlight: true);
                 Wrapped(tip.Message, lx + 14, y + 8, w - 28, Theme.Warning);
                 y += th + 22;
                 PromoRow("promo", tip.Promos, lx, y, w, 44, ButtonStyle.Secondary);
