@@ -134,7 +134,7 @@ public class CharacterStudioScreen : GameScreen
         _colorWheel = new ColorWheel(GraphicsDevice, new Point(PanelBounds.X, ColorWheelY), HexColor.Parse(_draft.SkinToneHex));
         _nameInput = new TextInput(Window,
             new Rectangle(PanelBounds.X, NameInputY, PanelBounds.Width, NameInputHeight),
-            masked: false) { Text = _draftPlayerName };
+            isPassword: false) { Text = _draftPlayerName };
 
         const int ButtonWidth = 150;
         _randomizeButton = new Button(new Rectangle(PanelBounds.X, RandomizeRowY, ButtonWidth, NameInputHeight), "Randomize");

@@ -53,6 +53,8 @@ public sealed class PhoneMenu
     // The whole clickable extent of the control, for the same reason FloatingChat publishes one:
     // closed it is the icon alone, open it is the popup — the icon included, since tapping the
     // icon again is the way to close it.
+    public Rectangle Bounds => IsOpen ? Rectangle.Union(BodyBounds, IconBounds) : IconBounds;
+
     public bool IsOpen { get; private set; }
     /// <summary>
     /// Zero or below hides both badges; values above 9 show as "9+".

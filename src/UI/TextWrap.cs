@@ -47,10 +47,11 @@ public static class TextWrap
     /// below the last line.
     /// </summary>
     public static int Draw(SpriteBatch sb, SpriteFont font, string text, int x, int y, int maxWidth, Color color,
-        int lineGap = 4)
+        int lineGap = 4, int maxLines = int.MaxValue)
     {
         foreach (string line in Lines(font, text, maxWidth))
         {
+            if (maxLines-- <= 0) break;
             sb.DrawString(font, line, new Vector2(x, y), color);
             // Each drawn line is also reported to LayoutAudit at its draw position.
             LayoutAudit.Text(font, line, x, y);

@@ -1,2 +1,22 @@
+using System.Runtime.CompilerServices;
+
 // The game keeps its state in statics (GameState, the clock, the services), so tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WelneLia.Tests;
+
+static class TestEnvironment
+{
+    /// <summary>
+    /// Saves, preferences and the session file go under the user's data folders: the tests get
+    /// their own, and send no first-open record.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Isolate()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "welnelia-tests-" + Environment.ProcessId);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+        Environment.SetEnvironmentVariable("TELNELIN_ANALYTICS", "0");
+    }
+}

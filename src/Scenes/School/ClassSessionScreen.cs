@@ -475,7 +475,7 @@ public sealed class ClassSessionScreen : QuizScreenBase
         string gradeText = grade.HasValue ? $" Your {cls.Name} grade is now {grade.Value:0}% ({Grading.Letter(grade.Value)})." : "";
         _result = s.Kind == StepKind.Test
             ? $"{s.Step.Label}: {_run.CorrectCount} of {_run.Questions.Count} right. Your mark is {lastScore:0}%." + gradeText + homeworkNote +
-              (s.Step.TestKey is "mid" or "final" ? " Your result is on your transcript." : "")
+              (s.Step.TestKey is "u1" or "final" ? " Your result is on your transcript." : "")
             : $"{detail} ({lastScore:0}%)." +
               $" Lesson {Math.Min(rec.LessonsDone, cls.LessonCount(s.Level))} of {cls.LessonCount(s.Level)} done." + gradeText + homeworkNote;
         _phase = Phase.Done;

@@ -1,5 +1,3 @@
-using WelneLia.Core.UI.Dock;
-using WelneLia.Core.UI.Shop;
 using WelneLia.Core.World;
 using Microsoft.Xna.Framework;
 

@@ -1,0 +1,140 @@
+using WelneLia.Core.Net;
+using WelneLia.Core.State;
+using Xunit;
+
+namespace WelneLia.Tests;
+
+public class AccountTests : IClassFixture<AccountServer>
+{
+    readonly AccountServer _server;
+    static int _accounts;
+
+    public AccountTests(AccountServer server) => _server = server;
+
+    static TelnelinSession Session => TelnelinSession.Instance;
+
+    /// <summary>A new account, signed in as the sign-in screen leaves it.</summary>
+    static async Task<string> NewAccount()
+    {
+        string email = $"player{Interlocked.Increment(ref _accounts)}@example.org";
+        Assert.True((await Session.RegisterAsync("Sam", email, "secret-pass", null)).Success);
+        return email;
+    }
+
+    [Fact]
+    public async Task RegisterThenSignInAndAWrongPasswordIsRefused()
+    {
+        string email = await NewAccount();
+        Session.SignOut();
+
+        AuthResult wrong = await Session.SignInAsync(email, "not-the-password");
+        Assert.False(wrong.Success);
+        Assert.False(string.IsNullOrEmpty(wrong.Error));
+        Assert.False(Session.IsSignedIn);
+
+        Assert.True((await Session.SignInAsync(email, "secret-pass")).Success);
+        Assert.True(Session.IsSignedIn);
+    }
+
+    [Fact]
+    public async Task TheNextStartRestoresTheSessionUntilSignOut()
+    {
+        await NewAccount();
+        string user = Session.UserId!;
+        Assert.True(await Session.TryRestoreAsync());
+        Assert.Equal(user, Session.UserId);
+
+        Session.SignOut();
+        Assert.False(await Session.TryRestoreAsync());
+    }
+
+    [Fact]
+    public async Task AnUnpaidAccountIsStoppedAtTheGateAndCheckoutIsRefused()
+    {
+        await NewAccount();
+        Entitlement entitlement = (await AccountService.LoadAccountAsync(claimMonthly: true))!;
+        Assert.Equal(MemberTier.Free, entitlement.Tier);
+        Assert.Equal(0, entitlement.Xp);
+
+        var meter = new XpMeter();
+        meter.Reset(entitlement);
+        Assert.False(meter.IsPlayable);
+        Assert.True(meter.NeedsSubscription);
+        Assert.Contains("Subscribe to keep playing", entitlement.PlanText);
+
+        Assert.Equal(GameCatalog.Subscriptions, entitlement.Offered);
+        Assert.NotEmpty(entitlement.Offered);
+        CheckoutResult checkout = await StoreService.StartCheckoutAsync(entitlement.Offered[0]);
+        Assert.Null(checkout.Url);
+        Assert.False(string.IsNullOrEmpty(checkout.Error));
+    }
+
+    static async Task RunUntil(XpMeter meter, Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (!done() && DateTime.UtcNow < until) { meter.Tick(0); await Task.Delay(20); }
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task PlayTimeSpendsXpUntilItRunsOut()
+    {
+        string email = await NewAccount();
+        _server.SetAccount(email, new { xp = 12, sub_status = "active" });
+        var meter = new XpMeter();
+        meter.Reset((await AccountService.LoadAccountAsync(claimMonthly: false))!);
+        Assert.True(meter.IsPlayable);
+
+        meter.Tick(60);
+        await RunUntil(meter, () => meter.ServerBalance == 8);
+        Assert.True(meter.IsPlayable);
+
+        // Three more minutes cost 12 XP, more than the 8 left: the server refuses and play stops.
+        meter.Tick(180);
+        await RunUntil(meter, () => meter.ServerBalance == 0);
+        Assert.True(meter.OutOfXp);
+        Assert.False(meter.IsPlayable);
+    }
+
+    [Fact]
+    public async Task ASpendWithNoServerIsOffline()
+    {
+        await NewAccount();
+        Environment.SetEnvironmentVariable("TELNELIN_API", "http://127.0.0.1:9");
+        try
+        {
+            SpendResult result = await AccountService.SpendMinutesAsync(1, Guid.NewGuid(), 40);
+            Assert.Equal(SpendOutcome.Offline, result.Outcome);
+            Assert.Equal(40, result.XpBalance);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TELNELIN_API", _server.Url);
+        }
+    }
+
+    [Fact]
+    public async Task ACloudSaveIsUploadedAndRestoredAndANewerLocalSaveWins()
+    {
+        await NewAccount();
+        GameState.Instance.ResetToNewGame();
+        GameState.Instance.Save.LastPlace = "PlayerHome";
+        GameState.Instance.Save.Wallet = 1234;
+        SaveService.MarkDirty();
+        SaveService.FlushBlocking(TimeSpan.FromSeconds(10));
+
+        // A new device: nothing local, so the cloud copy is loaded.
+        File.Delete(GameState.GetSaveFilePath());
+        GameState.Instance.ResetToNewGame();
+        Assert.Equal(SaveSource.Cloud, await SaveService.LoadBestAsync());
+        Assert.Equal(1234, GameState.Instance.Save.Wallet);
+
+        // A local save written after the cloud copy is the one kept.
+        GameState.Instance.Save.Wallet = 99;
+        GameState.Instance.SaveToDisk();
+        File.SetLastWriteTimeUtc(GameState.GetSaveFilePath(), DateTime.UtcNow.AddMinutes(5));
+        GameState.Instance.ResetToNewGame();
+        Assert.Equal(SaveSource.Local, await SaveService.LoadBestAsync());
+        Assert.Equal(99, GameState.Instance.Save.Wallet);
+    }
+}

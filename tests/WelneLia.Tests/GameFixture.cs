@@ -1,0 +1,65 @@
+using System.Collections.Concurrent;
+using System.Runtime.ExceptionServices;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.Graphics;
+using WelneLia.Core.Screens;
+using Xunit;
+
+namespace WelneLia.Tests;
+
+/// <summary>
+/// One small real game for the tests that need a GraphicsDevice, the built content or screens
+/// (run under `xvfb-run -a` where there is no display). OpenGL answers only on the thread that
+/// made the device, so the game lives on a thread of its own: do all work through Run.
+/// Use it with [Collection(GameFixture.Collection)].
+/// </summary>
+public sealed class GameFixture : IDisposable
+{
+    public const string Collection = "Game";
+
+    readonly BlockingCollection<Action> _work = new();
+    Game _game = null!;
+
+    public GraphicsDevice GraphicsDevice => _game.GraphicsDevice;
+    /// <summary>RootDirectory "Content": the game's built content, copied beside the tests.</summary>
+    public ContentManager Content => _game.Content;
+    public ScreenManager Screens { get; private set; } = null!;
+
+    public GameFixture()
+    {
+        new Thread(() => { foreach (var action in _work.GetConsumingEnumerable()) action(); }) { IsBackground = true }.Start();
+        Run(() =>
+        {
+            _game = new Game();
+            _ = new GraphicsDeviceManager(_game) { PreferredBackBufferWidth = 1280, PreferredBackBufferHeight = 720 };
+            _game.Content.RootDirectory = "Content";
+            _game.RunOneFrame();
+            Screens = new ScreenManager(_game.GraphicsDevice, _game.Content, _game.Window);
+        });
+    }
+
+    /// <summary>Runs the action on the game's thread and rethrows what it throws.</summary>
+    public void Run(Action action)
+    {
+        ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        _work.Add(() =>
+        {
+            try { action(); }
+            catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        error?.Throw();
+    }
+
+    public void Dispose()
+    {
+        Run(() => _game.Dispose());
+        _work.CompleteAdding();
+    }
+}
+
+[CollectionDefinition(GameFixture.Collection)]
+public class GameCollection : ICollectionFixture<GameFixture> { }
