@@ -33,6 +33,9 @@ public static class AudioService
 
     static string? _location;
     static string? _musicName;
+
+    /// <summary>The music cue playing now (null for none).</summary>
+    public static string? CurrentMusic => _musicName;
     static float _musicVolume = 1f;
     static SoundEffectInstance? _music;
     static float _musicScale = 1f;
