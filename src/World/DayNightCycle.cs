@@ -70,7 +70,7 @@ public static class DayNightCycle
         var dir = Vector3.Normalize(Vector3.Lerp(a.Dir, b.Dir, t));
 
         return new DayNightState(
-            Direction:    dir,
+            LightDirection: dir,
             LightColor:   Vector3.Lerp(a.Light,   b.Light,   t),
             Ambient:      Vector3.Lerp(a.Ambient, b.Ambient, t),
             Sky:          Color.Lerp(a.Sky, b.Sky, t),
