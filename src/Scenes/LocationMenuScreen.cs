@@ -299,7 +299,7 @@ public sealed class LocationMenuScreen : GameScreen
         if (action.GoToScreen == "Fuel")
         {
             SaveModel save = GameState.Instance.Save;
-            _message = Driving.FuelService.Fill(save);
+            _message = Core.Driving.FuelService.Fill(save);
             // No petrol, no time - you don't sit at a pump to be told off.
             if (_message.StartsWith("You put in", System.StringComparison.Ordinal))
                 GameState.Instance.Clock.AdvanceGameMinutes(action.Minutes);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using WelneLia.Core.Audio;
-using WelneLia.Core.Graphics;
 using WelneLia.Core.Input;
 using WelneLia.Core.Screens;
 using WelneLia.Core.State;
@@ -207,7 +206,7 @@ public partial class PlayerHomeScreen : GameScreen
         return best < float.MaxValue;
     }
 
-    private Point PendingCellAt(string key, Point screen, int liftPx)
+    private Point PendingCellAt(string key, Point screen, int liftPx = 0)
     {
         // Only wall attachments try the wall snap. Everything else, and an attachment with no wall
         // nearby, uses the cell-based snap.

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
-using WelneLia.Core.Characters;
 using WelneLia.Core.Audio;
 using WelneLia.Core.Input;
 using WelneLia.Core.Jobs;
@@ -14,17 +13,369 @@ using WelneLia.Core.State;
 using WelneLia.Core.Time;
 using WelneLia.Core.UI;
 using WelneLia.Core.UI.Tour;
-using WelneLia.Core.Render;
 using WelneLia.Core.World;
-using WelneLia.Core.Graphics;
-using WelneLia.Core.Models;
-using CoreCharacter = WelneLia.Core.Characters.Character;
 using CoreRectangle = Microsoft.Xna.Framework.Rectangle;
 
 namespace WelneLia.Core.Scenes;
 
 public partial class PlayerHomeScreen : GameScreen
 {
+    // ----- fixed tuning -------------------------------------------------------
+
+    /// <summary>Screen-edge band that scrolls the free camera; also the HUD's chip-row step and the
+    /// badge height. As a key code (32) it is Space, the pause key.</summary>
+    private const int FreeCameraEdgePanMarginPx = 32;
+    /// <summary>Screen-edge band that scrolls the build camera; also the floating button height.</summary>
+    private const int BuildCameraPanMarginPx = 48;
+    /// <summary>Left inset of the HUD text and bars; also the height of the time-dock buttons.</summary>
+    private const int HudInset = 38;
+    /// <summary>A press must move this far before it becomes a camera drag.</summary>
+    private const float CameraDragThresholdPx = 10f;
+    /// <summary>A press this close to the pending ghost grabs it. 90 is also the quarter turn between
+    /// a facing angle and the model's yaw.</summary>
+    private const float GhostGrabRadiusPx = 90f;
+    /// <summary>On touch, the build cell is taken this far above the fingertip.</summary>
+    private const int TouchLiftPx = 64;
+    private const float ScrollZoomPerNotch = 0.25f;
+    private const float PinchZoomPerPixel = 0.01f;
+    private const float MouseRotateDegreesPerPixel = 0.25f;
+    private const float BuildCameraPanWorldSpeed = 6f;
+    private const float KeyboardPanSpeedFast = 14f;
+    /// <summary>Alpha of walls and wall pieces drawn in front of the player.</summary>
+    private const float OccludedWallAlpha = 0.35f;
+    /// <summary>Yard trees' scale; also the dimming of unaffordable tiles and the door volume.</summary>
+    private const float YardScale = 0.6f;
+    /// <summary>In the top-down view the eye leans this far sideways per unit of height, so the
+    /// yaw still turns the view.</summary>
+    private const float TopDownElevationRatio = 0.1f;
+    private const int CatalogIconSize = 128;
+    private const double FridgeDoorSwingDuration = 0.4;
+    private const double FridgeEatHoldDuration = 0.6;
+    private const double BathePixelatedHoldDuration = 1.6;
+    /// <summary>World units from the camera's target to its eye.</summary>
+    private const float CameraDistance = 60f;
+
+    // ----- content ----------------------------------------------------------
+
+    private SpriteFont _font = null!;
+    private Effect _litEffect = null!;
+    private BasicEffect _billboardEffect = null!;
+    private WelneLia.Core.Rendering.CharacterRenderer _characterRenderer = null!;
+    private Texture2D _grass = null!;
+    private Texture2D? _yardTexture;
+    private Texture2D? _townSheet;
+    private AlphaTestEffect? _spriteEffect;
+    private bool _townSheetTried;
+    private TextInput _searchInput = null!;
+    private PhoneMenu _phone = null!;
+    private TourEngine _tourEngine = null!;
+    private TourOverlay _tour = null!;
+    private TourEngine _buildTourEngine = null!;
+    private TourOverlay _buildTour = null!;
+    private readonly BuildHistory _history = BuildHistory.Session;
+
+    // ----- buttons ----------------------------------------------------------
+
+    private readonly Button _townButton = new(Rectangle.Empty, "Town", ButtonStyle.Primary);
+    private readonly Button _buildModeButton = new(Rectangle.Empty, "Build", ButtonStyle.Secondary);
+    private readonly Button _zoomInButton = new(Rectangle.Empty, "Zoom +", ButtonStyle.Secondary);
+    private readonly Button _zoomOutButton = new(Rectangle.Empty, "Zoom -", ButtonStyle.Secondary);
+    private readonly Button _wallDisplayButton = new(Rectangle.Empty, "Walls: Cutaway", ButtonStyle.Secondary);
+    private readonly Button _viewButton = new(Rectangle.Empty, "View: Normal", ButtonStyle.Secondary);
+    private readonly Button _journalButton = new(Rectangle.Empty, "Journal", ButtonStyle.Secondary);
+    private readonly Button _settingsButton = new(Rectangle.Empty, "Settings", ButtonStyle.Secondary);
+    private readonly Button _pauseButton = new(Rectangle.Empty, "II", ButtonStyle.Secondary);
+    private readonly Button _playButton = new(Rectangle.Empty, "1x", ButtonStyle.Secondary);
+    private readonly Button _fastButton = new(Rectangle.Empty, "3x", ButtonStyle.Secondary);
+    private readonly Button _closeButton = new(Rectangle.Empty, "X", ButtonStyle.Danger);
+    private readonly Button _homeworkButton = new(new Rectangle(0, 340, 140, 60), "Homework!", ButtonStyle.Primary);
+    private readonly Button _closeBuildButton = new(Rectangle.Empty, "Close Build Mode", ButtonStyle.Danger);
+    private readonly Button _editModeButton = new(Rectangle.Empty, "Edit placed items", ButtonStyle.Secondary);
+    private readonly Button _layoutsButton = new(Rectangle.Empty, "Layouts", ButtonStyle.Secondary);
+    private readonly Button _rotateButton = new(Rectangle.Empty, "Rotate", ButtonStyle.Secondary);
+    private readonly Button _undoButton = new(Rectangle.Empty, "Undo", ButtonStyle.Secondary);
+    private readonly Button _redoButton = new(Rectangle.Empty, "Redo", ButtonStyle.Secondary);
+    private readonly Button _buildHelpButton = new(Rectangle.Empty, "How to build", ButtonStyle.Secondary);
+    private readonly Button _tabWallsButton = new(new Rectangle(20, 562, 100, 34), "Walls");
+    private readonly Button _tabFloorsButton = new(new Rectangle(126, 562, 100, 34), "Floors");
+    private readonly Button _tabFurnitureButton = new(new Rectangle(232, 562, 100, 34), "Furniture");
+    private readonly Button _tabDoorsButton = new(new Rectangle(338, 562, 100, 34), "Doors");
+    private readonly Button _tabBathroomButton = new(new Rectangle(444, 562, 100, 34), "Bathroom");
+    private readonly Button _tabGardenButton = new(new Rectangle(550, 562, 100, 34), "Garden");
+    private readonly Button _floatRotateButton = new(Rectangle.Empty, "Rotate", ButtonStyle.Secondary);
+    private readonly Button _floatDuplicateButton = new(Rectangle.Empty, "Copy", ButtonStyle.Secondary);
+    private readonly Button _floatSellButton = new(Rectangle.Empty, "Sell", ButtonStyle.Danger);
+    private readonly Button _floatDoneButton = new(Rectangle.Empty, "Done", ButtonStyle.Primary);
+    private readonly Button _confirmPlaceButton = new(Rectangle.Empty, "Place", ButtonStyle.Primary);
+    private readonly Button _cancelPlaceButton = new(Rectangle.Empty, "X", ButtonStyle.Secondary);
+    private readonly Button _drawModeButton = new(Rectangle.Empty, "Line", ButtonStyle.Secondary);
+    private readonly Button _confirmDeleteButton = new(Rectangle.Empty, "Sell", ButtonStyle.Danger);
+    private readonly Button _cancelDeleteButton = new(Rectangle.Empty, "Cancel", ButtonStyle.Secondary);
+    private readonly Button _quizBtnA = new(Rectangle.Empty, "");
+    private readonly Button _quizBtnB = new(Rectangle.Empty, "");
+    private readonly Button _quizBtnC = new(Rectangle.Empty, "");
+    private readonly Button _quizBtnD = new(Rectangle.Empty, "");
+
+    // ----- camera -----------------------------------------------------------
+
+    private Matrix _view;
+    private Matrix _projection;
+    private Vector2 _cameraCenter;
+    private Vector3 _cameraPosition;
+    /// <summary>Unit vector from the camera's target toward its eye.</summary>
+    private Vector3 CameraDirection { get; set; } = Vector3.Up;
+    private double _cameraZoomElapsed;
+    private bool _cameraDetached;
+    private bool _topDownView;
+    /// <summary>0 for the normal view, 1 for top down; eased between the two.</summary>
+    private float _viewBlend;
+    private float _tourZoomBaseline;
+    private Vector2? _panPressScreen;
+    private Vector2? _panAnchorWorld;
+    private bool _cameraDraggedThisPress;
+    private Point? _rotatePressScreen;
+    private float _rotateStartYawDegrees;
+    private int _previousScrollWheelValue;
+    private bool _multiTouch;
+    private Vector2? _twoTouchPreviousMid;
+    private float? _twoTouchPreviousDistance;
+    private float? _twoTouchPreviousAngleRadians;
+
+    // ----- the player, needs and interactions -------------------------------
+
+    private Rectangle _playableBounds;
+    private List<Vector2>? _pendingPath;
+    private int _pathWaypointIndex;
+    private MouseState _previousMouse;
+    private KeyboardState _previousTimeKeys;
+    private double _footstepTimer;
+    private bool _leftForTown;
+    private bool _leavingForTown;
+    private InteractionKind? _interactionKind;
+    private InteractionPhase _interactionPhase;
+    private Point _interactionCell;
+    private int _interactionRotationTurns;
+    private double _interactionTimer;
+    private bool _interactionEffectApplied;
+    private float _sleepLieAmount;
+    private float _screenFadeAlpha;
+    private float _bathePixelateAmount;
+    private float _batheWaterLevel;
+    private double _feedbackSecondsRemaining;
+    private double _insufficientFundsSecondsRemaining;
+    private GameNotification? _toast;
+    private double _toastSecondsLeft;
+    private bool _homeworkButtonVisible;
+    private bool _quizActive;
+    private QuizQuestion? _quiz;
+    private int _currentQuestion;
+    private int _scoreToday;
+    private double _feedbackTimer;
+    private int _qTemplate;
+    private int _qSet;
+
+    // ----- lighting ---------------------------------------------------------
+
+    private Vector3 _litAmbient;
+    private Vector3 _litSurfaceTint = Vector3.One;
+    private bool? _roomLightApplied;
+
+    // ----- build mode -------------------------------------------------------
+
+    private bool _buildModeOpen;
+    private BuildCategory _buildCategory = BuildCategory.Walls;
+    private string? _selectedObject;
+    private PlacedItem? _selectedPlaced;
+    private PlacedItem? _carriedItem;
+    private (int Col, int Row, int RotationTurns) _carriedOrigin;
+    private Point _carryHoverCell;
+    private bool _dragCarry;
+    private int _rotationTurns;
+    private bool _deleteMode;
+    private PlacedItem? _pendingDelete;
+    private Point? _pendingPlacementCell;
+    private Point? _wallDragStartCell;
+    private Point? _floorDragStartCell;
+    private Point? _drawEnd;
+    private bool _wallRoomMode;
+    private string? _ghostReason;
+    private BuildGrab _grab;
+    private Point _gesturePress;
+    private bool _gestureMoved;
+    private Vector2? _gesturePanAnchor;
+    private MouseState _buildPreviousMouse;
+    private KeyboardState _previousKeys;
+    private float _catalogScroll;
+    private IReadOnlyList<BuildItem>? _visibleCatalog;
+    private string? _visibleCatalogKey;
+    private int _previousWheel;
+    private Point? _trayPress;
+    private bool _trayDragged;
+    private float _trayScrollAtPress;
+    private float _trayVelocity;
+    private int _trayLastX;
+
+    // ----- layout -----------------------------------------------------------
+
+    private static Rectangle HudCardBounds => new(20, 10, 300, 176);
+    private static Rectangle TimeDockBounds => new(Layout.CenterX - 126, Layout.Height - 70, 252, 58);
+    private static Rectangle ToastBounds => Layout.CenterH(480, 120, 56);
+    private static Rectangle QuizPanelBounds => new(Layout.CenterX - 240, 200, 480, 390);
+
+    /// <summary>The home tour shows outside build mode; build mode has its own.</summary>
+    private bool TourVisible => !_buildModeOpen;
+
+    /// <summary>Cutaway makes no sense looking straight down, so the top-down view shows walls up.</summary>
+    private WallDisplayMode EffectiveWallMode =>
+        _topDownView && _wallDisplayMode == WallDisplayMode.Cutaway ? WallDisplayMode.Up : _wallDisplayMode;
+
+    // ----- grid and world ---------------------------------------------------
+
+    /// <summary>Cell centres sit on whole world units, so a grid position is its world position.</summary>
+    private static Vector2 GridToWorld(float col, float row) => new(col, row);
+
+    private static Vector2 WorldToGrid(Vector2 world) => world;
+
+    /// <summary>The flat (X, Z) ground position as a point on the ground plane.</summary>
+    private static Vector3 ToWorld3D(Vector2 flat) => new(flat.X, 0f, flat.Y);
+
+    /// <summary>The rectangle grown by <paramref name="cells"/> on every side.</summary>
+    private static Rectangle Grow(Rectangle r, int cells) =>
+        new(r.X - cells, r.Y - cells, r.Width + 2 * cells, r.Height + 2 * cells);
+
+    /// <summary>True once the position has left the lot's edge (its cells' outer half-cell).</summary>
+    private static bool IsOffTheLot(Vector2 position) =>
+        position.X < LotCells.Left - 0.5f || position.X > LotCells.Right - 0.5f
+        || position.Y < LotCells.Top - 0.5f || position.Y > LotCells.Bottom - 0.5f;
+
+    /// <summary>Orbit camera: the eye sits CameraDistance from the centre at the current yaw, at
+    /// the isometric elevation (tan 35.26° = 0.7071) in the normal view and nearly overhead in the
+    /// top-down view. The orthographic view is 14 cells tall at zoom 1.</summary>
+    private void UpdateViewProjection()
+    {
+        Viewport viewport = GraphicsDevice.Viewport;
+        float yaw = MathHelper.ToRadians(_cameraYawDegrees);
+        var ground = new Vector3(MathF.Cos(yaw), 0f, MathF.Sin(yaw));
+        Vector3 normal = Vector3.Normalize(ground + Vector3.Up * 0.70710677f);
+        Vector3 topDown = Vector3.Normalize(ground * TopDownElevationRatio + Vector3.Up);
+        CameraDirection = Vector3.Normalize(Vector3.Lerp(normal, topDown, _viewBlend));
+        Vector3 target = ToWorld3D(_cameraCenter);
+        _cameraPosition = target + CameraDirection * CameraDistance;
+        _view = Matrix.CreateLookAt(_cameraPosition, target, Vector3.Up);
+        float height = 14f / MathF.Max(_cameraZoom, PinchZoomPerPixel);
+        float aspect = (float)viewport.Width / Math.Max(viewport.Height, 1);
+        _projection = Matrix.CreateOrthographic(height * aspect, height, 0.1f, CameraDistance * 3f);
+    }
+
+    /// <summary>Undo and Redo, by button or Ctrl+Z / Ctrl+Y (not while typing a search).</summary>
+    private void UpdateUndoRedo()
+    {
+        KeyboardState keys = Keyboard.GetState();
+        bool ctrl = !_searchInput.IsFocused && (keys.IsKeyDown(Keys.LeftControl) || keys.IsKeyDown(Keys.RightControl));
+        bool Pressed(Keys key) => ctrl && keys.IsKeyDown(key) && _previousKeys.IsKeyUp(key);
+        _undoButton.Enabled = _history.CanUndo;
+        _redoButton.Enabled = _history.CanRedo;
+        bool undo = _undoButton.UpdateAndCheckClicked() | Pressed(Keys.Z);
+        bool redo = _redoButton.UpdateAndCheckClicked() | Pressed(Keys.Y);
+        _previousKeys = keys;
+        if (!undo && !redo)
+        {
+            return;
+        }
+        // A half-done carry or ghost belongs to the layout before the undo, so it is dropped.
+        CancelGesture();
+        LeavePlacing();
+        _selectedPlaced = null;
+        SaveModel save = GameState.Instance.Save;
+        ShowFeedback(undo ? _history.Undo(save) : _history.Redo(save));
+    }
+
+    public override void LoadContent()
+    {
+        SaveModel save = GameState.Instance.Save;
+        _font = Content.Load<SpriteFont>("Fonts/DebugFont");
+        _litEffect = Content.Load<Effect>("Effects/DoubleSidedLit");
+        _litEffect.Parameters["Alpha"].SetValue(1f);
+        _billboardEffect = new BasicEffect(GraphicsDevice) { TextureEnabled = true, VertexColorEnabled = true, LightingEnabled = false };
+        _characterRenderer = new WelneLia.Core.Rendering.CharacterRenderer(Content, Content.Load<Effect>("Effects/PartRecolorLit"));
+        _characterRenderer.ApplyAppearance(save.Appearance);
+        _grass = Content.Load<Texture2D>("Textures/Grass");
+
+        // Models and their textures by path; catalogue sprites by key (SpriteFrom shares one).
+        foreach (ModelCatalog.Entry entry in ModelCatalog.ByKey.Values)
+        {
+            foreach (string path in entry.Parts?.Select(p => p.ModelPath) ?? new[] { entry.ModelPath })
+            {
+                if (path != null && !_decorModels.ContainsKey(path)) _decorModels[path] = Content.Load<Model>("Models/" + path);
+            }
+            if (entry.TexturePath != null && !_modelTextureOverrides.ContainsKey(entry.TexturePath))
+                _modelTextureOverrides[entry.TexturePath] = Content.Load<Texture2D>("Models/" + entry.TexturePath);
+        }
+        foreach (string path in ModelCatalog.MaterialTexturePaths.Values.Concat(FloorMaterialTexturePaths.Values))
+        {
+            if (!_modelTextureOverrides.ContainsKey(path)) _modelTextureOverrides[path] = Content.Load<Texture2D>("Models/" + path);
+        }
+        foreach (BuildItem item in BuildCatalog.Items)
+        {
+            _decorTextures[item.Key] = Content.Load<Texture2D>("Textures/" + (item.SpriteFrom ?? item.Key));
+        }
+
+        _player.SpeedPixelsPerSecond = 3f;
+        _player.Position = PlayerStart;
+        _cameraCenter = PlayerStart;
+        _playableBounds = ComputePlayableBounds();
+        _tourZoomBaseline = _cameraZoom;
+        _searchInput = new TextInput(Window, new Rectangle(Layout.Width - 340, 562, 320, 34)) { Placeholder = "Search items" };
+        _phone = new PhoneMenu(LaunchPhoneApp);
+        _tourEngine = new TourEngine(save, TourPart.Home, TourContent.HomeSteps(new HomeTourTargets
+        {
+            Needs = () => HudCardBounds,
+            Zoom = () => Rectangle.Union(_zoomInButton.Bounds, _zoomOutButton.Bounds),
+            Fridge = () => FixtureTarget(k => k == "Fridge_classic", 110, 230, 240),
+            Bed = () => FixtureTarget(k => k is "single_bed" or "queen_bed", 200, 150, 150),
+            Phone = () => _phone.Bounds,
+            Journal = () => _journalButton.Bounds,
+            Build = () => _buildModeButton.Bounds,
+            Xp = () => HudChips().xp,
+            Dock = () => TimeDockBounds,
+            Close = () => _closeButton.Bounds,
+            Town = () => _townButton.Bounds,
+        }));
+        _tour = new TourOverlay(_tourEngine, save);
+        _buildTourEngine = new TourEngine(save, TourPart.Build, TourContent.BuildSteps(new BuildTourTargets
+        {
+            Tray = () => new Rectangle(0, 598, Layout.Width, 122),
+            Tabs = () => Rectangle.Union(_tabWallsButton.Bounds, _tabGardenButton.Bounds),
+            Undo = () => Rectangle.Union(_undoButton.Bounds, _redoButton.Bounds),
+            Help = () => _buildHelpButton.Bounds,
+        }));
+        _buildTour = new TourOverlay(_buildTourEngine, save) { OfferEnabled = false };
+
+        MigrateStarterHomeIfNeeded();
+        ApplyDayNightLighting();
+        foreach (BuildItem item in BuildCatalog.Items)
+        {
+            if (ModelCatalog.TryGet(item.Key, out ModelCatalog.Entry entry)) RenderCatalogIcon(item.Key, entry);
+        }
+        // The newest unread message greets the player as a toast.
+        _toast = save.Notifications.LastOrDefault(n => !n.Read);
+        _toastSecondsLeft = 6;
+        _previousMouse = PointerInput.GetState();
+        _previousScrollWheelValue = _previousMouse.ScrollWheelValue;
+        _previousTimeKeys = Keyboard.GetState();
+        ApplyButtonLayout();
+        UpdateViewProjection();
+    }
+
+    public override void UnloadContent()
+    {
+        _searchInput?.Dispose();
+        foreach (Texture2D icon in _modelIconTextures.Values) icon.Dispose();
+        _billboardEffect?.Dispose();
+        _spriteEffect?.Dispose();
+        if (_townSheet != null) WelneLia.Core.Rendering.TexturePool.Return(_townSheet);
+    }
+
     private Rectangle? FixtureTarget(Func<string, bool> match, int width, int height, int up)
     {
         // A zoom of 3 draws the target at its given size. For example, width 64 at zoom 1.5 gives

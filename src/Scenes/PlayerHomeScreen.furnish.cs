@@ -768,7 +768,7 @@ public partial class PlayerHomeScreen
         {
             foreach (DecorInstance decor in ActiveFixedDecor)
             {
-                if (decor.Layer == DecorLayer.Furniture && decor.Col == cell.X && decor.Row == cell.Y
+                if (decor.Layer == DecorLayer.Furniture && GetOccupiedCells(decor.Key, decor.Col, decor.Row, decor.RotationTurns).Contains(cell)
                     && !ModelCatalog.IsOverlay(decor.Key))
                 {
                     return "Space taken by the " + NameOf(decor.Key) + ".";
@@ -777,8 +777,7 @@ public partial class PlayerHomeScreen
             foreach (PlacedItem piece in GameState.Instance.Save.PlacedFurniture)
             {
                 if (ReferenceEquals(piece, _carriedItem)
-                    || piece.Col != cell.X
-                    || piece.Row != cell.Y
+                    || !GetOccupiedCells(piece.Kind, piece.Col, piece.Row, piece.RotationTurns).Contains(cell)
                     || ModelCatalog.IsOverlay(piece.Kind)
                     || !IsSolidCategory(BuildCatalog.Get(piece.Kind).Category))
                 {

@@ -49,6 +49,10 @@ namespace WelneLia.Core.Scenes
             /// Length defaults to 4.2 when a model does not set it.
             /// </summary>
             public float YawOffset, Length = 4.2f;
+            /// <summary>The mesh's own yaw correction, in radians.</summary>
+            public float Turns => MathHelper.ToRadians(YawOffset);
+            /// <summary>The paint: a tint over the mesh's texture, white leaving it as it is.</summary>
+            public Vector3 Body = Vector3.One;
         }
 
         private enum BatchKind { None, Structures, Sprites }

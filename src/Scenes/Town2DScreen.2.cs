@@ -1,18 +1,9 @@
-using WelneLia.Core.Display;
 using WelneLia.Core.Screens;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using WelneLia.Core.Input;
-using MonoGameGum;
-using Gum.Forms.Controls;
-using Gum.DataTypes;
-using Gum.Managers;
-using RenderingLibrary.Graphics;
-using WelneLia.Core.Animation;
 using WelneLia.Core.Audio;
-using WelneLia.Core.Clothing;
-using WelneLia.Core.Displays.Menus;
 using WelneLia.Core.State;
 using WelneLia.Core.World;
 

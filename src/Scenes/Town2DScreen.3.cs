@@ -53,7 +53,7 @@ namespace WelneLia.Core.Scenes
             return State.TravelMode.Walk;
         }
 
-        private void GoToReminder(Jobs.Reminder r)
+        private void GoToReminder(Core.Jobs.Reminder r)
         {
             var lot = _map?.FindLot(r.Lot);
             if (lot != null) StartTrip(lot, WorkTripMode(lot));
@@ -87,10 +87,10 @@ namespace WelneLia.Core.Scenes
             }
             if (mode == State.TravelMode.Drive)
             {
-                string blocked = Driving.FuelService.TripBlocker(save);
+                string blocked = Core.Driving.FuelService.TripBlocker(save);
                 if (blocked != null) { _toast = blocked; _toastTime = 4f; return; }
                 State.TownTravel.Journey.Clear();
-                StartDrive(new Driving.DriveRequest(Driving.DriveMode.Trip, 0, "", lot.Name), VehicleMesh);
+                StartDrive(new Core.Driving.DriveRequest(Core.Driving.DriveMode.Trip, 0, "", lot.Name), VehicleMesh);
                 return;
             }
             if (mode != State.TravelMode.Bus || !Finance.Payments.CanAfford(save, State.TownTravel.FareTo(lot.Name, CurrentAreaIndex, target))) return;

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WelneLia.Core.Content;
 using WelneLia.Core.Driving;
 using WelneLia.Core.Finance;
 using WelneLia.Core.Input;
 using WelneLia.Core.Rendering;
-using WelneLia.Core.Rendering.Environment;
 using WelneLia.Core.Screens;
 using WelneLia.Core.State;
 using WelneLia.Core.UI;

@@ -75,7 +75,7 @@ public partial class Town2DScreen : GameScreen
         int castBudget = 8;                     // rebuilds per frame
         foreach (var p in _structures)
         {
-            if (p.Height < 1.8f || !_regions[p.Region].Ready || !Overlaps(in p.ArtBox, p.HasBox, p.Rect, p.Height)) continue;
+            if (p.Height < 1.8f || !_regions[p.Region].Ready || !Overlaps(ref p.ArtBox, ref p.HasBox, p.Rect, p.Height)) continue;
             var sc = p.Shadow ??= new();
             // A cache with no polygons is always rebuilt, whatever the budget. A stale one is
             // rebuilt only while the budget lasts, so at most 8 stale shadows are rebuilt each
@@ -86,7 +86,7 @@ public partial class Town2DScreen : GameScreen
         // Trees cast a blob shadow.
         foreach (var sp in _sprites)
         {
-            if (!sp.IsTree || sp.Hidden || !_regions[sp.Region].InArea || !Overlaps(in sp.ArtBox, sp.HasBox, sp.Rect, 4f)) continue;
+            if (!sp.IsTree || sp.Hidden || !_regions[sp.Region].InArea || !Overlaps(ref sp.ArtBox, ref sp.HasBox, sp.Rect, 4f)) continue;
             var tc = sp.Shadow ??= new();
             if (tc.Polys.Count == 0 || (tc.Key != castStep && castBudget-- > 0))
                 BuildBlobShadowArt(tc, sp.World, 0.55f * sp.Size, 0.55f * sp.Size, 3f * sp.Size, sun, 2.2f, castStep);

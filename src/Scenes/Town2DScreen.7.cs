@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WelneLia.Core.Assets;
 using WelneLia.Core.Input;
-using WelneLia.Core.Physics;
 using WelneLia.Core.Screens;
 using WelneLia.Core.State;
 using WelneLia.Core.Time;
 using WelneLia.Core.UI;
-using WelneLia.Core.Vehicles;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

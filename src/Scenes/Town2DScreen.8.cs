@@ -267,7 +267,7 @@ public partial class Town2DScreen : GameScreen
     // Everything visible right now, as a list of drawables rather than calls.
     private List<ActorDraw> BuildActorList(DayNightState state, Vector3 toLight)
     {
-        var list = new List<ActorDraw>();
+        var list = _drawList = new List<ActorDraw>();
         // Swaps Y and Z of the light direction and negates it, giving the direction light travels
         // in the mesh's axes.
         var travel = -new Vector3(toLight.X, toLight.Z, toLight.Y);
@@ -293,8 +293,8 @@ public partial class Town2DScreen : GameScreen
                 Post = state.Night > 0.25f ? () => DrawCarLamps(carCopy, model, state.Night) : null,
                 Draw = world => DrawOutlineMesh(model.Mesh,
                     Matrix.CreateScale(model.Length / Math.Max(model.Mesh.Size.X, model.Mesh.Size.Z))
-                    * Matrix.CreateRotationY(model.Turns) * world * Matrix.CreateScale(4f)
-                    * Projection * Matrix.CreateTranslation(_viewX, -_viewY, 0), model.Body, travel),
+                    * Matrix.CreateRotationY(model.Turns - MathHelper.ToRadians(carCopy.HeadingDegrees))
+                    * Matrix.CreateTranslation(carCopy.Position.X, 0f, carCopy.Position.Y) * world, model.Body, travel),
             });
         }
         // One column per signalised approach.

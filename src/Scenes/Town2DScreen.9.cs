@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WelneLia.Core.Assets;
 using WelneLia.Core.World;
 using WelneLia.Core.State;
 using WelneLia.Core.Audio;
-using WelneLia.Core.Data;
 using WelneLia.Core.Rendering;
 using WelneLia.Core.Screens;
 using WelneLia.Core.UI;
@@ -378,8 +376,8 @@ namespace WelneLia.Core.Scenes
         private int _batchPage = -1;
         private readonly System.Collections.Generic.List<RectangleF> _outerMasks = new();
         private readonly System.Collections.Generic.List<Vector2[]> _forestSolid = new();
-        private readonly System.Collections.Generic.List<(Vector2 W, Vector2 O, Vector2 I, Vector2 I2)> _forestBands = new();
-        private readonly System.Collections.Generic.List<(Vector2, Vector2, Vector2)> _exitRoads = new();
+        private readonly System.Collections.Generic.List<(Vector2 P0, Vector2 P1, Vector2 P2, Vector2 P3)> _forestBands = new();
+        private readonly System.Collections.Generic.List<(Vector2 A, Vector2 Dir, Vector2 Perp)> _exitRoads = new();
         private readonly System.Collections.Generic.List<SpriteInstance> _tipWalls = new();
         private readonly System.Collections.Generic.List<SpriteInstance> _indoorWalls = new();
         private sealed class ShadowCache {

@@ -71,9 +71,9 @@ namespace WelneLia.Core.Scenes
                 // An arriving gate places the player 4.2 units inward from the gate point and
                 // becomes the gate cooldown, so the player does not step straight back out through
                 // it.
-                var arrived = false; if (NextArrival is var arr && arr.HasValue) { Gate entry = _gates.FirstOrDefault(g => g.To == NextArea); if (entry != null) { start = entry.Point + entry.Inward * 4.2f; _gateCooldown = entry; } }
+                var arrived = false; if (NextArrival is var arr && arr.HasValue) { Gate entry = _gates.FirstOrDefault(g => (g.Road, g.Segment) == arr.Value); if (entry != null) { start = entry.Point + entry.Inward * 4.2f; _gateCooldown = entry; } }
                 
-                arrived = false;
+                arrived = NextArrival.HasValue;
                 // A resume point inside this area overrides both the default start and the gate
                 // entry, and marks the load as an arrival so the Home lot placement below is
                 // skipped.
@@ -162,10 +162,9 @@ namespace WelneLia.Core.Scenes
                 _goButton = new Button(new Rectangle(0, 0, 150, 44), "Go", ButtonStyle.Primary);
                _stayButton = new Button(new Rectangle(0, 0, 150, 44), "Stay here", ButtonStyle.Secondary);
 
-                var journey = TownTravel.Journey;
                 // A bus journey that was riding when the screen was left resumes the ride from the
                 // start point, and any other journey continues normally.
-                if (journey.Active && journey.Mode == TravelMode.Bus && journey.Riding)
+                if (TownTravel.Journey.Active && TownTravel.Journey.Mode == TravelMode.Bus && TownTravel.Journey.Riding)
                     ResumeRide(start);
                 else
                     ContinueJourney();
@@ -317,6 +316,235 @@ namespace WelneLia.Core.Scenes
                 }
                 using var png = TownFiles.Open(_dir, name);
                 return TexturePool.LoadPng(GraphicsDevice, png);
+            }
+
+            // ---- what the partial files share ------------------------------------------------
+
+            /// <summary>Hand-offs from other screens, and from this one across a reload: LoadContent reads
+            /// each once and clears it.</summary>
+            public static string? NextArea;
+            public static Vector2? NextResume;
+            public static string? NextDoorLot;
+            public static DriveRequest? NextDrive;
+            /// <summary>The unclipped road and segment of the gate crossed on the way in.</summary>
+            public static (int Road, int Segment)? NextArrival;
+            public static string? NextEnterLot;
+            public static string? NextTripLot;
+            public static bool OpenMapOnEntry;
+            /// <summary>A drive asked for while the town is open (the phone's Drive app), started by Update
+            /// once no drive, ride or journey is under way.</summary>
+            public static DriveRequest? StartDriveNow;
+            /// <summary>A message carried into the next load of the town.</summary>
+            private static string? _busToast;
+
+            /// <summary>Vehicles and the sprites that are not trees are drawn at this share of their nominal
+            /// size; it is also the thinnest a pole is drawn, in pixels.</summary>
+            private const float CarScale = 0.7f;
+            /// <summary>Art pixels across per world unit (and 16 down): the 2:1 projection of the art.</summary>
+            private const float ArtPerUnitX = 32f;
+            /// <summary>Cell size, in world units, of the grid that buckets the painter order.</summary>
+            private const float GridCell = 16f;
+            /// <summary>How deep the fading band of forest runs along an edge a neighbour shares.</summary>
+            private const float ForestDepth = 18f;
+            /// <summary>Bounds of _zoom, screen pixels per baked art pixel.</summary>
+            private const float MinZoom = 0.25f, MaxZoom = 2f;
+
+            private static bool IsMobile => WelneLia.Core.Input.PointerInput.Instance.IsMobile;
+
+            private static Rectangle HudCardBounds => new(12, 8, 290, 196);
+            private static Rectangle TimeDockBounds => new(Layout.CenterX - 126, Layout.Height - 70, 252, 58);
+            private static Rectangle ZoomColumn => new(Layout.Width - 84, 170, 64, 300);
+            private static Rectangle ZoomTrack => new(ZoomColumn.X + 26, ZoomColumn.Y + 36, 12, ZoomColumn.Height - 72);
+            private static Rectangle FollowButtonBounds => new(ZoomColumn.X - 10, ZoomColumn.Bottom + 10, 84, 44);
+
+            private SpriteFont _font;
+            private Effect _litSprite, _litModel, _partRecolor;
+            private BasicEffect _flat, _waterEffect;
+            private Texture2D _white, _flatNormal, _blackEmissive, _spriteAtlas, _spriteNormal, _waterTexture, _grassTexture;
+            private ContentManager _townContent;
+            private float? _zoomOverride;
+            private Button _pauseButton, _playButton, _fastButton, _backButton, _driveButton, _followButton,
+                           _settingsButton, _closeButton, _storeButton, _cancelTripButton, _goButton, _stayButton;
+            private TownMapOverlay _map;
+            private PhoneMenu _phone;
+            private TourEngine _tourEngine;
+            private TourOverlay _tour;
+            private TownAudio _townAudio;
+            private SceneActor _player;
+            private TownTraffic _traffic;
+
+            // The town data, and the area shown.
+            private float _bakeScale = 1f;
+            private int _tileSize, _cols, _rows;
+            private Vector2 _tileOrigin, _townSize;
+            private int _areaIndex;
+            private AreaDef Area => _areas[_areaIndex];
+            private RectangleF _areaBounds;
+            private float _walkCell = 1f, _walkOffset;
+            private int _walkW, _walkH;
+            private FootprintObstacleMap _obstacles;
+            private Rectangle _searchBounds;
+
+            // Camera, pointer, messages and the ways out.
+            private Vector2 _cameraArt;
+            private KeyboardState _previousKeys;
+            private MouseState _previousMouse;
+            private int _previousWheel;
+            private bool _dragging, _zoomDrag;
+            private Point _dragLast;
+            private float _dragDistance;
+            private TownMapOverlay.MapLot _hoverLot;
+            private float _toastTime, _waterTime, _stepTimer;
+            private Gate _gatePrompt, _gateCooldown, _leavingThrough;
+            private Action _fadeAction;
+            private string _pendingEnter;
+
+            // Journeys on foot and by bus.
+            private Leg _leg;
+            private Gate _legGate;
+            private Vector2 _legTarget;
+            private Traveller _bus;
+            private CarModel _busModel;
+            private BusPhase _busPhase;
+            private Gate _busGate;
+            private float _busWaitTime, _dbg, _boardPause;
+            private Vector2 _stopSpot, _alightSpot;
+            private bool _riding, _busWasAtStop;
+            private int _pickupIndex;
+
+            // Driving.
+            private DriveSession _drive;
+            private Scenes.Driving.DriveHud _driveHud;
+            private bool _driving => _drive != null;
+
+            // Drawing.
+            private SpriteBatch _sb;
+            private BatchKind _batch;
+            private RectangleF _viewArt;
+            private List<int>[] _orderGrid;
+            private int[] _gridFor;
+            private float _gridX0, _gridY0;
+            private int _gridW = 1, _gridH = 1;
+            /// <summary>The draw list BuildActorList is filling, which <see cref="Visible"/> adds people to.</summary>
+            private List<ActorDraw> _drawList = new();
+
+            /// <summary>Where a student waits for the bus: the road edge and how far along it the bus pulls in.</summary>
+            private readonly record struct BusPickup(int From, int To, float Distance);
+
+            private StaticMesh LoadCarMesh(string name) => VehicleMesh(name);
+
+            /// <summary>A gate's road sign, drawn flat; it glows a little at night.</summary>
+            private void DrawSign(Vector2 foot, Vector2 outward, string text, Matrix world)
+                => DrawGateSign(foot, text, outward, DayNightCycle.Evaluate(CurrentHour()).Night);
+
+            /// <summary>A vehicle: a dark shell a little larger than the body, then the lit body in its paint.
+            /// The mesh is stood on its base and centred first, so the transform places its middle.</summary>
+            private void DrawOutlineMesh(StaticMesh mesh, Matrix transform, Vector3 body, Vector3 travel)
+            {
+                var day = DayNightCycle.Evaluate(CurrentHour());
+                Vector3 centre = (mesh.Bounds.Min + mesh.Bounds.Max) / 2f;
+                Matrix plant = Matrix.CreateTranslation(-centre.X, -mesh.Bounds.Min.Y, -centre.Z);
+                // The transform already ends in clip space.
+                _litModel.Parameters["View"].SetValue(Matrix.Identity);
+                _litModel.Parameters["Projection"].SetValue(Matrix.Identity);
+                _litModel.Parameters["LightDirection"].SetValue(travel);
+                _litModel.Parameters["AmbientColor"].SetValue(day.Ambient);
+                _litModel.Parameters["DiffuseLightColor"].SetValue(day.LightColor);
+                // The shell is black (a zero tint) and writes no depth, so the body covers all but its rim.
+                GraphicsDevice.DepthStencilState = DepthStencilState.None;
+                mesh.Draw(GraphicsDevice, _litModel, plant * Matrix.CreateScale(1.06f) * transform, _white, Vector3.Zero);
+                GraphicsDevice.DepthStencilState = DepthStencilState.Default;
+                mesh.Draw(GraphicsDevice, _litModel, plant * transform, _white, body);
+            }
+
+            /// <summary>Adds a person to this frame's draw list, facing the way they go, lit for the hour.</summary>
+            private void Visible(SceneActor actor)
+            {
+                _drawList.Add(new ActorDraw
+                {
+                    Position = actor.Position,
+                    Draw = world =>
+                    {
+                        double hour = CurrentHour();
+                        DayNightState day = DayNightCycle.Evaluate(hour);
+                        Vector3 sun = LightDirection(hour, day.Night);
+                        actor.Renderer.LightDirection = -new Vector3(sun.X, sun.Z, sun.Y);
+                        actor.Renderer.AmbientColor = day.Ambient;
+                        actor.Renderer.DiffuseLightColor = day.LightColor;
+                        actor.Renderer.Draw(Matrix.CreateRotationY(MathHelper.ToRadians(90f - actor.FacingYawDegrees))
+                            * Matrix.CreateTranslation(actor.Position.X, 0f, actor.Position.Y), Matrix.Identity, world);
+                    },
+                });
+            }
+
+            /// <summary>Aboard: the bus takes its way on, and pulls in for up to two students waiting at the
+            /// kerb of longer streets along it in this district.</summary>
+            private void StartRide(int startNode, int avoid)
+            {
+                ClearPickups();
+                RouteBusToDestination(startNode, avoid);
+                // SkipRide may have turned the ride into time already.
+                if (_bus == null || _busPhase != BusPhase.Riding || _fadeAction != null || _bus.Route == null) return;
+                var g = _traffic.Graph;
+                var nodes = new List<int> { _bus.To };
+                nodes.AddRange(_bus.Route);
+                var rng = new Random(_areaIndex * 31 + startNode);
+                for (int i = 1; i < nodes.Count && _pickups.Count < 2; i++)
+                {
+                    int from = nodes[i - 1], to = nodes[i];
+                    float length = g.EdgeLength(from, to);
+                    // Too short to pull in on, or the rider's own stop.
+                    if (length < 14f || (from == _bus.StopFrom && to == _bus.StopTo)) continue;
+                    Vector2 along = Vector2.Normalize(g.Nodes[to] - g.Nodes[from]);
+                    Vector2 kerb = new Vector2(-along.Y, along.X);
+                    var spot = NearestWalkable(g.Nodes[from] + along * (length / 2f) + kerb * 2.9f);
+                    var student = MakePerson(_partRecolor, new CharacterAppearance
+                    {
+                        BodyType = rng.Next(2) == 0 ? "TypeA" : "TypeB",
+                        TopColors = ColorTriple.Single(rng.Next(2) == 0 ? "3A7BD5" : "2E8B57"),
+                    }, NearestWalkable(spot + kerb * 5f));
+                    student.WalkTo(spot, _obstacles, _searchBounds);
+                    _pickups.Add(new Pickup { Plan = new BusPickup(from, to, length / 2f), Spot = spot, Student = student, Walking = true });
+                }
+                if (_pickups.Count > 0) PullInFor(_pickups[0]);
+            }
+
+            private void PullInFor(Pickup pickup)
+            {
+                TownTraffic.SetStop(_bus, pickup.Plan.From, pickup.Plan.To, pickup.Plan.Distance, 1f);
+                _bus.HoldAtStop = true;
+            }
+
+            /// <summary>The bus waits at each pickup until its student has got on (or waited long enough),
+            /// keeps the doors open a moment, then heads on: to the next pickup, then where the rider is going.</summary>
+            private void UpdatePickups(float seconds)
+            {
+                if (_boardPause > 0)
+                {
+                    _boardPause -= seconds;
+                    if (_boardPause > 0) return;
+                    _bus.HoldAtStop = false;
+                    if (_pickupIndex < _pickups.Count) PullInFor(_pickups[_pickupIndex]);
+                    else { _bus.StopTo = -1; _bus.AtStop = false; RouteBusToDestination(_bus.To, _bus.From); }
+                    return;
+                }
+                var pickup = _pickups[_pickupIndex];
+                pickup.Waited += seconds;
+                pickup.Walking = pickup.Student.IsMoving;
+                // Past the stop without pulling in: that student is left for the next bus.
+                bool missed = _bus.StopTo < 0 && !_bus.AtStop;
+                if (!missed && !(_bus.AtStop && (!pickup.Walking || pickup.Waited > 20f))) return;
+                pickup.Boarded = true;
+                _pickupIndex++;
+                if (!missed) AudioService.PlaySfx("door", 0.5f, 0f, 0f);
+                _boardPause = missed ? 0.01f : 1.2f;
+            }
+
+            private void ClearPickups()
+            {
+                _pickups.Clear();
+                _pickupIndex = 0;
+                _boardPause = 0;
             }
         }
     }

@@ -408,7 +408,7 @@ public sealed class TownMapOverlay
         double fare = TownTravel.FareTo(lot.Name, from, to);
         // Driving depends on fuel and the save, not on the fare.
         if (mode == TravelMode.Drive)
-            return Driving.FuelService.TripAvailability(GameState.Instance.Save);
+            return Core.Driving.FuelService.TripAvailability(GameState.Instance.Save);
         return TownTravel.Availability(mode,
             Finance.Payments.CanAfford(GameState.Instance.Save, fare), fare,
             TownTravel.FareZone(from, to));

@@ -384,12 +384,12 @@ namespace WelneLia.Core.Scenes
 
             var seconds = gameTime.ElapsedGameTime.TotalSeconds;
             _autoSave.Update(gameTime);
-            GameState.Instance.Clock.Update(gameTime, allowTickAdvance: true);
+            GameState.Instance.Clock.Update(gameTime, advanceTime: true);
             // Only the player's walk uses the time scale; the camera, the clock and the autosave
             // get the raw frame time.
             var timedGameTime = new GameTime(gameTime.TotalGameTime, TimeSpan.FromTicks((long)(gameTime.ElapsedGameTime.Ticks * TimeControl.Scale)));
 
-            _homeButton.Bounds = Layout.AnchorRight(150, 40);
+            _homeButton.Bounds = Layout.AnchorRight(150, 40, 12);
             if (_homeButton.UpdateAndCheckClicked())
             {
                 // Returning right after navigating skips the rest of the frame's updates on this

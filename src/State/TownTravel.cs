@@ -5,9 +5,10 @@ namespace WelneLia.Core.State;
 ///
 /// Walking is free. Buses are paid, and the fare depends on how far apart the
 /// two places are (see <see cref="TownTravel.Fare"/>). That keeps it a real
-/// choice: walk for free, or pay for the bus and arrive sooner.
+/// choice: walk for free, or pay for the bus and arrive sooner. Cycling is offered but not
+/// yet open (see <see cref="TownTravel.Availability"/>); driving takes your own car.
 /// </summary>
-public enum TravelMode { Walk, Bus }
+public enum TravelMode { Walk, Bus, Cycle, Drive }
 
 /// <summary>
 /// The town in numbers, and the maths of getting around it.

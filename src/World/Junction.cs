@@ -30,4 +30,16 @@ public sealed class Junction
 
     /// <summary>Where in the signal cycle this junction reads the clock.</summary>
     public float  PhaseOffset;
+
+    /// <summary>The traffic whose clock the signals read.</summary>
+    public TownTraffic Traffic;
+
+    /// <summary>
+    /// The junctions a town keeps are signalled or have a stop line; a stop line is the one
+    /// without signal heads.
+    /// </summary>
+    public const JunctionControl Unsignalised = JunctionControl.Stop;
+
+    /// <summary>The light <paramref name="approach"/> shows now.</summary>
+    public LightState ArrowState(Approach approach) => Traffic.LightFor(this, approach);
 }

@@ -50,7 +50,7 @@ public sealed class TownTraffic
             if (degree < 3) continue;
 
             // A random phase offset per junction keeps neighbouring signals from changing in step.
-            var junction = new Junction { Node = i, Position = Graph.Nodes[i], PhaseOffset = (float)_rng.NextDouble() * CycleSeconds };
+            var junction = new Junction { Node = i, Position = Graph.Nodes[i], PhaseOffset = (float)_rng.NextDouble() * CycleSeconds, Traffic = this };
             foreach (var j in Graph.Neighbours[i])
             {
                 var dir = Vector2.Normalize(Graph.Nodes[i] - Graph.Nodes[j]);

@@ -15,8 +15,9 @@ static class TestEnvironment
     internal static void Isolate()
     {
         string root = Path.Combine(Path.GetTempPath(), "welnelia-tests-" + Environment.ProcessId);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+        // GetFolderPath answers "" for a folder that doesn't exist, so both are made first.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
         Environment.SetEnvironmentVariable("TELNELIN_ANALYTICS", "0");
     }
 }
