@@ -96,12 +96,12 @@ public partial class PlayerHomeScreen : GameScreen
     private readonly Button _undoButton = new(Rectangle.Empty, "Undo", ButtonStyle.Secondary);
     private readonly Button _redoButton = new(Rectangle.Empty, "Redo", ButtonStyle.Secondary);
     private readonly Button _buildHelpButton = new(Rectangle.Empty, "How to build", ButtonStyle.Secondary);
-    private readonly Button _tabWallsButton = new(new Rectangle(20, 562, 100, 34), "Walls");
-    private readonly Button _tabFloorsButton = new(new Rectangle(126, 562, 100, 34), "Floors");
-    private readonly Button _tabFurnitureButton = new(new Rectangle(232, 562, 100, 34), "Furniture");
-    private readonly Button _tabDoorsButton = new(new Rectangle(338, 562, 100, 34), "Doors");
-    private readonly Button _tabBathroomButton = new(new Rectangle(444, 562, 100, 34), "Bathroom");
-    private readonly Button _tabGardenButton = new(new Rectangle(550, 562, 100, 34), "Garden");
+    private readonly Button _tabWallsButton = new(new Rectangle(126, 562, 104, 34), "Walls");
+    private readonly Button _tabFloorsButton = new(new Rectangle(128, 562, 104, 34), "Floors");
+    private readonly Button _tabFurnitureButton = new(new Rectangle(236, 562, 104, 34), "Furniture");
+    private readonly Button _tabDoorsButton = new(new Rectangle(344, 562, 104, 34), "Doors");
+    private readonly Button _tabBathroomButton = new(new Rectangle(452, 562, 104, 34), "Bathroom");
+    private readonly Button _tabGardenButton = new(new Rectangle(560, 562, 104, 34), "Garden");
     private readonly Button _floatRotateButton = new(Rectangle.Empty, "Rotate", ButtonStyle.Secondary);
     private readonly Button _floatDuplicateButton = new(Rectangle.Empty, "Copy", ButtonStyle.Secondary);
     private readonly Button _floatSellButton = new(Rectangle.Empty, "Sell", ButtonStyle.Danger);
@@ -326,6 +326,9 @@ public partial class PlayerHomeScreen : GameScreen
         _playableBounds = ComputePlayableBounds();
         _tourZoomBaseline = _cameraZoom;
         _searchInput = new TextInput(Window, new Rectangle(Layout.Width - 340, 562, 320, 34)) { Placeholder = "Search items" };
+        // The right column below the camera buttons (ApplyButtonLayout places those).
+        _journalButton.Bounds = new Rectangle(Layout.Width - 200, 200, 180, 36);
+        _settingsButton.Bounds = new Rectangle(Layout.Width - 200, 244, 180, 36);
         _phone = new PhoneMenu(LaunchPhoneApp);
         _tourEngine = new TourEngine(save, TourPart.Home, TourContent.HomeSteps(new HomeTourTargets
         {

@@ -1,4 +1,8 @@
+using System.Text.Json;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using WelneLia.Core.Rendering;
+using WelneLia.Core.Scenes;
 using WelneLia.Core.State;
 using WelneLia.Core.World;
 using Xunit;
@@ -106,4 +110,53 @@ public class HomeDataTests
         YardMigration.Apply(save);
         Assert.Equal(2, save.PlacedFurniture.Count);
     }
+}
+
+[Collection(GameFixture.Collection)]
+public class HomeDataScreenTests
+{
+    readonly GameFixture _game;
+
+    public HomeDataScreenTests(GameFixture game) => _game = game;
+
+    [Fact]
+    public void HomeSpriteSheetHoldsEverySpriteTheHomeDraws()
+    {
+        var (width, height, _) = PngDecoder.Decode(TownFiles.Open(TownFiles.Packaged, "home_sprites.png"));
+        using var doc = JsonDocument.Parse(TownFiles.ReadAllText(TownFiles.Packaged, "home_sprites.json"));
+        Assert.True(doc.RootElement.GetProperty("scale").GetDouble() > 0);
+        var names = new HashSet<string>();
+        foreach (string group in new[] { "houses", "props" })
+            foreach (JsonElement e in doc.RootElement.GetProperty(group).EnumerateArray())
+            {
+                names.Add(e.GetProperty("name").GetString()!);
+                Assert.True(e.GetProperty("u").GetInt32() + e.GetProperty("w").GetInt32() <= width);
+                Assert.True(e.GetProperty("v").GetInt32() + e.GetProperty("h").GetInt32() <= height);
+            }
+        // The neighbours' houses, the street and yard trees, and the yard bushes.
+        var drawn = Enumerable.Range(0, 12).Select(n => $"house{n}")
+            .Concat(new[] { "tree1", "tree2", "tree3", "tree4", "tree5", "pine1", "pine2", "pine3", "bush1", "bush2" });
+        Assert.Subset(names, drawn.ToHashSet());
+    }
+
+    [Fact]
+    public void PlayerHome3DOpensAndDrawsThePlacedModels() => _game.Run(() =>
+    {
+        GraphicsDevice device = _game.GraphicsDevice;
+        _game.Screens.Register("PlayerHome3D", () => new PlayerHome3DScreen());
+        _game.Screens.NavigateTo("PlayerHome3D");
+        var frame = new GameTime(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1 / 60.0));
+        using var target = new RenderTarget2D(device, 1280, 720, false, SurfaceFormat.Color, DepthFormat.Depth24);
+        device.SetRenderTarget(target);
+        _game.Screens.Update(frame);
+        _game.Screens.Draw(frame, new SpriteBatch(device));
+        device.SetRenderTarget(null);
+
+        Assert.IsType<PlayerHome3DScreen>(_game.Screens.Current);
+        // The placeholder models are white, lit grey; the ground and the sky are green.
+        var pixels = new Color[1280 * 720];
+        target.GetData(pixels);
+        int grey = pixels.Skip(1280 * 80).Count(c => c.R == c.G && c.G == c.B && c.R is > 40 and < 250);
+        Assert.True(grey > 2000, $"{grey} grey pixels");
+    });
 }
