@@ -3,15 +3,20 @@ using System.Runtime.ExceptionServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
+using System.Reflection;
+using WelneLia.Core;
 using WelneLia.Core.Screens;
+using WelneLia.DesktopGL;
 using Xunit;
 
 namespace WelneLia.Tests;
 
 /// <summary>
-/// One small real game for the tests that need a GraphicsDevice, the built content or screens
-/// (run under `xvfb-run -a` where there is no display). OpenGL answers only on the thread that
-/// made the device, so the game lives on a thread of its own: do all work through Run.
+/// The real game (Game1, started as Program starts it) for the tests that need a GraphicsDevice,
+/// the built content or screens (run under `xvfb-run -a` where there is no display). OpenGL
+/// answers only on the thread that made the device, so the game lives on a thread of its own: do
+/// all work through Run. <see cref="Screens"/> is a screen manager of the tests' own on the game's
+/// device and content; <see cref="HostScreens"/> is the one the game runs.
 /// Use it with [Collection(GameFixture.Collection)].
 /// </summary>
 public sealed class GameFixture : IDisposable
@@ -19,7 +24,10 @@ public sealed class GameFixture : IDisposable
     public const string Collection = "Game";
 
     readonly BlockingCollection<Action> _work = new();
-    Game _game = null!;
+    Game1 _game = null!;
+
+    public Game1 Game => _game;
+    public ScreenManager HostScreens { get; private set; } = null!;
 
     public GraphicsDevice GraphicsDevice => _game.GraphicsDevice;
     /// <summary>RootDirectory "Content": the game's built content, copied beside the tests.</summary>
@@ -31,10 +39,9 @@ public sealed class GameFixture : IDisposable
         new Thread(() => { foreach (var action in _work.GetConsumingEnumerable()) action(); }) { IsBackground = true }.Start();
         Run(() =>
         {
-            _game = new Game();
-            _ = new GraphicsDeviceManager(_game) { PreferredBackBufferWidth = 1280, PreferredBackBufferHeight = 720 };
-            _game.Content.RootDirectory = "Content";
+            _game = new Game1();
             _game.RunOneFrame();
+            HostScreens = (ScreenManager)typeof(WelneLiaHost).GetField("_screens", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_game)!;
             Screens = new ScreenManager(_game.GraphicsDevice, _game.Content, _game.Window);
         });
     }

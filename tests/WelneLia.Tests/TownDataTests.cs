@@ -9,6 +9,8 @@ using WelneLia.Core.Rendering;
 using WelneLia.Core.Scenes;
 using WelneLia.Core.Screens;
 using WelneLia.Core.State;
+using WelneLia.Core.Time;
+using WelneLia.Core.UI;
 using WelneLia.Core.World;
 using Xunit;
 
@@ -169,35 +171,38 @@ public class TownDataTests
                                         "Grocery", "Dmv", "SchoolDay", "Telnelin", "Jobs", "Scam", "Banking", "PlayerHome", "Town2D" })
             _game.Screens.Register(name, () => new Mark(name));
         _game.Screens.Register("Location", () => new LocationMenuScreen());
-        foreach (LocationDef place in LocationCatalog.Locations)
-            for (int row = 0; row < place.Actions.Count; row++)
-            {
-                NewGame(500);
-                SaveModel save = GameState.Instance.Save;
-                PlaceAction action = place.Actions[row];
-                // The first hour of the week the place is open and the action allowed.
-                double at = Enumerable.Range(0, 7 * 24).Select(h => h + 0.5)
-                    .First(h => place.Hours.IsOpen(DayOf(h), h % 24) && action.Blocker(save, h % 24) == null);
-                save.GameTimeSeconds = at * 3600;
-                LocationMenuScreen.Open(place.Key, place.Key, "upper");
-                _game.Screens.NavigateTo("Location");
-                _game.Screens.Update(Frame);
-                double before = save.GameTimeSeconds;
-                Click(new Point(60, 20 + 210 + 96 * row + 20));
-                for (int i = 0; i < 60 && _game.Screens.Current is LocationMenuScreen; i++)
+        // The clock stands still but for what the actions themselves take.
+        TimeControl.Set(TimeSpeed.Paused);
+        try
+        {
+            foreach (LocationDef place in LocationCatalog.Locations)
+                for (int row = 0; row < place.Actions.Count; row++)
+                {
+                    NewGame(500);
+                    SaveModel save = GameState.Instance.Save;
+                    save.Finance.Cars.Add(new OwnedCar { Name = "Used sedan", Fuel = 1 });
+                    PlaceAction action = place.Actions[row];
+                    // The first hour of the week the place is open and the action allowed.
+                    double at = Enumerable.Range(0, 7 * 24).Select(h => h + 0.5)
+                        .First(h => place.Hours.IsOpen((int)(h / 24), h % 24) && action.Blocker(save, h % 24) == null);
+                    save.GameTimeSeconds = at * 3600;
+                    LocationMenuScreen.Open(place.Key, place.Key, "upper");
+                    _game.Screens.NavigateTo("Location");
                     _game.Screens.Update(Frame);
+                    Click(new Point(60, 20 + 210 + 96 * row + 20));
+                    for (int i = 0; i < 60 && _game.Screens.Current is LocationMenuScreen; i++)
+                        _game.Screens.Update(Frame);
 
-                if (action.GoToScreen is { } next && !next.StartsWith("Workout", StringComparison.Ordinal) && next != "Fuel")
-                    Assert.Equal(next, Assert.IsType<Mark>(_game.Screens.Current).Name);
-                else if (next is not null && next.StartsWith("Workout", StringComparison.Ordinal))
-                    Assert.Equal("Workout", Assert.IsType<Mark>(_game.Screens.Current).Name);
-                else
-                    Assert.True(GameState.Instance.Save.GameTimeSeconds > before, $"{place.Key}: {action.Label} took no time");
-            }
+                    string? next = action.GoToScreen;
+                    if (next is null || next == "Fuel")
+                        Assert.Equal(at * 3600 + action.Minutes * 60, GameState.Instance.Save.GameTimeSeconds, 3);
+                    else
+                        Assert.Equal(next is "Car" or "Tuition" ? "Purchase" : next.StartsWith("Workout:", StringComparison.Ordinal) ? "Workout" : next,
+                            Assert.IsType<Mark>(_game.Screens.Current).Name);
+                }
+        }
+        finally { TimeControl.Set(TimeSpeed.Normal); }
     });
-
-    static int DayOf(double weekHour) => Array.IndexOf(SaveModel.DaysOfWeek,
-        SaveModel.DaysOfWeek[(int)(weekHour / 24) % 7]);
 
     [Fact]
     public void LeavingAPlaceComesOutOfItsDoorInItsDistrict() => _game.Run(() =>
