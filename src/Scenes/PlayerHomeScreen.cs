@@ -96,7 +96,7 @@ public partial class PlayerHomeScreen : GameScreen
     private readonly Button _undoButton = new(Rectangle.Empty, "Undo", ButtonStyle.Secondary);
     private readonly Button _redoButton = new(Rectangle.Empty, "Redo", ButtonStyle.Secondary);
     private readonly Button _buildHelpButton = new(Rectangle.Empty, "How to build", ButtonStyle.Secondary);
-    private readonly Button _tabWallsButton = new(new Rectangle(126, 562, 104, 34), "Walls");
+    private readonly Button _tabWallsButton = new(new Rectangle(20, 562, 104, 34), "Walls");
     private readonly Button _tabFloorsButton = new(new Rectangle(128, 562, 104, 34), "Floors");
     private readonly Button _tabFurnitureButton = new(new Rectangle(236, 562, 104, 34), "Furniture");
     private readonly Button _tabDoorsButton = new(new Rectangle(344, 562, 104, 34), "Doors");

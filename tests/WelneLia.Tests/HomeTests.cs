@@ -226,6 +226,41 @@ public class HomeTests
         Assert.Equal("Space taken by the Single Bed.", Field<string>(home, "_insufficientFundsMessage"));
     }
 
+    [Fact]
+    public void WallsGoUpAsARoomAndFloorsAsARectangle()
+    {
+        var home = Open();
+        var save = GameState.Instance.Save;
+        int house = save.PlacedFurniture.Count;
+        Click(ButtonOf(home, "_buildModeButton").Bounds.Center);
+        Click(ButtonOf(home, "_tabWallsButton").Bounds.Center);
+        Click(new Point(20 + 44, 650));
+        Assert.Equal("wallpainted", Field<string>(home, "_selectedObject"));
+        Click(ScreenOf(home, 2, 2));
+        Click(ScreenOf(home, 3, 2));
+        Click(ButtonOf(home, "_drawModeButton").Bounds.Center);
+        Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
+        // Room mode outlines cells (2..3, 2): four walls along the rows and two across.
+        Assert.Equal(house + 6, save.PlacedFurniture.Count);
+        Assert.Equal(500 - 6 * 40, save.Wallet);
+
+        Click(ButtonOf(home, "_tabFloorsButton").Bounds.Center);
+        Click(new Point(20 + 44, 650));
+        Assert.Equal("carpet_floor", Field<string>(home, "_selectedObject"));
+        Click(ScreenOf(home, 1, 3));
+        Click(ScreenOf(home, 2, 3));
+        Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
+        Assert.Equal(house + 8, save.PlacedFurniture.Count);
+        Assert.Equal(500 - 6 * 40 - 2 * 38, save.Wallet);
+
+        // The top-down view draws too; closing build mode keeps what was bought.
+        Click(ButtonOf(home, "_viewButton").Bounds.Center);
+        Frames(20);
+        Click(ButtonOf(home, "_closeBuildButton").Bounds.Center);
+        Assert.False(Field<bool>(home, "_buildModeOpen"));
+        Assert.Equal(house + 8, save.PlacedFurniture.Count);
+    }
+
     /// <summary>Clicks a piece of the starter house and plays until the condition holds.</summary>
     private PlayerHomeScreen Use(float col, float row, float height, Action<SaveModel> needs, Func<SaveModel, bool> done)
     {

@@ -103,7 +103,7 @@ public class TownDataTests
         {
             TownMapOverlay.MapLot? lot = map.FindLot(place.Key);
             Assert.NotNull(lot);
-            Assert.Contains(lot, map.LotsOf(lot.Area));
+            Assert.Contains(lot.Area, Areas.Select(a => a.Id));
         }
         Assert.All(Areas, a => Assert.NotEmpty(map.LotsOf(a.Id)));
         map.Dispose();
@@ -154,10 +154,16 @@ public class TownDataTests
         Assert.Null(Choose(TravelMode.Drive));
         Assert.True(map.IsOpen);
 
+        save.Wallet = 500;
+        var bus = Choose(TravelMode.Bus);
+        Assert.Equal(("Bank", TravelMode.Bus), (bus?.Lot.Name, bus?.Mode));
+        Assert.False(map.IsOpen);
+
         save.Driving.HasLicence = true;
         save.Finance.Cars.Add(new OwnedCar { Name = "Used sedan" });
-        save.Wallet = 500;
         Assert.True(InsuranceService.Buy(save, InsuranceService.PlanOf("auto_liability")!).Ok);
+        map.Open("upper");
+        map.Select("Bank");
         var drive = Choose(TravelMode.Drive);
         Assert.Equal(("Bank", TravelMode.Drive), (drive?.Lot.Name, drive?.Mode));
         Assert.False(map.IsOpen);
