@@ -15,7 +15,7 @@ public class StateTests
         save.Wallet = 321.5;
         save.LastPlace = "Town2D";
         save.TownArea = "central";
-        save.PlacedFurniture.Add(new PlacedItem { Kind = "bed_single", Col = 2, Row = 3, RotationTurns = 1 });
+        save.PlacedFurniture.Add(new PlacedItem { Kind = "TrashCan", Col = 2, Row = 3, RotationTurns = 1 });
         save.Finance.PreferDebit = true;
         NotificationCenter.Post(save, NotificationKind.Bill, "Rent", "Due Friday");
         GameState.Instance.SaveToDisk();
@@ -25,7 +25,7 @@ public class StateTests
         SaveModel loaded = GameState.Instance.Save;
         Assert.Equal(321.5, loaded.Wallet);
         Assert.Equal(("Town2D", "central"), (loaded.LastPlace, loaded.TownArea));
-        Assert.Equal(("bed_single", 2, 3, 1), (loaded.PlacedFurniture[0].Kind, loaded.PlacedFurniture[0].Col, loaded.PlacedFurniture[0].Row, loaded.PlacedFurniture[0].RotationTurns));
+        Assert.Equal(("TrashCan", 2, 3, 1), (loaded.PlacedFurniture[0].Kind, loaded.PlacedFurniture[0].Col, loaded.PlacedFurniture[0].Row, loaded.PlacedFurniture[0].RotationTurns));
         Assert.True(loaded.Finance.PreferDebit);
         Assert.Equal("Due Friday", loaded.Notifications.Single().Body);
         Assert.Same(loaded, GameState.Instance.Save);
@@ -75,12 +75,12 @@ public class StateTests
     {
         var save = new SaveModel { Wallet = 100 };
         var history = new BuildHistory();
-        var bed = new PlacedItem { Kind = "bed_single" };
+        var bed = new PlacedItem { Kind = "TrashCan" };
         save.PlacedFurniture.Add(bed);
         save.Wallet -= 80;
         history.Record(new PlaceItemsCommand(new[] { bed }, 80));
 
-        Assert.Equal("Undid placing bed_single.", history.Undo(save));
+        Assert.Equal("Undid placing TrashCan.", history.Undo(save));
         Assert.Empty(save.PlacedFurniture);
         Assert.Equal(100, save.Wallet);
 
@@ -88,7 +88,7 @@ public class StateTests
         Assert.Equal("Not enough money to redo that.", history.Redo(save));
         Assert.True(history.CanRedo);
         save.Wallet = 100;
-        Assert.Equal("Redid placing bed_single.", history.Redo(save));
+        Assert.Equal("Redid placing TrashCan.", history.Redo(save));
         Assert.Same(bed, save.PlacedFurniture.Single());
         Assert.Equal(20, save.Wallet);
         Assert.Equal("Nothing to redo.", history.Redo(save));
