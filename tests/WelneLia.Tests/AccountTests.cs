@@ -1,15 +1,25 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using WelneLia.Core.Net;
+using WelneLia.Core.Scenes;
+using WelneLia.Core.Screens;
 using WelneLia.Core.State;
 using Xunit;
 
 namespace WelneLia.Tests;
 
+[Collection(GameFixture.Collection)]
 public class AccountTests : IClassFixture<AccountServer>
 {
     readonly AccountServer _server;
+    readonly GameFixture _game;
     static int _accounts;
 
-    public AccountTests(AccountServer server) => _server = server;
+    public AccountTests(AccountServer server, GameFixture game)
+    {
+        _server = server;
+        _game = game;
+    }
 
     static TelnelinSession Session => TelnelinSession.Instance;
 
@@ -136,5 +146,57 @@ public class AccountTests : IClassFixture<AccountServer>
         GameState.Instance.ResetToNewGame();
         Assert.Equal(SaveSource.Local, await SaveService.LoadBestAsync());
         Assert.Equal(99, GameState.Instance.Save.Wallet);
+    }
+
+    sealed class Place(string name) : GameScreen
+    {
+        public readonly string Name = name;
+        public override void Update(GameTime gameTime) { }
+        public override void Draw(GameTime gameTime, SpriteBatch spriteBatch) { }
+    }
+
+    /// <summary>Opens GameStart and waits for it to choose: the name of the screen it went on to.</summary>
+    string Start()
+    {
+        string next = "";
+        _game.Run(() =>
+        {
+            foreach (string name in new[] { "PlayerHome", "CharactorRoom", "Town2D" })
+                _game.Screens.Register(name, () => new Place(name));
+            _game.Screens.Register("GameStart", () => new GameStartScreen());
+            _game.Screens.NavigateTo("GameStart");
+            var until = DateTime.UtcNow.AddSeconds(20);
+            while (_game.Screens.Current is GameStartScreen && DateTime.UtcNow < until)
+            {
+                _game.Screens.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(0.1)));
+                Thread.Sleep(20);
+            }
+            next = (_game.Screens.Current as Place)?.Name ?? _game.Screens.Current.GetType().Name;
+        });
+        return next;
+    }
+
+    [Fact]
+    public async Task GameStartTakesTheCloudSaveOrStartsANewCharacter()
+    {
+        await NewAccount();
+        GameState.Instance.ResetToNewGame();
+        GameState.Instance.Save.LastPlace = "Town2D";
+        GameState.Instance.Save.TownArea = "central";
+        GameState.Instance.Save.TownX = 12;
+        SaveService.MarkDirty();
+        SaveService.FlushBlocking(TimeSpan.FromSeconds(10));
+        File.Delete(GameState.GetSaveFilePath());
+        GameState.Instance.ResetToNewGame();
+
+        Assert.Equal("Town2D", Start());
+        Assert.Equal(("Town2D", 12f), (GameState.Instance.Save.LastPlace, GameState.Instance.Save.TownX));
+        Assert.Equal("central", Town2DScreen.NextArea);
+
+        // A player with no account and nothing on this device makes a character first.
+        Session.SignOut();
+        File.Delete(GameState.GetSaveFilePath());
+        GameState.Instance.ResetToNewGame();
+        Assert.Equal("CharactorRoom", Start());
     }
 }
