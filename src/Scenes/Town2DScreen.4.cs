@@ -271,6 +271,9 @@ public partial class Town2DScreen : GameScreen
                     // to the door.
                     goal = Vector2.Distance(graph.Nodes[nearA], nearPoint) <= Vector2.Distance(graph.Nodes[nearB], nearPoint)
                         ? nearA : nearB;
+                    // The node the car has just left can't be routed back to without a U-turn: the
+                    // other end then, as when the door is further along the car's own road.
+                    if (goal == fromNode) goal = goal == nearA ? nearB : nearA;
                 }
                 else
                 {
