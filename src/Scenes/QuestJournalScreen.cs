@@ -195,13 +195,13 @@ public class QuestJournalScreen : GameScreen
 
         // TextWrap.Draw returns the y below the last wrapped line, so each block stacks under the
         // one before it.
-        y = TextWrap.Draw(sb, _font, task.Title, x, y, width, Theme.Text, lineGap: 4) + 6;
+        y = TextWrap.Draw(sb, _font, task.Title, x, y, width, Theme.Text, lineSpacing: 4) + 6;
         sb.DrawString(_font, StatusLabel(task, status), new Vector2(x, y), StatusColor(status));
         y += _font.LineSpacing + 14;
 
         sb.DrawString(_font, "Goal", new Vector2(x, y), Theme.Accent);
         y = TextWrap.Draw(sb, _font, task.Goal, x, y + _font.LineSpacing + 2, width,
-            Theme.Text, lineGap: 4) + 10;
+            Theme.Text, lineSpacing: 4) + 10;
 
         // Steps and the real-world reason stay hidden until the task is unlocked; a locked task
         // shows only what it is waiting on.
@@ -214,7 +214,7 @@ public class QuestJournalScreen : GameScreen
                 for (var i = 0; i < task.Steps.Count; i++)
                 {
                     var stepText = $"{i + 1}. {task.Steps[i]}";
-                    y = TextWrap.Draw(sb, _font, stepText, x, y, width, Theme.Text, lineGap: 2);
+                    y = TextWrap.Draw(sb, _font, stepText, x, y, width, Theme.Text, lineSpacing: 2);
                 }
                 y += 10;
             }
@@ -223,7 +223,7 @@ public class QuestJournalScreen : GameScreen
             {
                 sb.DrawString(_font, "Why it matters in real life", new Vector2(x, y), Theme.Accent);
                 y = TextWrap.Draw(sb, _font, task.Why, x, y + _font.LineSpacing + 2, width,
-                    Theme.TextMuted, lineGap: 4) + 10;
+                    Theme.TextMuted, lineSpacing: 4) + 10;
             }
         }
         else
@@ -232,12 +232,12 @@ public class QuestJournalScreen : GameScreen
             // that does not resolve to a task is shown as the raw id.
             var blockers = task.Requires.Where(r => !quests.IsCompleted(r)).Select(r => quests.GetTask(r)?.Title ?? r);
             TextWrap.Draw(sb, _font, "Finish first: " + string.Join(", ", blockers), x, y, width,
-                Theme.TextMuted, lineGap: 4);
+                Theme.TextMuted, lineSpacing: 4);
         }
 
         if (_hintText.Length > 0)
             TextWrap.Draw(sb, _font, "Hint: " + _hintText, x,
-                DetailColumn.Bottom - 120, width, Theme.Warning, lineGap: 4);
+                DetailColumn.Bottom - 120, width, Theme.Warning, lineSpacing: 4);
         _hintButton.Draw(sb, _font);
     }
 

@@ -70,7 +70,7 @@ public class ScamScenarioScreen : GameScreen
     private int Wrapped(string text, int x, int y, int width, Color color)
     {
         var lines = TextWrap.Lines(_font, text, width);
-        _draw.Add(sb => TextWrap.Draw(sb, _font, text, x, y, width, color, lineGap: 4));
+        _draw.Add(sb => TextWrap.Draw(sb, _font, text, x, y, width, color, lineSpacing: 4));
         // This returns the height the text will take, so the caller can move its cursor before the
         // queued draw actually runs.
         return lines.Count * (_font.LineSpacing + 4);

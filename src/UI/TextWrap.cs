@@ -43,11 +43,11 @@ public static class TextWrap
 
     /// <summary>
     /// Shared draw loop over <see cref="Lines"/> - draws each wrapped line from the given start
-    /// point, advancing by LineSpacing plus <paramref name="lineGap"/>, and returns the y
+    /// point, advancing by LineSpacing plus <paramref name="lineSpacing"/>, and returns the y
     /// below the last line.
     /// </summary>
     public static int Draw(SpriteBatch sb, SpriteFont font, string text, int x, int y, int maxWidth, Color color,
-        int lineGap = 4, int maxLines = int.MaxValue)
+        int lineSpacing = 4, int maxLines = int.MaxValue)
     {
         foreach (string line in Lines(font, text, maxWidth))
         {
@@ -57,7 +57,7 @@ public static class TextWrap
             LayoutAudit.Text(font, line, x, y);
             // The returned y includes the gap after the last line, so stacked blocks get the same
             // spacing.
-            y += font.LineSpacing + lineGap;
+            y += font.LineSpacing + lineSpacing;
         }
         return y;
     }
