@@ -4,7 +4,6 @@ namespace WelneLia.Core;
 /// <see cref="PlatformBridge"/>.</summary>
 public static class PlatformFlags
 {
-    /// <summary>Whether the game may offer its own Close button: the host gave it a way to exit, and
-    /// the platform lets an app quit itself (iOS does not).</summary>
-    public static bool HasExitGame => PlatformBridge.ExitGame != null && PlatformBridge.Platform != "ios";
+    /// <summary>Whether the game may offer its own Close button: the host gave it a way to exit.</summary>
+    public static bool HasExitGame => PlatformBridge.ExitGame != null;
 }

@@ -7,7 +7,7 @@ namespace WelneLia.Core.Diagnostics;
 
 /// <summary>
 /// Checks, frame by frame, the text and buttons drawn against the layout canvas, and reports each
-/// one that runs off it once to the debug output, so a layout that breaks at some width is found.
+/// text that runs off it once to the debug output, so a layout that breaks at some width is found.
 /// </summary>
 public static class LayoutAudit
 {
@@ -16,10 +16,10 @@ public static class LayoutAudit
 
     public static void BeginFrame() => _frameProblems = 0;
 
-    public static void Text(SpriteFont font, string text, int x, int y)
+    public static void Text(SpriteFont font, string text, float x, float y)
     {
         Vector2 size = font.MeasureString(text);
-        Check(new Rectangle(x, y, (int)size.X, (int)size.Y), text);
+        Check(new Rectangle((int)x, (int)y, (int)size.X, (int)size.Y), text);
     }
 
     public static void Button(Rectangle bounds, string text) => Check(bounds, text);
@@ -28,7 +28,7 @@ public static class LayoutAudit
     {
         if (Layout.Screen.Contains(bounds)) return;
         _frameProblems++;
-        string problem = $"'{what}' at {bounds} runs off the {Layout.Width}x{Layout.Height} canvas";
-        if (Reported.Add(problem)) Debug.WriteLine($"LayoutAudit ({_frameProblems} this frame): {problem}");
+        if (Reported.Add(what))
+            Debug.WriteLine($"LayoutAudit ({_frameProblems} this frame): '{what}' at {bounds} runs off the {Layout.Width}x{Layout.Height} canvas");
     }
 }

@@ -25,15 +25,21 @@ public static class FinanceEngine
         // Caps one catch-up at 3000 days; any further days wait for the next call.
         int guard = 0;
         int today = save.Days;
-        while (f.LastFinanceDay < today && guard++ < 3000)
+        try
         {
-            // Incremented before processing, so each day after the last processed one runs exactly
-            // once. The services date what they do by save.Days, so it reads the day being run.
-            f.LastFinanceDay++;
-            save.Days = f.LastFinanceDay;
-            ProcessDay(save, f.LastFinanceDay);
+            while (f.LastFinanceDay < today && guard++ < 3000)
+            {
+                // Incremented before processing, so each day after the last processed one runs exactly
+                // once. The services date what they do by save.Days, so it reads the day being run.
+                f.LastFinanceDay++;
+                save.Days = f.LastFinanceDay;
+                ProcessDay(save, f.LastFinanceDay);
+            }
         }
-        save.Days = today;
+        finally
+        {
+            save.Days = today;
+        }
     }
 
     private static void ProcessDay(SaveModel save, int day)

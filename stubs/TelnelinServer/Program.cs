@@ -1,7 +1,7 @@
 // Stand-in for the TELNELIN account backend: the auth, REST, RPC and function calls of src/Net.
 // Start: dotnet run --project stubs/TelnelinServer -- --urls http://127.0.0.1:5199
 // The game finds it through TELNELIN_API=http://127.0.0.1:5199.
-// Accounts live in memory, or in the JSON file TELNELIN_STUB_DATA names. Every account answers
+// Accounts and saves live in memory for the server's run. Every account answers
 // as unpaid (free tier, no subscription, no trial or XP granted, checkout refused); only
 // POST /test/accounts/{email}, mapped when TELNELIN_STUB_TEST=1, sets one otherwise.
 using System.Security.Cryptography;
@@ -13,10 +13,7 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
 var app = builder.Build();
 
-string? dataPath = Environment.GetEnvironmentVariable("TELNELIN_STUB_DATA") is { Length: > 0 } p ? p : null;
-var db = dataPath != null && File.Exists(dataPath)
-    ? JsonSerializer.Deserialize<Db>(File.ReadAllText(dataPath))!
-    : new Db();
+var db = new Db();
 
 static IResult Err(int status, object body) => Results.Json(body, statusCode: status);
 static IResult RpcError(string message) => Err(400, new { code = "P0001", details = (string?)null, hint = (string?)null, message });
@@ -25,11 +22,6 @@ static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetByte
 static string Hash(string password, string salt) =>
     Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(salt), 20_000, HashAlgorithmName.SHA256, 32));
 static bool Entitled(Account a) => a.Tier == "platinum" || a.SubStatus is "active" or "trialing" or "past_due";
-
-void Persist()
-{
-    if (dataPath != null) File.WriteAllText(dataPath, JsonSerializer.Serialize(db));
-}
 
 (string Access, string Refresh) Issue(Account a)
 {
@@ -56,7 +48,6 @@ IResult Authed(HttpRequest req, Func<Account, IResult> handle)
             ? db.Accounts.Values.FirstOrDefault(x => x.Id == t.UserId) : null;
         if (a == null) return Err(401, new { code = "PGRST301", message = "JWT expired or invalid" });
         IResult result = handle(a);
-        Persist();
         return result;
     }
 }
@@ -103,7 +94,6 @@ app.MapPost("/auth/v1/token", (string grant_type, TokenRequest body) =>
                 : Err(400, new { error = "invalid_grant", error_description = "Invalid Refresh Token: Refresh Token Not Found" });
         }
         else result = Err(400, new { error = "unsupported_grant_type", error_description = "Unsupported grant type" });
-        Persist();
         return result;
     }
 });
@@ -120,7 +110,6 @@ app.MapPost("/functions/v1/game-register", (RegisterRequest body) =>
         var a = new Account { Email = email, DisplayName = body.DisplayName ?? "", Salt = salt, PasswordHash = Hash(body.Password!, salt) };
         db.Accounts[email] = a;
         var (access, refresh) = Issue(a);
-        Persist();
         return Results.Json(new { access_token = access, refresh_token = refresh, user_id = a.Id });
     }
 });
@@ -198,7 +187,6 @@ if (Environment.GetEnvironmentVariable("TELNELIN_STUB_TEST") == "1")
             a.SubPeriodEnd = body.SubPeriodEnd ?? a.SubPeriodEnd;
             a.TrialClaimed = body.TrialClaimed ?? a.TrialClaimed;
             a.TrialXpLeft = body.TrialXpLeft ?? a.TrialXpLeft;
-            Persist();
             return Results.Json(EntitlementRow(a));
         }
     });

@@ -285,7 +285,7 @@ public sealed class TourOverlay
         }
     }
 
-    private static void LayoutAudit(SpriteFont font, string text, int x, int y)
+    private static void LayoutAudit(SpriteFont font, string text, float x, float y)
         => WelneLia.Core.Diagnostics.LayoutAudit.Text(font, text, x, y);
 
     private static void DrawOutline(SpriteBatch sb, Texture2D px, Rectangle r, int thickness, Color color)
