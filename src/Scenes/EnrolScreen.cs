@@ -34,22 +34,22 @@ public sealed class EnrolScreen : ImmediateScreen
         // Once the player is enrolled, the picker is never shown again.
         if (save.School.Enrolled)
         {
-            Wrapped("You are already enrolled. Your classes are on your report card.", x, y, w, Theme.Text);
+            Wrapped("You are already enrolled. Your classes are on your report card.", x, y, w);
             return;
         }
 
-        Text("Core classes", x, y, Theme.Text);
+        Text("Core classes", x, y);
         y += Font.LineSpacing + 4;
-        y += Wrapped(string.Join(", ", System.Linq.Enumerable.Select(ClassCatalog.Core, c => c.Name)) + ".", x, y, w, Theme.Text) + 8;
+        y += Wrapped(string.Join(", ", System.Linq.Enumerable.Select(ClassCatalog.Core, c => c.Name)) + ".", x, y, w) + 8;
 
-        Text("Electives (pick " + ElectivesNeeded + ")", x, y, Theme.Text);
+        Text("Electives (pick " + ElectivesNeeded + ")", x, y);
         y += Font.LineSpacing + 8;
         foreach (var c in ClassCatalog.Electives)
         {
             var on = _picked.Contains(c.Id);
             var r = new Microsoft.Xna.Framework.Rectangle(x, y, w, 70);
             Card(r, on, false);
-            Text(c.Name, r.X + 16, r.Y + 10, Theme.Text);
+            Text(c.Name, r.X + 16, r.Y + 10);
             Wrapped(c.Blurb, r.X + 16, r.Y + 12 + Font.LineSpacing + 4, r.Width - 220, Theme.TextMuted);
             if (Btn("el" + c.Id, on ? "Picked" : "Pick",
                 new Microsoft.Xna.Framework.Rectangle(r.Right - 170, r.Y + 13, 150, 44),

@@ -262,7 +262,7 @@ public partial class PlayerHomeScreen : GameScreen
         Vector3 target = ToWorld3D(_cameraCenter);
         _cameraPosition = target + CameraDirection * CameraDistance;
         _view = Matrix.CreateLookAt(_cameraPosition, target, Vector3.Up);
-        float height = 14f / MathF.Max(_cameraZoom, PinchZoomPerPixel);
+        float height = 14f / _cameraZoom;
         float aspect = (float)viewport.Width / Math.Max(viewport.Height, 1);
         _projection = Matrix.CreateOrthographic(height * aspect, height, 0.1f, CameraDistance * 3f);
     }
@@ -354,7 +354,6 @@ public partial class PlayerHomeScreen : GameScreen
         }));
         _buildTour = new TourOverlay(_buildTourEngine, save) { OfferEnabled = false };
 
-        MigrateStarterHomeIfNeeded();
         ApplyDayNightLighting();
         foreach (BuildItem item in BuildCatalog.Items)
         {
