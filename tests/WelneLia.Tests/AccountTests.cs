@@ -9,7 +9,7 @@ using Xunit;
 namespace WelneLia.Tests;
 
 [Collection(GameFixture.Collection)]
-public class AccountTests : IClassFixture<AccountServer>
+public class AccountTests : IClassFixture<AccountServer>, IDisposable
 {
     readonly AccountServer _server;
     readonly GameFixture _game;
@@ -22,6 +22,14 @@ public class AccountTests : IClassFixture<AccountServer>
     }
 
     static TelnelinSession Session => TelnelinSession.Instance;
+
+    /// <summary>Later tests meet a signed-out player and a town with nowhere pending.</summary>
+    public void Dispose()
+    {
+        Session.SignOut();
+        Town2DScreen.NextArea = null;
+        Town2DScreen.NextResume = null;
+    }
 
     /// <summary>A new account, signed in as the sign-in screen leaves it.</summary>
     static async Task<string> NewAccount()
@@ -51,11 +59,14 @@ public class AccountTests : IClassFixture<AccountServer>
     {
         await NewAccount();
         string user = Session.UserId!;
-        Assert.True(await Session.TryRestoreAsync());
-        Assert.Equal(user, Session.UserId);
+        // The next start: a new session that only has what the last one stored.
+        var next = (TelnelinSession)Activator.CreateInstance(typeof(TelnelinSession), nonPublic: true)!;
+        Assert.True(await next.TryRestoreAsync());
+        Assert.Equal(user, next.UserId);
 
         Session.SignOut();
-        Assert.False(await Session.TryRestoreAsync());
+        next = (TelnelinSession)Activator.CreateInstance(typeof(TelnelinSession), nonPublic: true)!;
+        Assert.False(await next.TryRestoreAsync());
     }
 
     [Fact]

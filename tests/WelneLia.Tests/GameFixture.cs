@@ -28,6 +28,8 @@ public sealed class GameFixture : IDisposable
 
     public Game1 Game => _game;
     public ScreenManager HostScreens { get; private set; } = null!;
+    /// <summary>The screen the game opened on, as its first frame left it.</summary>
+    public GameScreen? FirstScreen { get; private set; }
 
     public GraphicsDevice GraphicsDevice => _game.GraphicsDevice;
     /// <summary>RootDirectory "Content": the game's built content, copied beside the tests.</summary>
@@ -42,6 +44,7 @@ public sealed class GameFixture : IDisposable
             _game = new Game1();
             _game.RunOneFrame();
             HostScreens = (ScreenManager)typeof(WelneLiaHost).GetField("_screens", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_game)!;
+            FirstScreen = HostScreens.Current;
             Screens = new ScreenManager(_game.GraphicsDevice, _game.Content, _game.Window);
         });
     }

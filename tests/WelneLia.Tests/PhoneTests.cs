@@ -17,7 +17,7 @@ namespace WelneLia.Tests;
 /// the test game's screen manager and clicked through the pointer, as the player would.
 /// </summary>
 [Collection(GameFixture.Collection)]
-public class PhoneTests
+public class PhoneTests : IDisposable
 {
     private readonly GameFixture _game;
 
@@ -235,7 +235,16 @@ public class PhoneTests
         Assert.False(s.School.ShowAppTips);
         Assert.Equal(0, s.TourHomeStep);
         Assert.True(TourEngine.RestartRequested);
+    }
+
+    /// <summary>The settings test's choices are the device's: later tests start from the defaults.</summary>
+    public void Dispose()
+    {
         TourEngine.RestartRequested = false;
         Theme.ColorBlindMode = false;
+        new UiPreferences().Save();
+        var defaults = new AudioService.AudioSettings();
+        (AudioService.Settings.Master, AudioService.Settings.Music, AudioService.Settings.Sfx) = (defaults.Master, defaults.Music, defaults.Sfx);
+        AudioService.ApplySettings(true);
     }
 }

@@ -34,18 +34,18 @@ public class StartTests
     {
         _game.Run(() =>
         {
-            Frames(3);
-            Assert.IsType<LoginScreen>(_game.HostScreens.Current);
+            Assert.IsType<LoginScreen>(_game.FirstScreen);
 
             PlayerInTheWorld();
-            var names = ((IDictionary<string, Func<GameScreen>>)typeof(ScreenManager)
-                .GetField("_factories", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_game.HostScreens)!).Keys.ToList();
-            Assert.Equal(56, names.Count);
-            foreach (string name in names)
+            var factories = (IDictionary<string, Func<GameScreen>>)typeof(ScreenManager)
+                .GetField("_factories", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_game.HostScreens)!;
+            foreach (var (name, factory) in factories)
             {
+                // Slow screens open through Loading, which goes on to them on its third frame.
                 _game.HostScreens.NavigateTo(name);
+                if (name != "Loading" && _game.HostScreens.Current is LoadingScreen) Frames(3);
+                Assert.IsType(factory().GetType(), _game.HostScreens.Current);
                 Frames(5);
-                Assert.NotNull(_game.HostScreens.Current);
             }
         });
     }

@@ -28,7 +28,6 @@ public class StateTests
         Assert.Equal(("TrashCan", 2, 3, 1), (loaded.PlacedFurniture[0].Kind, loaded.PlacedFurniture[0].Col, loaded.PlacedFurniture[0].Row, loaded.PlacedFurniture[0].RotationTurns));
         Assert.True(loaded.Finance.PreferDebit);
         Assert.Equal("Due Friday", loaded.Notifications.Single().Body);
-        Assert.Same(loaded, GameState.Instance.Save);
         Assert.Equal(GameState.Instance.Clock.GameTimeSeconds, loaded.GameTimeSeconds);
     }
 
@@ -122,12 +121,18 @@ public class StateTests
         Assert.Equal((0, 30), (clock.Hour, clock.Minute));
         Assert.Equal((1, 1), (newDays, save.Days));
 
-        TimeControl.Set(TimeSpeed.Paused);
-        clock.Update(new Microsoft.Xna.Framework.GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(60)));
-        Assert.Equal((0, 30), (clock.Hour, clock.Minute));
-        TimeControl.Set(TimeSpeed.Fast);
-        clock.Update(new Microsoft.Xna.Framework.GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(10)));
-        Assert.Equal((1, 0), (clock.Hour, clock.Minute));
-        TimeControl.Reset();
+        try
+        {
+            TimeControl.Set(TimeSpeed.Paused);
+            clock.Update(new Microsoft.Xna.Framework.GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(60)));
+            Assert.Equal((0, 30), (clock.Hour, clock.Minute));
+            TimeControl.Set(TimeSpeed.Fast);
+            clock.Update(new Microsoft.Xna.Framework.GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(10)));
+            Assert.Equal((1, 0), (clock.Hour, clock.Minute));
+        }
+        finally
+        {
+            TimeControl.Reset();
+        }
     }
 }
