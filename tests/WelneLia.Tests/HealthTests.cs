@@ -1,18 +1,95 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using WelneLia.Core.Finance;
 using WelneLia.Core.Health;
+using WelneLia.Core.Input;
+using WelneLia.Core.Scenes.Health;
+using WelneLia.Core.Screens;
 using WelneLia.Core.State;
+using WelneLia.Core.UI;
 using Xunit;
 
 namespace WelneLia.Tests;
 
-// The Health screens need a window (fonts, canvas), so these drive the services the screens call.
-public class HealthTests
+/// <summary>
+/// The Health screens (grocery, kitchen, gym, clinic, overview) opened on the test game's screen
+/// manager and clicked through the pointer, with positions worked out as the screens lay them out
+/// on their panel; the rules behind them are tested on the services.
+/// </summary>
+[Collection(GameFixture.Collection)]
+public sealed class HealthTests : IDisposable
 {
+    private readonly GameFixture _game;
+    private readonly string _workoutPlace = WorkoutScreen.NextPlace;
+    private SpriteBatch _batch = null!;
+    private SpriteFont _font = null!;
+
+    public HealthTests(GameFixture game)
+    {
+        _game = game;
+        _game.Run(() =>
+        {
+            _batch = new SpriteBatch(_game.GraphicsDevice);
+            _font = _game.Content.Load<SpriteFont>("Fonts/DebugFont");
+        });
+    }
+
+    public void Dispose()
+    {
+        WorkoutScreen.NextPlace = _workoutPlace;
+        PointerInput.SetStateForTests(0, 0, false);
+        _game.Run(() => { while (_game.Screens.Depth > 0) _game.Screens.Pop(); _batch.Dispose(); });
+    }
+
+    /// <summary>A screen that stands in for one the screen under test opens.</summary>
+    private sealed class Elsewhere : GameScreen
+    {
+        public override void Update(GameTime gameTime) { }
+        public override void Draw(GameTime gameTime, SpriteBatch spriteBatch) { }
+    }
+
+    /// <summary>ImmediateScreen.PanelBounds.</summary>
+    private static Rectangle Panel => Layout.Panel(1040, 640);
+
     private static SaveModel NewGame()
     {
         GameState.Instance.ResetToNewGame();
         return GameState.Instance.Save;
     }
+
+    private void Open(string name, Func<GameScreen> screen)
+    {
+        PointerInput.SetStateForTests(0, 0, false);
+        _game.Run(() => { _game.Screens.Register(name, screen); _game.Screens.NavigateToNow(name); });
+        Frame();
+    }
+
+    /// <summary>One frame, Update then Draw, of the given length (a marker on a task moves only with time).</summary>
+    private void Frame(double seconds = 0) => _game.Run(() =>
+    {
+        var time = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(seconds));
+        _game.Screens.Update(time);
+        _game.Screens.Draw(time, _batch);
+    });
+
+    /// <summary>A press and a release, then a frame for the screen to lay out what the click changed.</summary>
+    private void Click(Point p)
+    {
+        PointerInput.SetStateForTests(p.X, p.Y, true);
+        Frame();
+        PointerInput.SetStateForTests(p.X, p.Y, false);
+        Frame();
+        Frame();
+    }
+
+    /// <summary>The top of a task's play area: the task title and wrapped prompt from the panel's
+    /// content top (KitchenScreen and WorkoutScreen), then the view's 40 px timer row (WorkView.Play).</summary>
+    private int PlayTop(string prompt) =>
+        Panel.Y + 84 + _font.LineSpacing + 6
+        + TextWrap.Lines(_font, prompt, Panel.Width - 60).Count * (_font.LineSpacing + 4) + 6 + 40;
+
+    /// <summary>The timing view's Stop button, centred 260 px down its play area.</summary>
+    private Point Stop(string prompt) => new(Panel.Center.X, PlayTop(prompt) + 260);
 
     private static void StockFor(SaveModel save, RecipeDef recipe)
     {
@@ -20,13 +97,42 @@ public class HealthTests
         Cooking.BuyBasket(save, basket);
     }
 
+    /// <summary>The Add button of an ingredient's card in the grocery's grid.</summary>
+    private static Point Add(string id)
+    {
+        var items = Cooking.Ingredients.ToList();
+        int i = items.FindIndex(it => it.Id == id);
+        int w = Panel.Width - 60, cols = Math.Max(2, w / 190), cardW = (w - 8 * (cols - 1)) / cols;
+        int rows = (items.Count + cols - 1) / cols, top = Panel.Y + 84;
+        int cardH = Math.Min(130, (Panel.Bottom - 70 - top - 8 * (rows - 1)) / rows);
+        return new Point(Panel.X + 30 + i % cols * (cardW + 8) + cardW - 30, top + i / cols * (cardH + 8) + cardH - 20);
+    }
+
+    /// <summary>The Cook button in the bottom right of a recipe's card, two cards a row, three rows.</summary>
+    private static Point Cook(RecipeDef recipe)
+    {
+        int i = Cooking.Recipes.ToList().IndexOf(recipe), top = Panel.Y + 84;
+        int cardW = (Panel.Width - 60 - 8) / 2, cardH = (Panel.Bottom - 100 - top - 16) / 3;
+        return new Point(Panel.X + 30 + i % 2 * (cardW + 8) + cardW - 65, top + i / 2 * (cardH + 8) + cardH - 29);
+    }
+
+    /// <summary>Sees the doctor from the clinic. The Visit button straddles the middle of the first
+    /// card, which is at least 80 px tall: a title and a line or two of wrapped text.</summary>
+    private void SeeTheDoctor()
+    {
+        Open("Clinic", () => new ClinicScreen());
+        Click(new Point(Panel.Right - 30 - 250 + 115, Panel.Y + 84 + 40));
+    }
+
     [Fact]
     public void GroceryCheckoutStocksPacksAndChargesTax()
     {
         var save = NewGame();
-        var basket = new Dictionary<string, int> { ["egg"] = 1, ["bread"] = 2 };
-        string msg = Cooking.BuyBasket(save, basket);
-        Assert.Contains("sales tax", msg);
+        Open("Grocery", () => new GroceryScreen());
+        Click(Add("egg"));
+        Click(Add("bread"));
+        Click(Add("bread"));
+        Click(new Point(Panel.Right - 30 - 95, Panel.Bottom - 56 + 20));   // Check out
         Assert.Equal(12, Cooking.Count(save, "egg"));
         Assert.Equal(24, Cooking.Count(save, "bread"));
         Assert.Equal(500 - 7.49, save.Wallet, 2);   // (3 + 2 * 2) + 7% tax
@@ -39,12 +145,19 @@ public class HealthTests
         var eggs = Cooking.Recipe("eggs");
         StockFor(save, eggs);
         save.Hunger = 20;
-        var result = Cooking.Cook(save, eggs, 1.0);
-        Assert.True(result.Ok);
-        Assert.Equal("perfect", result.Outcome);
+        Open("Kitchen", () => new KitchenScreen());
+        Click(Cook(eggs));
+        // The prep question; its right answer is the first option, at the top of the play area.
+        Click(new Point(Panel.Center.X, PlayTop(eggs.Question) + 4 + 23));
+        // The heat: the marker leaves the raw end at the recipe's pace; it is stopped mid-zone.
+        var (lo, hi) = Cooking.Zone(save, eggs);
+        Frame((lo + hi) / 2 / Cooking.Speed(save, eggs));
+        Click(Stop("Stop the marker in the green zone: not raw, not burnt."));
         Assert.Equal(10, Cooking.Count(save, "egg"));
         Assert.Equal(65, save.Hunger, 3);
-        Assert.Equal(30, save.Health.CookingXp);
+        Assert.Equal(30, save.Health.CookingXp);   // a perfect cook
+        Click(new Point(Panel.X + 30 + 272 + 80, Panel.Bottom - 80 + 24));   // Done
+        Assert.Null(_game.Screens.Current);
     }
 
     [Fact]
@@ -64,7 +177,16 @@ public class HealthTests
     {
         var save = NewGame();
         double fitness = save.Health.Fitness;
-        ExerciseService.Do(save, ExerciseService.Workout("strength")!, 1.0);
+        WorkoutScreen.NextPlace = "Gym";
+        Open("Workout", () => new WorkoutScreen());
+        // The gym's one workout; Start sits halfway down its card, on the right.
+        Click(new Point(Panel.Right - 30 - 110, Panel.Y + 84 + Math.Max(96, _font.LineSpacing * 3 + 24) / 2));
+        // Three reps, each marker a little faster from the left end; each is stopped mid-bar.
+        for (int rep = 1; rep <= 3; rep++)
+        {
+            Frame(0.5 / (0.45 + 0.05 * rep));
+            Click(Stop("Stop the marker in the green zone to keep good form."));
+        }
         Assert.Equal(fitness + 8, save.Health.Fitness, 3);
         Assert.Equal(500 - ExerciseService.DayPassPrice, save.Wallet, 2);
         Assert.Equal(1, save.Health.ExerciseStreak);
@@ -85,9 +207,7 @@ public class HealthTests
     {
         var save = NewGame();
         Assert.True(HealthService.Fall(save, "flu"));
-        var quote = MedicalService.Quote(save);
-        Assert.Equal(70, quote.YouPay);
-        MedicalService.SeeDoctor(save);
+        SeeTheDoctor();
         Assert.Equal(430, save.Wallet, 2);
         Assert.True(save.Health.Treated);
         Assert.Equal(1, save.Health.SickDaysLeft);
@@ -100,11 +220,29 @@ public class HealthTests
         var save = NewGame();
         InsuranceService.Buy(save, InsuranceService.PlanOf("health_basic")!);
         HealthService.Fall(save, "cold");
-        Assert.Equal(20, MedicalService.Quote(save).YouPay);
-        string msg = MedicalService.SeeDoctor(save);
+        SeeTheDoctor();
         Assert.Equal(480, save.Wallet, 2);
         Assert.False(save.Health.IsSick);   // a cold lasts 2 days, a doctor takes 2 off
-        Assert.Contains("better", msg);
+    }
+
+    [Fact]
+    public void HealthOverviewDoesTheLaundryRelaxesAndOpensTheKitchen()
+    {
+        var save = NewGame();
+        save.Health.DirtyLaundry = 5;
+        save.Hygiene = save.Mood = 50;
+        _game.Run(() => _game.Screens.Register("Kitchen", () => new Elsewhere()));
+        Open("Health", () => new HealthScreen());
+        // The action row along the panel's bottom: Kitchen, Grocery list, Do laundry, Relax.
+        int x = Panel.X + 30, row = Panel.Bottom - 70 + 22;
+        Click(new Point(x + 364 + 95, row));
+        Assert.Equal(0, save.Health.DirtyLaundry);
+        Assert.Equal(58, save.Hygiene, 6);
+        Assert.Equal(498, save.Wallet, 2);
+        Click(new Point(x + 566 + 70, row));
+        Assert.Equal(50 + 3 + 8, save.Mood, 6);
+        Click(new Point(x + 80, row));
+        Assert.IsType<Elsewhere>(_game.Screens.Current);
     }
 
     [Fact]

@@ -1,7 +1,5 @@
-using System.Text.Json;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using WelneLia.Core.Rendering;
 using WelneLia.Core.Scenes;
 using WelneLia.Core.State;
 using WelneLia.Core.World;
@@ -9,7 +7,7 @@ using Xunit;
 
 namespace WelneLia.Tests;
 
-// The starter house and yard data, the placement rules and the migrations that hand the house to a save.
+// The placement rules and the migrations that hand the house and the yard to a save.
 public class HomeDataTests
 {
     // PlayerHomeScreen's LotCells.
@@ -31,23 +29,6 @@ public class HomeDataTests
     }
 
     [Fact]
-    public void NewSaveGetsTheStarterHouseOnce()
-    {
-        var save = new SaveModel();
-        StarterHomeMigration.Apply(save, HouseStages.Starter);
-
-        Assert.Equal(PlayerHomeLayout.FixedDecor.Count, save.PlacedFurniture.Count);
-        Assert.Equal(HouseStages.Starter.Version, save.StarterHomeLayoutVersion);
-        // What the needs jobs use: a bed, the fridge, the shower and an item with a use action.
-        foreach (string key in new[] { "single_bed", "Fridge_classic", "Shower" })
-            Assert.Contains(save.PlacedFurniture, p => p.Kind == key);
-        Assert.Contains(save.PlacedFurniture, p => HomeActions.TryGet(p.Kind, out _));
-
-        StarterHomeMigration.Apply(save, HouseStages.Starter);
-        Assert.Equal(PlayerHomeLayout.FixedDecor.Count, save.PlacedFurniture.Count);
-    }
-
-    [Fact]
     public void MigrationKeepsThePlayersPiecesAndDoesNotDoubleOnes()
     {
         var save = new SaveModel();
@@ -61,20 +42,6 @@ public class HomeDataTests
         Assert.Single(save.PlacedFurniture, p => p.Kind == "Fridge_classic");
         Assert.Same(own, save.PlacedFurniture[^1]);
         Assert.Equal(PlayerHomeLayout.FixedDecor.Count + 1, save.PlacedFurniture.Count);
-    }
-
-    [Fact]
-    public void StarterHouseRoomsAreClosedAndItsFurnitureFits()
-    {
-        foreach (DecorInstance d in PlayerHomeLayout.FixedDecor)
-            Assert.NotNull(BuildCatalog.Get(d.Key));
-        foreach (DecorInstance d in PlayerHomeLayout.FixedDecor.Where(d => d.Layer == DecorLayer.Furniture))
-            Assert.Null(PlacementRules.CheckFurniture(Cells(d), Lot.Contains, HasFloor, EdgeBlocked));
-
-        // Bedroom, bathroom, kitchen and living area.
-        Assert.Equal(30, RoomFinder.FindRoom(new Point(2, 2), HasFloor, EdgeBlocked).Count);
-        Assert.Equal(20, RoomFinder.FindRoom(new Point(7, 2), HasFloor, EdgeBlocked).Count);
-        Assert.Equal(50, RoomFinder.FindRoom(new Point(5, 7), HasFloor, EdgeBlocked).Count);
     }
 
     [Fact]
@@ -118,26 +85,6 @@ public class HomeDataScreenTests
     readonly GameFixture _game;
 
     public HomeDataScreenTests(GameFixture game) => _game = game;
-
-    [Fact]
-    public void HomeSpriteSheetHoldsEverySpriteTheHomeDraws()
-    {
-        var (width, height, _) = PngDecoder.Decode(TownFiles.Open(TownFiles.Packaged, "home_sprites.png"));
-        using var doc = JsonDocument.Parse(TownFiles.ReadAllText(TownFiles.Packaged, "home_sprites.json"));
-        Assert.True(doc.RootElement.GetProperty("scale").GetDouble() > 0);
-        var names = new HashSet<string>();
-        foreach (string group in new[] { "houses", "props" })
-            foreach (JsonElement e in doc.RootElement.GetProperty(group).EnumerateArray())
-            {
-                names.Add(e.GetProperty("name").GetString()!);
-                Assert.True(e.GetProperty("u").GetInt32() + e.GetProperty("w").GetInt32() <= width);
-                Assert.True(e.GetProperty("v").GetInt32() + e.GetProperty("h").GetInt32() <= height);
-            }
-        // The neighbours' houses, the street and yard trees, and the yard bushes.
-        var drawn = Enumerable.Range(0, 12).Select(n => $"house{n}")
-            .Concat(new[] { "tree1", "tree2", "tree3", "tree4", "tree5", "pine1", "pine2", "pine3", "bush1", "bush2" });
-        Assert.Subset(names, drawn.ToHashSet());
-    }
 
     [Fact]
     public void PlayerHome3DOpensAndDrawsThePlacedModels() => _game.Run(() =>

@@ -27,9 +27,10 @@ public class HomeTests
 
     public HomeTests(GameFixture game) => _game = game;
 
-    /// <summary>A screen that stands in for a place the home leaves for.</summary>
-    private sealed class Elsewhere : GameScreen
+    /// <summary>A screen that stands in for a place the home leaves for, by the name it was opened under.</summary>
+    private sealed class Elsewhere(string name) : GameScreen
     {
+        public string Name { get; } = name;
         public override void Update(GameTime gameTime) { }
         public override void Draw(GameTime gameTime, SpriteBatch spriteBatch) { }
     }
@@ -48,7 +49,7 @@ public class HomeTests
         {
             _batch ??= new SpriteBatch(_game.GraphicsDevice);
             foreach (var name in new[] { "TownView", "Kitchen", "CharactorRoom" })
-                _game.Screens.Register(name, () => new Elsewhere());
+                _game.Screens.Register(name, () => new Elsewhere(name));
             _game.Screens.Register("PlayerHome", () => new PlayerHomeScreen());
             _game.Screens.NavigateToNow("PlayerHome");
         });
@@ -293,6 +294,7 @@ public class HomeTests
     public void TheFridgeOpensTheKitchen()
     {
         Use(9, 6, 1.5f, _ => { }, _ => _game.Screens.Current is not PlayerHomeScreen);
+        Assert.Equal("Kitchen", Assert.IsType<Elsewhere>(_game.Screens.Current).Name);
         Assert.Equal(2, _game.Screens.Depth);
     }
 
@@ -301,7 +303,7 @@ public class HomeTests
     {
         var home = Open();
         Click(ButtonOf(home, "_townButton").Bounds.Center);
-        Assert.IsNotType<PlayerHomeScreen>(_game.Screens.Current);
+        Assert.Equal("TownView", Assert.IsType<Elsewhere>(_game.Screens.Current).Name);
 
         home = Open();
         Field<WelneLia.Core.Movement.ClickToMoveActor>(home, "_player").Position = new Vector2(16, 2);
@@ -309,5 +311,6 @@ public class HomeTests
         Frames();
         Click(ScreenOf(home, 17, 2));
         FramesUntil(() => _game.Screens.Current is not PlayerHomeScreen);
+        Assert.Equal("TownView", Assert.IsType<Elsewhere>(_game.Screens.Current).Name);
     }
 }

@@ -1,7 +1,9 @@
+using System.Reflection;
 using Microsoft.Xna.Framework;
-using WelneLia.Core.Finance;
+using Microsoft.Xna.Framework.Graphics;
 using WelneLia.Core.Input;
 using WelneLia.Core.Jobs;
+using WelneLia.Core.Scenes;
 using WelneLia.Core.Scenes.Jobs;
 using WelneLia.Core.State;
 using WelneLia.Core.UI;
@@ -9,14 +11,64 @@ using Xunit;
 
 namespace WelneLia.Tests;
 
-// JobsScreen and ShiftScreen draw with a sprite font and need a window, so these tests drive the
-// services those screens call (HiringService, InterviewBank, ShiftService, ProgressionService),
-// with game time moved by the real clock and the per-frame calls WelneLiaHost makes. The work
-// task views and the reminder popup run without a window and are driven through their own input.
-public class JobsTests
+/// <summary>
+/// Jobs. Applying, the interview, the paperwork and booking are clicked through JobsScreen, and a
+/// shift is worked on ShiftScreen, both on the test game's screen manager, with game time moved by
+/// the real clock and the per-frame calls WelneLiaHost makes. The work task views, promotion and the
+/// reminder popup are driven through their own input; the rules stay on the services.
+/// </summary>
+[Collection(GameFixture.Collection)]
+public sealed class JobsTests : IDisposable
 {
     const string Lot = "Cafe / Hangout";   // the fast-food job's lot
     static readonly GameTime Frame = new(TimeSpan.Zero, TimeSpan.FromSeconds(1.0 / 60));
+
+    // Where the Jobs and Shift screens' layout code puts things on their panel (ImmediateScreen.PanelBounds).
+    static readonly Rectangle P = Layout.Panel(1040, 640);
+    static readonly int X = P.X + 30, W = P.Width - 60, Top = P.Y + 146;   // the board's cards
+    /// <summary>The primary button at the bottom right: Start the interview, Next question, Finish,
+    /// Back to jobs, Book this shift, Clock in, Next task, Finish shift.</summary>
+    static readonly Point Go = new(P.Right - 130, P.Bottom - 86);
+    static Point Tab(int i) => new(X + i * 210 + 100, P.Y + 110);
+
+    readonly GameFixture _game;
+    SpriteFont _font = null!;
+    SpriteBatch _batch = null!;
+
+    public JobsTests(GameFixture game)
+    {
+        _game = game;
+        PointerInput.SetStateForTests(0, 0, false);
+        _game.Run(() =>
+        {
+            _game.Screens.Register("Jobs", () => new JobsScreen());
+            _game.Screens.Register("Shift", () => new ShiftScreen());
+            _font = _game.Content.Load<SpriteFont>("Fonts/DebugFont");
+            _batch = new SpriteBatch(_game.GraphicsDevice);
+        });
+    }
+
+    public void Dispose()
+    {
+        ShiftScreen.NextSlotId = "";
+        PointerInput.SetStateForTests(0, 0, false);
+        _game.Run(() => { while (_game.Screens.Depth > 0) _game.Screens.Pop(); _batch.Dispose(); });
+    }
+
+    void Open(string screen) => _game.Run(() => _game.Screens.NavigateToNow(screen));
+
+    void Step() => _game.Run(() => { _game.Screens.Update(Frame); _game.Screens.Draw(Frame, _batch); });
+
+    void Press(Point p, bool down)
+    {
+        PointerInput.SetStateForTests(p.X, p.Y, down);
+        Step();
+    }
+
+    void Click(Point p) { Press(p, true); Press(p, false); }
+
+    /// <summary>Height of a wrapped text block, as ImmediateScreen.Wrapped counts it.</summary>
+    int Wrapped(string text, int width) => TextWrap.Lines(_font, text, width).Count * (_font.LineSpacing + 4);
 
     static SaveModel NewGame()
     {
@@ -44,21 +96,42 @@ public class JobsTests
 
     static long At(int day, int hour) => day * 1440L + hour * 60L;
 
-    /// <summary>Applies to the fast-food opening and waits for the interview invitation.</summary>
-    static JobApplication Invited(SaveModel save)
+    /// <summary>Opens the fast-food posting from the Openings tab and presses Send application.</summary>
+    void ApplyOnBoard(SaveModel save)
     {
-        save.HomeworkGrade = 85;
-        var posting = HiringService.Postings(save).Single(p => p.Job.Id == "fastfood");
-        Assert.True(HiringService.Apply(save, posting).Ok);
+        int i = HiringService.Postings(save).FindIndex(p => p.Job.Id == "fastfood");
+        Click(new Point(X + W - 80, Top + i * 98 + 46));   // View
+        Click(new Point(P.Right - 130, P.Bottom - 96));      // Send application
+    }
+
+    /// <summary>Applies on the Jobs screen, waits for the invitation and sits the interview, picking
+    /// one answer a question; leaves the screen on My applications.</summary>
+    JobApplication SitInterview(SaveModel save, Func<InterviewQuestion, InterviewAnswer> pick)
+    {
+        Open("Jobs");
+        ApplyOnBoard(save);
         Pass(save, 2 * 1440);
         var app = HiringService.ApplicationFor(save, "fastfood");
         Assert.Equal(ApplicationStage.InterviewInvited, app.Stage);
+
+        Click(new Point(X + W - 110, Top + 39));   // Attend interview
+        Click(Go);                                 // Start the interview
+        // The screen's own question set for this application, each answer a button under the question card.
+        foreach (var q in InterviewBank.PickFor(app.Id.GetHashCode() ^ app.AppliedDay))
+        {
+            int y = P.Y + 100 + _font.LineSpacing + 10 + 70 + 16;
+            var chosen = pick(q);
+            foreach (var a in q.Answers)
+            {
+                int h = Math.Max(46, Wrapped(a.Text, W - 40) + 16);
+                if (a == chosen) Click(new Point(X + W / 2, y + h / 2));
+                y += h + 8;
+            }
+            Click(Go);   // Next question / Finish
+        }
+        Click(Go);       // Back to jobs
         return app;
     }
-
-    /// <summary>The questions JobsScreen asks for this application, answered with one pick each.</summary>
-    static InterviewBank.Result Interview(JobApplication app, Func<InterviewQuestion, InterviewAnswer> pick) =>
-        InterviewBank.Score(InterviewBank.PickFor(app.Id.GetHashCode() ^ app.AppliedDay).Select(pick).ToList());
 
     /// <summary>An onboarded fast-food job; without usual shifts unless asked, so each test books its own.</summary>
     static Employment Working(SaveModel save, bool usualShifts = false)
@@ -73,21 +146,19 @@ public class JobsTests
     public void ApplyInterviewWellAndGetHired()
     {
         var save = NewGame();
-        var app = Invited(save);
+        save.HomeworkGrade = 85;
+        var app = SitInterview(save, q => q.Answers.MaxBy(a => a.Professionalism + a.Honesty + a.Fit)!);
         Assert.Contains(save.Notifications, n => n.Title == "Interview invitation: Big Bun Burgers");
-
-        var result = Interview(app, q => q.Answers.MaxBy(a => a.Professionalism + a.Honesty + a.Fit)!);
-        Assert.True(result.Passed);
-        Assert.True(HiringService.FinishInterview(save, app, result).Ok);
         Assert.Equal(ApplicationStage.Offered, app.Stage);
 
-        Assert.True(HiringService.Accept(save, app).Ok);
-        Assert.False(HiringService.OnboardingDone(save));   // a minor needs a permit and a W-4
-        HiringService.GetPermit(save);
-        HiringService.FileW4(save, FilingStatus.Single);
+        Click(new Point(X + W - 155, Top + 39));   // Accept: a minor goes on to a permit and a W-4
+        int forms = P.Y + 100 + Wrapped("Before the first shift you complete the same forms a new employee does.", W) + 6;
+        Click(new Point(X + W - 125, forms + 52));         // Ask a parent to sign
+        Click(new Point(X + W - 305, forms + 114 + 62));   // File as Single
 
         var job = Assert.Single(save.Jobs.Jobs);
         Assert.True(job.Onboarded);
+        Assert.True(save.Jobs.WorkPermit && save.Finance.W4.Filed);
         Assert.Contains(save.Jobs.Shifts, s => s.JobId == "fastfood" && s.Status == ShiftStatus.Booked);
     }
 
@@ -95,14 +166,15 @@ public class JobsTests
     public void BluffingThroughTheInterviewIsRefused()
     {
         var save = NewGame();
-        var app = Invited(save);
+        save.HomeworkGrade = 85;
+        var app = SitInterview(save, q => q.Answers.OrderBy(a => a.Honesty).ThenByDescending(a => a.Professionalism).First());
 
-        var result = Interview(app, q => q.Answers.OrderBy(a => a.Honesty).ThenByDescending(a => a.Professionalism).First());
-        var res = HiringService.FinishInterview(save, app, result);
-
-        Assert.False(res.Ok);
         Assert.Equal(ApplicationStage.Rejected, app.Stage);
         Assert.Contains("honest", app.Feedback);
+        // Back on the openings, Send application stays off while they ask you to wait.
+        Click(Tab(0));
+        ApplyOnBoard(save);
+        Assert.Single(save.Jobs.Applications);
         var posting = HiringService.Postings(save).Single(p => p.Job.Id == "fastfood");
         Assert.StartsWith("They asked you to wait", HiringService.CannotApply(save, posting));
     }
@@ -112,16 +184,39 @@ public class JobsTests
     {
         var save = NewGame();
         var e = Working(save);
-        Assert.True(ShiftService.Book(save, e, At(1, 16), 3).Ok);   // Monday 4pm-7pm
+        Open("Jobs");
+        Click(Tab(2));
+        Click(new Point(X + W - 315, Top + 34));   // Book a shift
+        int days = P.Y + 96 + _font.LineSpacing + 4, hours = days + 96 + _font.LineSpacing + 4, cell = (W - 48) / 7 + 8;
+        Click(new Point(X + cell + 40, days + 19));            // Mon: today, Sunday, comes first
+        Click(new Point(X + 2 * cell + 40, hours + 44 + 19));  // 4pm: third of the second row
+        Click(Go);                                             // Book this shift, 3 h for a minor
+        var slot = Assert.Single(save.Jobs.Shifts);
+        Assert.Equal((At(1, 16), 3), (slot.StartMinute, slot.Hours));
+
         PassTo(save, At(1, 16) - 5);
+        ShiftScreen.NextSlotId = slot.Id;   // as the location menu hands it on
+        Open("Shift");
+        Click(Go);   // Clock in
+        // Each task's view lives inside the screen, and only it knows where its pieces are: its
+        // own script plays it right.
+        var viewField = typeof(ShiftScreen).GetField("_view", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        for (int task = 0; task < WorkTasks.TasksPerShift; task++)
+        {
+            Step();
+            var view = (WorkView)viewField.GetValue(_game.Screens.Current)!;
+            foreach (var (at, down) in view.DebugScript()) Press(at, down);
+            for (int i = 0; i < 600 && !view.Done; i++) Step();
+            Assert.True(view.Done);
+            Click(Go);   // Next task / Finish shift
+        }
+        Click(Go);       // Finish: saved and closed
+        Assert.Equal(0, _game.Screens.Depth);
 
-        var slot = ShiftService.Due(save, Lot)!;
-        var done = ShiftService.Complete(save, slot, 0.9, ShiftService.IsLate(save, slot), goodTasks: 4);
-
-        Assert.True(done.Ok);
         Assert.Equal(ShiftStatus.Done, slot.Status);
         Assert.Equal(42m, slot.Pay);   // 3 h at $14
         Assert.Equal(3, e.HoursWorked);
+        Assert.Equal(WorkTasks.TasksPerShift, e.GoodTasksAtLevel);
         Assert.Equal(42m, e.UnpaidGross);
 
         PassTo(save, At(5, 9));   // Friday is payday

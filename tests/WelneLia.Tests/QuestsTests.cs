@@ -1,15 +1,47 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using WelneLia.Core.Input;
 using WelneLia.Core.Quests;
+using WelneLia.Core.Scenes;
 using WelneLia.Core.State;
+using WelneLia.Core.UI;
 using Xunit;
 
 namespace WelneLia.Tests;
 
 /// <summary>
-/// The quest engine over the shipped quests.json, as WelneLiaHost loads it. The journal screen needs a
-/// graphics device for its font, so the journal is checked through the QuestService calls it draws from.
+/// The quest engine over the shipped quests.json, as WelneLiaHost loads it; the journal is
+/// QuestJournalScreen on the test game's screen manager, tapped through the pointer.
 /// </summary>
-public class QuestsTests
+[Collection(GameFixture.Collection)]
+public sealed class QuestsTests : IDisposable
 {
+    private readonly GameFixture _game;
+    private SpriteBatch? _batch;
+
+    public QuestsTests(GameFixture game) => _game = game;
+
+    public void Dispose()
+    {
+        PointerInput.SetStateForTests(0, 0, false);
+        _game.Run(() => { while (_game.Screens.Depth > 0) _game.Screens.Pop(); _batch?.Dispose(); });
+    }
+
+    /// <summary>A press and a release at one point, one frame each, drawn.</summary>
+    private void Tap(Point p)
+    {
+        foreach (var down in new[] { true, false })
+        {
+            PointerInput.SetStateForTests(p.X, p.Y, down);
+            _game.Run(() =>
+            {
+                _batch ??= new SpriteBatch(_game.GraphicsDevice);
+                _game.Screens.Update(new GameTime());
+                _game.Screens.Draw(new GameTime(), _batch);
+            });
+        }
+    }
+
     private static QuestService Fresh()
     {
         GameState.Instance.ResetToNewGame();
@@ -67,13 +99,26 @@ public class QuestsTests
     public void JournalListsLinesAndTasksWithTheirStatus()
     {
         var q = Fresh();
-        Assert.True(q.Lines.Count > 1);
-        Assert.All(q.Lines, l => Assert.NotEmpty(q.TasksInLine(l.Id)));
         q.Report("budget_opened");
-        Assert.Equal((1, 4), q.LineProgress("budget"));
+        _game.Run(() =>
+        {
+            _game.Screens.Register("QuestJournal", () => new QuestJournalScreen());
+            _game.Screens.NavigateToNow("QuestJournal");
+        });
+        // The journal's columns as its layout code puts them: lines, tasks, then the detail with Hint at its foot.
+        var panel = Layout.Panel(1160, 640);
+        int inner = panel.Width - 48, linesX = panel.X + 24, tasksX = linesX + Math.Max(180, inner * 21 / 100) + 16;
+        Point Row(int x, int i) => new(x + 20, 110 + i * 60 + 27);
+        var hint = new Point(tasksX + Math.Max(240, inner * 33 / 100) + 16 + 80, 110 + 540 - 24);
+
+        Tap(Row(linesX, q.Lines.Select(l => l.Id).ToList().IndexOf("budget")));
+        foreach (var task in new[] { 0, 1, 3 }) { Tap(Row(tasksX, task)); Tap(hint); }
+
+        // Completed, in progress, locked: only the task in progress offers its hint.
         Assert.Equal(new[] { QuestStatus.Completed, QuestStatus.Active, QuestStatus.Active, QuestStatus.Locked },
             q.TasksInLine("budget").Select(t => q.GetStatus(t.Id)));
-        Assert.Equal(q.GetTask("budget_plan")!.Hint, q.UseHint("budget_plan"));
+        Assert.Equal(new[] { "budget_plan" }, GameState.Instance.Save.Quests.Tasks.Where(t => t.Value.HintUsed).Select(t => t.Key));
+        Assert.Equal((1, 4), q.LineProgress("budget"));
     }
 
     [Fact]

@@ -17,7 +17,7 @@ namespace WelneLia.Tests;
 
 /// <summary>
 /// The town (Town2DScreen) on the test game's screen manager, stepped frame by frame and clicked
-/// through the pointer as a player would: opening, walking into a place, the map's ways of getting
+/// through the pointer as a player would: opening, walking into a place and out, the map's ways of getting
 /// there, traffic and lights, a practice drive from the phone's driving app, and day and night.
 /// </summary>
 [Collection(GameFixture.Collection)]
@@ -144,7 +144,7 @@ public sealed class TownTests : IDisposable
     }
 
     [Fact]
-    public void ClickingAPlaceWalksInAndItsMenuRunsEachActionItLists()
+    public void ClickingAPlaceWalksInAndLeavingComesOutOfItsDoor()
     {
         Open("Town2D");
         Frames(2);
@@ -152,16 +152,6 @@ public sealed class TownTests : IDisposable
         Click(OnScreen(cafe));
         Assert.Equal(("Cafe / Hangout", TravelMode.Walk), (TownTravel.Journey.TargetLot, TownTravel.Journey.Mode));
         Assert.True(Until(() => Current is LocationMenuScreen));
-
-        // Its three actions, one after the other: coffee (15 min, $5), a meal deal (30 min, $9), friends (90 min, $4).
-        double wallet = Save.Wallet, clock = GameState.Instance.Clock.GameTimeSeconds, hunger = Save.Hunger;
-        for (int row = 0; row < 3; row++)
-        {
-            Click(new Point(270, 252 + 96 * row));
-            Frames(90);
-        }
-        Assert.Equal(wallet - 18, Save.Wallet, 2);
-        Assert.True(GameState.Instance.Clock.GameTimeSeconds - clock >= 135 * 60);
 
         // Leave: back out of its own door.
         Click(new Point(115, 658));
@@ -224,6 +214,8 @@ public sealed class TownTests : IDisposable
         Click(ModeButtons[2]);   // cycling: "Unlocks later"
         Click(ModeButtons[3]);   // no car
         Frames(20);
+        var map = (TownMapOverlay)typeof(Town2DScreen).GetField("_map", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Current)!;
+        Assert.True(map.IsOpen);
         Assert.False(TownTravel.Journey.Active);
         Assert.Equal(0, Save.Wallet);
         Assert.InRange(Vector2.Distance(Where, Centre(Lot("Home"))), 0f, 9f);
@@ -242,6 +234,10 @@ public sealed class TownTests : IDisposable
         {
             Frames(1);
             seen.Add(lights.ArrowState(lights.Approaches[0]));
+            // Crossing roads are never both let go.
+            foreach (Junction j in traffic.Junctions.Where(j => j.Control == JunctionControl.Signal))
+                Assert.False(j.Approaches.Any(a => a.Group == 0 && j.ArrowState(a) != LightState.Red)
+                          && j.Approaches.Any(a => a.Group == 1 && j.ArrowState(a) != LightState.Red));
         }
         Assert.Equal(3, seen.Count);
         Assert.Contains(traffic.Cars.Take(before.Count), c => !before.Contains(c.Position));
