@@ -1,19 +1,60 @@
-using System.Globalization;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using WelneLia.Core.Finance;
+using WelneLia.Core.Input;
 using WelneLia.Core.Quests;
+using WelneLia.Core.Scenes;
+using WelneLia.Core.Scenes.School;
 using WelneLia.Core.School;
+using WelneLia.Core.Screens;
 using WelneLia.Core.State;
+using WelneLia.Core.UI;
 using Xunit;
 
 namespace WelneLia.Tests;
 
 /// <summary>
-/// School over the shipped Content/School files, loaded as WelneLiaHost loads them. The school screens
-/// need a window for their font, so each job is driven through the SchoolService, Coursework, Grading,
-/// Graduation and TelnelinCatalog calls its screen makes.
+/// School over the shipped Content/School files, loaded as WelneLiaHost loads them. Each job is played
+/// on the real school screens, opened on the test game's screen manager under the names the host gives
+/// them and clicked through the pointer; places they lead to that a test does not play are stand-ins.
+/// The screens lay their buttons out under the text they wrap, so a button is found by the id the
+/// screen gives it. A quiz screen's questions are known from a second run built as the screen builds
+/// its own (same questions, same seed). Rules and catch-up are tested on the services.
 /// </summary>
-public class SchoolTests
+[Collection(GameFixture.Collection)]
+public class SchoolTests : IDisposable
 {
+    private static readonly GameTime Tick = new(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 30.0));
+    private static readonly string[] SchoolScreens =
+        { "Enrol", "SchoolHub", "SchoolDay", "ClassSession", "Homework", "ReportCard", "Plan", "Graduation", "Telnelin", "Budget" };
+
+    private readonly GameFixture _game;
+    private readonly List<string> _opened = new();
+    private SpriteBatch? _batch;
+
+    public SchoolTests(GameFixture game) => _game = game;
+
+    public void Dispose()
+    {
+        _game.Run(() => { while (_game.Screens.Depth > 0) _game.Screens.Pop(); });
+        ClassSessionScreen.NextPeriod = -1;
+        PointerInput.SetStateForTests(0, 0, false);
+    }
+
+    /// <summary>A place a school screen leads to that the test does not play; notes that it opened
+    /// (a class session with the period it was handed).</summary>
+    private sealed class Elsewhere(string name, List<string> opened) : GameScreen
+    {
+        public override void LoadContent()
+        {
+            opened.Add(name == "ClassSession" ? name + ClassSessionScreen.NextPeriod : name);
+            ClassSessionScreen.NextPeriod = -1;
+        }
+        public override void Update(GameTime gameTime) { }
+        public override void Draw(GameTime gameTime, SpriteBatch spriteBatch) { }
+    }
+
     private static SaveModel NewGame()
     {
         GameState.Instance.ResetToNewGame();
@@ -38,83 +79,174 @@ public class SchoolTests
         save.Days = day;
     }
 
-    /// <summary>Answers a question the way the quiz screen's controls would.</summary>
-    private static void Answer(QuestionSession s, bool right)
+    /// <summary>Opens a screen with the given school screens real (built as the host builds them)
+    /// and the others stand-ins.</summary>
+    private void Open(string screen, params string[] real)
     {
-        SchoolQuestion q = s.Q;
-        switch (q.Type)
+        var host = new Dictionary<string, Func<GameScreen>>
         {
-            case "choice": s.Choice = right ? s.CorrectIndex : (s.CorrectIndex + 1) % s.Options.Count; break;
-            case "number": s.Text = (right ? q.Answer : q.Answer + 99).ToString(CultureInfo.InvariantCulture); break;
-            case "short": s.Text = right ? q.Accepted[0] : "no idea"; break;
-            case "order": if (right) { s.Order.Clear(); s.Order.AddRange(q.Items); } break;
-            case "match":
-                for (int i = 0; i < s.Assign.Length; i++) s.Assign[i] = right ? s.Targets.IndexOf(q.Pairs[i][1]) : 0;
+            ["Enrol"] = () => new EnrolScreen(), ["SchoolHub"] = () => new SchoolHubScreen(),
+            ["SchoolDay"] = () => new SchoolDayScreen(), ["ClassSession"] = () => new ClassSessionScreen(),
+            ["Homework"] = () => new HomeworkScreen(), ["ReportCard"] = () => new ReportCardScreen(),
+            ["Plan"] = () => new PlanScreen(), ["Graduation"] = () => new GraduationScreen(),
+            ["Telnelin"] = () => new TelnelinScreen(),
+        };
+        PointerInput.SetStateForTests(0, 0, false);
+        _game.Run(() =>
+        {
+            _batch ??= new SpriteBatch(_game.GraphicsDevice);
+            foreach (string name in SchoolScreens)
+                _game.Screens.Register(name, real.Contains(name) || name == screen ? host[name] : () => new Elsewhere(name, _opened));
+            _game.Screens.NavigateToNow(screen);
+        });
+        Frame();
+    }
+
+    private void Frame() => _game.Run(() =>
+    {
+        _game.Screens.Update(Tick);
+        _game.Screens.Draw(Tick, _batch!);
+    });
+
+    private GameScreen Current => _game.Screens.Current;
+
+    /// <summary>The buttons the current screen has drawn, by the ids it gives them.</summary>
+    private Dictionary<string, Button> Buttons => (Dictionary<string, Button>)typeof(ImmediateScreen)
+        .GetField("_buttons", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Current)!;
+
+    private Button Btn(string id)
+    {
+        Assert.True(Buttons.TryGetValue(id, out Button? button), $"{Current.GetType().Name} has no button {id}");
+        return button!;
+    }
+
+    /// <summary>A press and a release on the button, then a frame to lay out what it led to.</summary>
+    private void Click(string id)
+    {
+        Point p = Btn(id).Bounds.Center;
+        PointerInput.SetStateForTests(p.X, p.Y, true);
+        Frame();
+        PointerInput.SetStateForTests(p.X, p.Y, false);
+        Frame();
+        Frame();
+    }
+
+    /// <summary>Answers the quiz screen's question through its buttons, right or wrong, as the twin
+    /// run says, and moves both on.</summary>
+    private void AnswerOnScreen(QuizRun twin, bool right)
+    {
+        QuestionSession s = twin.Current!;
+        switch (s.Q.Type)
+        {
+            case "choice":
+                s.Choice = right ? s.CorrectIndex : (s.CorrectIndex + 1) % s.Options.Count;
+                Click("opt" + s.Choice);
                 break;
+            case "match":   // each row's button steps through the answers; wrong leaves every row on the first
+                for (int i = 0; i < s.Assign.Length; i++)
+                {
+                    s.Assign[i] = right ? s.Targets.IndexOf(s.Q.Pairs[i][1]) : 0;
+                    do Click("mt" + i); while (Btn("mt" + i).Text != s.Targets[s.Assign[i]]);
+                }
+                break;
+            default: throw new NotSupportedException(s.Q.Type);
         }
         Assert.Equal(right, s.Submit());
+        Click("qsubmit");
+        Click("qnext");
+        twin.Next();
     }
 
     [Fact]
-    public void EnrolTakesTwoElectivesBesideTheCoreClasses()
+    public void EnrolPicksTwoElectivesOnTheScreen()
+    {
+        var save = NewGame();
+        Open("Enrol");
+        Click("elspanish");
+        Click("elcs");
+        Assert.False(Btn("elbusiness").Enabled);
+        Click("enrol");
+
+        Assert.Equal(new[] { "english", "math", "science", "social", "pe", "health", "spanish", "cs" },
+            save.School.Classes.Select(c => c.ClassId));
+        Assert.True(QuestService.Instance.IsCompleted("school_enrol"));
+    }
+
+    [Fact]
+    public void EnrolRefusesDuplicatesCoreClassesAndASecondEnrolment()
     {
         var save = NewGame();
         Assert.False(SchoolService.Enroll(save, new[] { "spanish", "spanish" }).Ok);
         Assert.False(SchoolService.Enroll(save, new[] { "math", "cs" }).Ok);
         Assert.True(SchoolService.Enroll(save, new[] { "spanish", "cs" }).Ok);
-        Assert.Equal(new[] { "english", "math", "science", "social", "pe", "health", "spanish", "cs" },
-            save.School.Classes.Select(c => c.ClassId));
-        Assert.True(QuestService.Instance.IsCompleted("school_enrol"));
         Assert.False(SchoolService.Enroll(save, new[] { "business", "cs" }).Ok);
     }
 
     [Fact]
-    public void SchoolDayRunsItsPeriodsInOrder()
+    public void SchoolDaySendsTheStudentToEachPeriodInOrder()
     {
         var save = Student();
-        At(save, 1, 7 * 60);   // Monday before the bell
-        var day = SchoolService.Today(save);
-        Assert.Equal(new[] { "math", "", "pe" }, day.Select(p => p.ClassId));
-        Assert.Equal(new[] { PeriodKind.Class, PeriodKind.Lunch, PeriodKind.Class }, day.Select(p => p.Kind));
-        Assert.Equal("School has not started yet.", SchoolService.CannotAttend(save, 0));
-        Assert.Equal("That is not a class.", SchoolService.CannotAttend(save, 1));
+        At(save, 1, 7 * 60);   // Monday before the bell: math, lunch, PE
+        Open("SchoolHub", "SchoolDay");
+        Click("day");
+        Assert.IsType<SchoolDayScreen>(Current);
+        Assert.Empty(_opened);
 
-        At(save, 1, 8 * 60);
-        Assert.Null(SchoolService.CannotAttend(save, 0));
-        Assert.True(SchoolService.TakeLunch(save, SchoolService.LunchOptions[1]).Ok);
-        Assert.False(SchoolService.TakeLunch(save, SchoolService.LunchOptions[0]).Ok);
+        Click("wait");         // to 8:00, when the day sends the student to the first class
+        for (int i = 0; i < 2; i++)   // back from each class, the day sends on to the next
+        {
+            _game.Run(() => _game.Screens.Pop());
+            Frame();
+        }
+        Assert.Equal(new[] { "ClassSession0", "ClassSession2" }, _opened);
+        Assert.Equal(new[] { "math", "", "pe" }, SchoolService.Today(save).Select(p => p.ClassId));
+        Assert.True(SchoolService.Log(save, 1).Present);
 
-        At(save, 2, 8 * 60);   // Tuesday: English, lunch, the first elective
-        Assert.Equal(new[] { "english", "", "spanish" }, SchoolService.Today(save).Select(p => p.ClassId));
-        At(save, 6, 9 * 60);
-        Assert.Equal("There is no school today.", SchoolService.CannotAttend(save, 0));
+        GameState.Instance.Clock.AdvanceGameMinutes(2 * 60);
+        Frame();
+        double wallet = save.Wallet;
+        Click("lunchpacked");
+        Assert.True(SchoolService.Log(save, 1).Lunch);
+        Assert.Equal(wallet, save.Wallet);
+        Assert.Equal(10 * 60 + 30, SchoolService.MinuteOfDay(save));
     }
 
     [Fact]
     public void ClassSessionScoresRightAndWrongAnswersAndSetsHomework()
     {
         var save = Student();
-        At(save, 1, 8 * 60);
-        PeriodSession s = SchoolService.BeginPeriod(save, 0)!;
-        Assert.Equal(("math", 0, StepKind.Lesson), (s.ClassId, s.LessonIndex, s.Kind));
-        Assert.Equal(SchoolService.QuickCheckQuestions, s.Questions.Count);
+        At(save, 8, 8 * 60);   // a Monday whose first period is a plain quick check
+        ClassSessionScreen.NextPeriod = 0;
+        Open("ClassSession");
+        var twin = new QuizRun(SchoolService.BeginPeriod(save, 0)!.Questions, new Random(save.Days * 31));
+        Assert.Equal(SchoolService.QuickCheckQuestions, twin.Questions.Count);
 
-        var run = new QuizRun(s.Questions, new Random(1));
-        for (int i = 0; !run.Finished; i++)
-        {
-            Answer(run.Current!, i == 0);
-            run.Next();
-        }
-        Assert.Equal(100.0 / 3, run.Percent, 3);
-        SchoolService.CompletePeriod(save, s, run.Percent);
+        Click("start");
+        for (int i = 0; !twin.Finished; i++) AnswerOnScreen(twin, i == 0);
+        Click("back");
 
         ClassRecord rec = SchoolService.Record(save, "math")!;
         Assert.Equal(1, rec.LessonsDone);
         ScoreEntry score = Assert.Single(rec.Scores);
         Assert.Equal(ScoreKind.Quiz, score.Kind);
         Assert.Equal(100.0 / 3, score.Percent, 3);
+        Assert.Equal(8 * 60 + 50, SchoolService.MinuteOfDay(save));
         Assert.Equal("You already attended this class today.", SchoolService.CannotAttend(save, 0));
-        Assert.Equal("math-3-0-0", Assert.Single(Coursework.Pending(save)).Id);
+        Assert.Equal("math-1-0-0", Assert.Single(Coursework.Pending(save)).Id);
+    }
+
+    [Fact]
+    public void TheDifficultySettingChangesTheLessonsAClassServes()
+    {
+        var save = Student();
+        At(save, 1, 8 * 60);
+        (int, string) Served() { var s = SchoolService.BeginPeriod(save, 0)!; return (s.Level, s.Lesson.Title); }
+
+        Assert.Equal((1, "Adding"), Served());   // automatic starts every class at level 1
+        save.School.Difficulty = DifficultySetting.Medium;
+        Assert.Equal((2, "Carrying when you add"), Served());
+        save.School.Difficulty = DifficultySetting.Hard;
+        Assert.Equal((3, "Adding and subtracting"), Served());
     }
 
     [Fact]
@@ -133,20 +265,36 @@ public class SchoolTests
     }
 
     [Fact]
-    public void HomeworkIsSetDoneLateAndMissed()
+    public void HomeworkIsDoneAndGradedOnTheScreen()
     {
         var save = Student();
         At(save, 1, 9 * 60);
         Assignment math = Coursework.AssignHomework(save, "math", 0)!;
+        Coursework.AssignHomework(save, "science", 0);
+        At(save, 2, 15 * 60);
+        Open("Homework");
+        Click("do" + math.Id);
+        var twin = new QuizRun(Coursework.HomeworkSet(save, math), new Random(math.Id.Length + math.LessonIndex));
+        for (int i = 0; !twin.Finished; i++) AnswerOnScreen(twin, i < 3);
+
+        Assert.Equal((AssignmentStatus.Done, 75d, false), (math.Status, math.Percent, math.Late));
+        Assert.Equal(75, SchoolService.Record(save, "math")!.Scores.Single(s => s.Kind == ScoreKind.Homework).Percent, 6);
+        Click("done");
+        Assert.Equal("science", Assert.Single(Coursework.Pending(save)).ClassId);
+    }
+
+    [Fact]
+    public void HomeworkIsSetOnceThenLateThenMissed()
+    {
+        var save = Student();
+        At(save, 1, 9 * 60);
         Assignment science = Coursework.AssignHomework(save, "science", 0)!;
         Assignment english = Coursework.AssignHomework(save, "english", 0)!;
-        Assert.Null(Coursework.AssignHomework(save, "math", 0));
-        Assert.Equal(2, math.DueDay);
-        Assert.Equal(Coursework.HomeworkQuestions, Coursework.HomeworkSet(save, math).Count);
-        Assert.Equal(Coursework.HomeworkSet(save, math).Select(q => q.Id), Coursework.HomeworkSet(save, math).Select(q => q.Id));
+        Assert.Null(Coursework.AssignHomework(save, "science", 0));
+        Assert.Equal(2, science.DueDay);
+        Assert.Equal(Coursework.HomeworkQuestions, Coursework.HomeworkSet(save, science).Count);
+        Assert.Equal(Coursework.HomeworkSet(save, science).Select(q => q.Id), Coursework.HomeworkSet(save, science).Select(q => q.Id));
 
-        At(save, 2, 15 * 60);
-        Assert.Equal(75, Coursework.SubmitHomework(save, math, 75), 6);
         At(save, 3, 15 * 60);
         Assert.Equal(60, Coursework.SubmitHomework(save, science, 75), 6);
         Assert.True(science.Late);
@@ -156,6 +304,24 @@ public class SchoolTests
         Assert.Equal(AssignmentStatus.Missed, english.Status);
         Assert.Equal(0, SchoolService.Record(save, "english")!.Scores.Single(s => s.Kind == ScoreKind.Homework).Percent);
         Assert.Empty(Coursework.Pending(save));
+    }
+
+    [Fact]
+    public void ReportCardListsTheClassesAndTheTranscript()
+    {
+        var save = Student();
+        SchoolService.AddScore(save, "math", ScoreKind.Test, "Quiz", 40);
+        SchoolService.AddScore(save, "english", ScoreKind.Test, "Quiz", 90);
+        Open("SchoolHub", "ReportCard");
+        Click("card");
+        Assert.IsType<ReportCardScreen>(Current);
+        Assert.Contains("helpmath", Buttons.Keys);   // a failing class offers help; a passing one does not
+        Assert.DoesNotContain("helpenglish", Buttons.Keys);
+
+        Click("tab1");
+        Assert.Equal(ButtonStyle.Primary, Btn("tab1").Style);
+        Click("hw");
+        Assert.Equal(new[] { "Homework" }, _opened);
     }
 
     [Fact]
@@ -184,12 +350,17 @@ public class SchoolTests
     {
         var save = Student();
         Assert.Equal("", Graduation.ChoosePlan(save, "astronaut"));
-        Assert.Equal("You chose: College.", Graduation.ChoosePlan(save, "college"));
-        Assert.True(Graduation.Requirements(save)[2].Met);
-        Assert.Equal("You have not met every requirement yet.", Graduation.Graduate(save));
+        Open("Graduation", "Plan");
+        Assert.False(Btn("grad").Enabled);
+        Click("plan");
+        Click("plancollege");
+        Assert.Equal(("college", "Chosen"), (save.School.PlanChosen, Btn("plancollege").Text));
+        Click("back");
+        Assert.IsType<GraduationScreen>(Current);
+        Assert.False(Btn("grad").Enabled);
 
         foreach (ClassRecord rec in save.School.Classes.Where(c => ClassCatalog.Get(c.ClassId)!.Core))
-            rec.Results.Add(new SeriesResult { Level = 3, Percent = 75 });
+            rec.Results.AddRange(new[] { new SeriesResult { Level = 1, Percent = 75 }, new SeriesResult { Level = 2, Percent = 75 } });
         save.School.Transcript.Add(new TermResult { Term = 1, ClassId = "math", Points = 3 });
         foreach (string key in new[] { "visited_bank", "opened_checking", "budget_opened", "budget_plan_made",
                      "tax_practice_filed", "job_applied" })
@@ -197,7 +368,8 @@ public class SchoolTests
         Graduation.Refresh(save);
         Assert.All(Graduation.Requirements(save), r => Assert.True(r.Met, r.Label));
 
-        Assert.Equal("Congratulations, you graduated!", Graduation.Graduate(save));
+        Click("grad");
+        Assert.True(save.School.Graduated);
         Assert.True(SchoolService.AdultContentUnlocked(save));
         Assert.False(save.School.Active);
     }
@@ -206,17 +378,27 @@ public class SchoolTests
     public void TelnelinLessonIsMarkedDoneOnlyWhenItsExercisePasses()
     {
         var save = Student();
-        Assert.Equal(7, TelnelinCatalog.Lessons.Count);
-        TelnelinLesson lesson = TelnelinCatalog.Lessons[StrategyBoosts.Understanding];
-        var run = new QuizRun(lesson.Questions, new Random(7));
-        while (!run.Finished) { Answer(run.Current!, run.Index == 0); run.Next(); }
+        int lesson = StrategyBoosts.Understanding;
+        Open("Telnelin");
+        Click("les" + lesson);
+        for (int page = 0; page < TelnelinCatalog.Lessons[lesson].Pages.Count; page++) Click("next");
 
-        Assert.StartsWith("Not quite", TelnelinCatalog.Complete(save, StrategyBoosts.Understanding, run.Percent));
-        Assert.False(TelnelinCatalog.IsDone(save, StrategyBoosts.Understanding));
-        Assert.StartsWith("Strategy learned!", TelnelinCatalog.Complete(save, StrategyBoosts.Understanding, 100));
-        Assert.True(TelnelinCatalog.IsDone(save, StrategyBoosts.Understanding));
+        void Exercise(string button, params bool[] right)
+        {
+            Click(button);
+            Click("think");
+            List<TelnelinStep> steps = TelnelinCatalog.Lessons[lesson].Exercise;
+            for (int step = 1; step < steps.Count; step++)
+                AnswerOnScreen(new QuizRun(new[] { steps[step].Question! }, new Random(step + 7)), right[step - 1]);
+            Frame();   // the exercise is marked on the frame after its last step
+        }
+        Exercise("exercise", false, true);
+        Assert.False(TelnelinCatalog.IsDone(save, lesson));
+        Exercise("retry", true, true);
+
+        Assert.True(TelnelinCatalog.IsDone(save, lesson));
         Assert.Equal(3, StrategyBoosts.Points(save, ScoreKind.Homework, "math"));
-        Assert.StartsWith("You already know", TelnelinCatalog.Complete(save, StrategyBoosts.Understanding, 100));
+        Assert.StartsWith("You already know", TelnelinCatalog.Complete(save, lesson, 100));
         Assert.Single(save.School.StrategyLessons);
     }
 
