@@ -108,25 +108,8 @@ public sealed class DrivingTests : IDisposable
     {
         PointerInput.SetStateForTests(0, 0, false);
         _game.Run(() => { _game.Screens.Register(name, screen); _game.Screens.NavigateToNow(name); });
-        Frame();
+        _game.Frame();
         return (T)_game.Screens.Current;
-    }
-
-    void Frame() => _game.Run(() =>
-    {
-        var time = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(Dt));
-        _game.Screens.Update(time);
-        _game.Screens.Draw(time, _batch);
-    });
-
-    /// <summary>A press and a release, then a frame for the screen to lay out what the click changed.</summary>
-    void Click(Point p)
-    {
-        PointerInput.SetStateForTests(p.X, p.Y, true);
-        Frame();
-        PointerInput.SetStateForTests(p.X, p.Y, false);
-        Frame();
-        Frame();
     }
 
     int Lines(string text) => TextWrap.Lines(_font, text, Panel.Width - 60).Count;
@@ -134,14 +117,6 @@ public sealed class DrivingTests : IDisposable
     /// <summary>The DMV's content top, under its wrapped "Next:" line.</summary>
     int DmvTop(SaveModel save) =>
         Panel.Y + 84 + Lines("Next: " + DrivingService.NextStep(save)) * (_font.LineSpacing + 4) + 6;
-
-    /// <summary>Where a button sits that the screen places under wrapped text of its own (the written
-    /// test's notes, the road test's checklist): read from the buttons it keeps by id.</summary>
-    static Point ButtonAt(ImmediateScreen screen, string id)
-    {
-        var buttons = (IDictionary)typeof(ImmediateScreen).GetField("_buttons", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(screen)!;
-        return ((Button)buttons[id]!).Bounds.Center;
-    }
 
     /// <summary>Answers every question of the DMV's written test, each right or each wrong. Which
     /// option is right is the run's own (shuffled) secret, read from the screen.</summary>
@@ -155,9 +130,9 @@ public sealed class DrivingTests : IDisposable
         {
             int pick = right ? q.CorrectIndex : (q.CorrectIndex + 1) % q.Options.Count;
             int options = DmvTop(save) + _font.LineSpacing + 6 + Lines(q.Q.Prompt) * (_font.LineSpacing + 4) + 8;
-            Click(new Point(Panel.X + 30 + 100, options + pick * 54 + 23));
-            Click(check);
-            Click(check);
+            _game.Click(new Point(Panel.X + 30 + 100, options + pick * 54 + 23));
+            _game.Click(check);
+            _game.Click(check);
         }
     }
 
@@ -224,21 +199,21 @@ public sealed class DrivingTests : IDisposable
         for (int i = 0; i < lessons; i++)
         {
             int gridY = DmvTop(save) + 52 + _font.LineSpacing + 10;
-            Click(new Point(Panel.X + 30 + i / perColumn * (cardW + 12) + cardW / 2, gridY + i % perColumn * 68 + 31));
+            _game.Click(new Point(Panel.X + 30 + i / perColumn * (cardW + 12) + cardW / 2, gridY + i % perColumn * 68 + 31));
             foreach (var _ in DrivingContent.Lessons[i].Paragraphs)
-                Click(new Point(Panel.Right - 30 - 110, Panel.Bottom - 56 - 48 + 22));   // Next page, then Done reading
+                _game.Click(new Point(Panel.Right - 30 - 110, Panel.Bottom - 56 - 48 + 22));   // Next page, then Done reading
         }
         Assert.True(save.Driving.StudyDone);
 
-        Click(new Point(Panel.X + 30 + 2 * 196 + 94, DmvTop(save) + 20));   // the Written test tab
-        Click(ButtonAt(dmv, "startwritten"));
+        _game.Click(new Point(Panel.X + 30 + 2 * 196 + 94, DmvTop(save) + 20));   // the Written test tab
+        _game.Click(GameFixture.ButtonOf(dmv, "startwritten").Bounds.Center);
         AnswerTheWrittenTest(dmv, right: false);
         Assert.False(DrivingService.HasValidPermit(save));
         Assert.Contains("retake", DrivingService.WrittenBlocker(save));
 
         save.Days++;
-        Frame();
-        Click(ButtonAt(dmv, "startwritten"));
+        _game.Frame();
+        _game.Click(GameFixture.ButtonOf(dmv, "startwritten").Bounds.Center);
         AnswerTheWrittenTest(dmv, right: true);
         Assert.Equal(DrivingStage.Permit, DrivingService.Stage(save));
         Assert.Equal(100, save.Driving.LastWrittenPercent);
@@ -255,13 +230,13 @@ public sealed class DrivingTests : IDisposable
         _game.Run(() => _game.Screens.Register("Town2D", () => new Elsewhere()));
         var dmv = Open("Dmv", () => new DmvScreen());
         Assert.Contains("1 more", DrivingService.RoadTestBlocker(save));
-        Click(ButtonAt(dmv, "bookroad"));
+        _game.Click(GameFixture.ButtonOf(dmv, "bookroad").Bounds.Center);
         Assert.Same(dmv, _game.Screens.Current);
         Assert.Equal(0, save.Driving.RoadTestAttempts);
 
         save.Days = 3;
-        Frame();
-        Click(ButtonAt(dmv, "bookroad"));
+        _game.Frame();
+        _game.Click(GameFixture.ButtonOf(dmv, "bookroad").Bounds.Center);
         Assert.Equal(500 - 20, save.Wallet, 2);
         Assert.Equal(1, save.Driving.RoadTestAttempts);
         Assert.IsType<Elsewhere>(_game.Screens.Current);
@@ -279,9 +254,9 @@ public sealed class DrivingTests : IDisposable
         DriveAppScreen.InTown = true;
         Open("Town2D", () => new Elsewhere());
         _game.Run(() => { _game.Screens.Register("DriveApp", () => new DriveAppScreen()); _game.Screens.Push("DriveApp"); });
-        Frame();
+        _game.Frame();
         // Under the licence card (128 tall) and the car card (96), 10 and 14 apart.
-        Click(new Point(Panel.X + 30 + 180, Panel.Y + 84 + 128 + 10 + 96 + 14 + 26));   // Free drive in your car
+        _game.Click(new Point(Panel.X + 30 + 180, Panel.Y + 84 + 128 + 10 + 96 + 14 + 26));   // Free drive in your car
         Assert.Equal(new DriveRequest(DriveMode.Trip, 0, ""), Town2DScreen.StartDriveNow);
         Assert.IsType<Elsewhere>(_game.Screens.Current);
     }

@@ -24,12 +24,10 @@ namespace WelneLia.Tests;
 [Collection(GameFixture.Collection)]
 public class FinanceTests : IDisposable
 {
-    private static readonly GameTime Tick = new(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 30.0));
     private readonly GameFixture _game;
     private readonly bool _softKeyboard = PlatformBridge.UsesSoftKeyboard;
     private readonly BankingMode _bankingMode = BankingScreen.NextMode;
     private readonly PurchaseKind _purchaseKind = PurchaseScreen.NextKind;
-    private SpriteBatch _batch = null!;
 
     public FinanceTests(GameFixture game)
     {
@@ -37,7 +35,6 @@ public class FinanceTests : IDisposable
         PlatformBridge.UsesSoftKeyboard = true;
         _game.Run(() =>
         {
-            _batch = new SpriteBatch(_game.GraphicsDevice);
             _game.Screens.Register("Inbox", () => new NotificationInboxScreen());
             _game.Screens.Register("Banking", () => new BankingScreen());
             _game.Screens.Register("Budget", () => new BudgetScreen());
@@ -55,7 +52,6 @@ public class FinanceTests : IDisposable
         _game.Run(() =>
         {
             while (_game.Screens.Depth > 0) _game.Screens.Pop();
-            _batch.Dispose();
         });
         PointerInput.SetStateForTests(0, 0, false);
         PlatformBridge.UsesSoftKeyboard = _softKeyboard;
@@ -91,20 +87,7 @@ public class FinanceTests : IDisposable
 
     private void Frames(int count = 1)
     {
-        for (int i = 0; i < count; i++)
-            _game.Run(() =>
-            {
-                _game.Screens.Update(Tick);
-                _game.Screens.Draw(Tick, _batch);
-            });
-    }
-
-    private void Click(Point p)
-    {
-        PointerInput.SetStateForTests(p.X, p.Y, true);
-        Frames();
-        PointerInput.SetStateForTests(p.X, p.Y, false);
-        Frames(2);
+        for (int i = 0; i < count; i++) _game.Frame();
     }
 
     private T Field<T>(string name)
@@ -119,12 +102,12 @@ public class FinanceTests : IDisposable
     /// <summary>The button the current screen laid out under this id.</summary>
     private Button ButtonOf(string id) => Field<Dictionary<string, Button>>("_buttons")[id];
 
-    private void Press(string id) => Click(ButtonOf(id).Bounds.Center);
+    private void Press(string id) => _game.Click(ButtonOf(id).Bounds.Center);
 
     /// <summary>Clears the text box and types into it on the soft keyboard.</summary>
     private void Type(TextInput box, string text)
     {
-        Click(box.Bounds.Center);
+        _game.Click(box.Bounds.Center);
         _game.Run(() => { foreach (char c in new string('\b', box.Text.Length) + text) PlatformBridge.CharacterInput!(c); });
         Frames();
     }
@@ -350,9 +333,9 @@ public class FinanceTests : IDisposable
         Open("Inbox");
         Assert.Equal(save.Notifications.Count - 1, NotificationCenter.UnreadCount(save));
         var panel = Layout.Panel(1160, 640, 40, 40);
-        Click(new Point(panel.X + 60, panel.Y + 70 + 6 + 62 + 29));
+        _game.Click(new Point(panel.X + 60, panel.Y + 70 + 6 + 62 + 29));
         Assert.True(save.Notifications[^2].Read);
-        Click(new Point(panel.X + 24 + 100, panel.Bottom - 62 + 18));  // Mark all read
+        _game.Click(new Point(panel.X + 24 + 100, panel.Bottom - 62 + 18));  // Mark all read
         Assert.Equal(0, NotificationCenter.UnreadCount(save));
     }
 

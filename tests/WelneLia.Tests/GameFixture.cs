@@ -5,7 +5,10 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using System.Reflection;
 using WelneLia.Core;
+using WelneLia.Core.Input;
+using WelneLia.Core.Scenes;
 using WelneLia.Core.Screens;
+using WelneLia.Core.UI;
 using WelneLia.DesktopGL;
 using Xunit;
 
@@ -64,9 +67,35 @@ public sealed class GameFixture : IDisposable
         error?.Throw();
     }
 
+    static readonly GameTime Tick = new(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 30.0));
+    SpriteBatch? _batch;
+
+    /// <summary>One 1/30 s frame of the tests' own <see cref="Screens"/>: Update, then Draw.</summary>
+    public void Frame() => Run(() =>
+    {
+        Screens.Update(Tick);
+        Screens.Draw(Tick, _batch ??= new SpriteBatch(GraphicsDevice));
+    });
+
+    /// <summary>A press and a release at <paramref name="p"/>, then a frame for the screen to lay out
+    /// what the click changed.</summary>
+    public void Click(Point p)
+    {
+        PointerInput.SetStateForTests(p.X, p.Y, true);
+        Frame();
+        PointerInput.SetStateForTests(p.X, p.Y, false);
+        Frame();
+        Frame();
+    }
+
+    /// <summary>The button an ImmediateScreen laid out under this id: its buttons sit under text
+    /// the screen wraps itself, so tests read where they are rather than work it out.</summary>
+    public static Button ButtonOf(GameScreen screen, string id) => ((Dictionary<string, Button>)typeof(ImmediateScreen)
+        .GetField("_buttons", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(screen)!)[id];
+
     public void Dispose()
     {
-        Run(() => _game.Dispose());
+        Run(() => { _batch?.Dispose(); _game.Dispose(); });
         _work.CompleteAdding();
     }
 }

@@ -21,9 +21,7 @@ namespace WelneLia.Tests;
 [Collection(GameFixture.Collection)]
 public class HomeTests
 {
-    private static readonly GameTime Tick = new(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 30.0));
     private readonly GameFixture _game;
-    private SpriteBatch? _batch;
 
     public HomeTests(GameFixture game) => _game = game;
 
@@ -47,7 +45,6 @@ public class HomeTests
         PointerInput.SetStateForTests(0, 0, false);
         _game.Run(() =>
         {
-            _batch ??= new SpriteBatch(_game.GraphicsDevice);
             foreach (var name in new[] { "TownView", "Kitchen", "CharactorRoom" })
                 _game.Screens.Register(name, () => new Elsewhere(name));
             _game.Screens.Register("PlayerHome", () => new PlayerHomeScreen());
@@ -59,20 +56,7 @@ public class HomeTests
 
     private void Frames(int count = 1)
     {
-        for (int i = 0; i < count; i++)
-            _game.Run(() =>
-            {
-                _game.Screens.Update(Tick);
-                _game.Screens.Draw(Tick, _batch!);
-            });
-    }
-
-    private void Click(Point p)
-    {
-        PointerInput.SetStateForTests(p.X, p.Y, true);
-        Frames();
-        PointerInput.SetStateForTests(p.X, p.Y, false);
-        Frames(2);
+        for (int i = 0; i < count; i++) _game.Frame();
     }
 
     private static T Field<T>(object screen, string name) =>
@@ -99,8 +83,8 @@ public class HomeTests
     /// <summary>Zoom out to the whole house with the Zoom - button.</summary>
     private void ZoomOut(PlayerHomeScreen home)
     {
-        Click(ButtonOf(home, "_zoomOutButton").Bounds.Center);
-        Click(ButtonOf(home, "_zoomOutButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_zoomOutButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_zoomOutButton").Bounds.Center);
         Frames(40);
     }
 
@@ -123,7 +107,7 @@ public class HomeTests
         var home = Open();
         ZoomOut(home);
         // From the bedroom to the living room: the only way is the door at (4, 5).
-        Click(ScreenOf(home, 4, 7));
+        _game.Click(ScreenOf(home, 4, 7));
         var passed = new HashSet<Point>();
         FramesUntil(() =>
         {
@@ -138,10 +122,10 @@ public class HomeTests
     private PlayerHomeScreen ChooseTrashCan(Action<SaveModel>? setUp = null)
     {
         var home = Open(setUp);
-        Click(ButtonOf(home, "_buildModeButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_buildModeButton").Bounds.Center);
         Assert.True(Field<bool>(home, "_buildModeOpen"));
-        Click(ButtonOf(home, "_tabFurnitureButton").Bounds.Center);
-        Click(new Point(20 + 44, 650));
+        _game.Click(ButtonOf(home, "_tabFurnitureButton").Bounds.Center);
+        _game.Click(new Point(20 + 44, 650));
         Assert.Equal("TrashCan", Field<string>(home, "_selectedObject"));
         return home;
     }
@@ -152,14 +136,14 @@ public class HomeTests
         var home = ChooseTrashCan();
         var save = GameState.Instance.Save;
         int house = save.PlacedFurniture.Count;
-        Click(ScreenOf(home, 3, 2));
-        Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
+        _game.Click(ScreenOf(home, 3, 2));
+        _game.Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
         var can = save.PlacedFurniture[^1];
         Assert.Equal(("TrashCan", 3, 2, 0), (can.Kind, can.Col, can.Row, can.RotationTurns));
         Assert.Equal(500 - 25, save.Wallet);
 
         // Tap it to select it, drag it one cell over, turn it.
-        Click(ScreenOf(home, 3, 2));
+        _game.Click(ScreenOf(home, 3, 2));
         Assert.Same(can, Field<PlacedItem>(home, "_selectedPlaced"));
         var from = ScreenOf(home, 3, 2);
         var to = ScreenOf(home, 3, 3);
@@ -170,21 +154,21 @@ public class HomeTests
         PointerInput.SetStateForTests(to.X, to.Y, false);
         Frames(2);
         Assert.Equal((3, 3), (can.Col, can.Row));
-        Click(ButtonOf(home, "_floatRotateButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_floatRotateButton").Bounds.Center);
         Assert.Equal(1, can.RotationTurns);
 
         // Sell it for its refund, then undo the sale, the turn and the move, and redo the move.
-        Click(ButtonOf(home, "_floatSellButton").Bounds.Center);
-        Click(ButtonOf(home, "_confirmDeleteButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_floatSellButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_confirmDeleteButton").Bounds.Center);
         Assert.DoesNotContain(can, save.PlacedFurniture);
         Assert.Equal(475 + BuildCatalog.SellRefund(25), save.Wallet);
-        for (int i = 0; i < 3; i++) Click(ButtonOf(home, "_undoButton").Bounds.Center);
+        for (int i = 0; i < 3; i++) _game.Click(ButtonOf(home, "_undoButton").Bounds.Center);
         Assert.Equal((3, 2, 0), (can.Col, can.Row, can.RotationTurns));
         Assert.Equal(475, save.Wallet);
-        Click(ButtonOf(home, "_redoButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_redoButton").Bounds.Center);
         Assert.Equal((3, 3, 0), (can.Col, can.Row, can.RotationTurns));
-        Click(ButtonOf(home, "_undoButton").Bounds.Center);
-        Click(ButtonOf(home, "_undoButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_undoButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_undoButton").Bounds.Center);
         Assert.Equal(house, save.PlacedFurniture.Count);
         Assert.Equal(500, save.Wallet);
     }
@@ -195,8 +179,8 @@ public class HomeTests
         var home = ChooseTrashCan(save => save.Wallet = 10);
         var save = GameState.Instance.Save;
         int house = save.PlacedFurniture.Count;
-        Click(ScreenOf(home, 3, 2));
-        Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
+        _game.Click(ScreenOf(home, 3, 2));
+        _game.Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
         Assert.Equal(house, save.PlacedFurniture.Count);
         Assert.Equal(10, save.Wallet);
         Assert.Equal("Insufficient funds!", Field<string>(home, "_insufficientFundsMessage"));
@@ -210,7 +194,7 @@ public class HomeTests
         var save = GameState.Instance.Save;
         int house = save.PlacedFurniture.Count;
         // Tapping the bed would select it, so the ghost is put down free and dragged onto the bed.
-        Click(ScreenOf(home, 3, 2));
+        _game.Click(ScreenOf(home, 3, 2));
         var from = ScreenOf(home, 3, 2);
         var to = ScreenOf(home, 0, 1);
         PointerInput.SetStateForTests(from.X, from.Y, true);
@@ -221,7 +205,7 @@ public class HomeTests
         Frames(2);
         Assert.Equal(new Point(0, 1), Field<Point?>(home, "_pendingPlacementCell"));
         Assert.Equal("Space taken by the Single Bed.", Field<string>(home, "_ghostReason"));
-        Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
         Assert.Equal(house, save.PlacedFurniture.Count);
         Assert.Equal(500, save.Wallet);
         Assert.Equal("Space taken by the Single Bed.", Field<string>(home, "_insufficientFundsMessage"));
@@ -233,31 +217,31 @@ public class HomeTests
         var home = Open();
         var save = GameState.Instance.Save;
         int house = save.PlacedFurniture.Count;
-        Click(ButtonOf(home, "_buildModeButton").Bounds.Center);
-        Click(ButtonOf(home, "_tabWallsButton").Bounds.Center);
-        Click(new Point(20 + 44, 650));
+        _game.Click(ButtonOf(home, "_buildModeButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_tabWallsButton").Bounds.Center);
+        _game.Click(new Point(20 + 44, 650));
         Assert.Equal("wallpainted", Field<string>(home, "_selectedObject"));
-        Click(ScreenOf(home, 2, 2));
-        Click(ScreenOf(home, 3, 2));
-        Click(ButtonOf(home, "_drawModeButton").Bounds.Center);
-        Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
+        _game.Click(ScreenOf(home, 2, 2));
+        _game.Click(ScreenOf(home, 3, 2));
+        _game.Click(ButtonOf(home, "_drawModeButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
         // Room mode outlines cells (2..3, 2): four walls along the rows and two across.
         Assert.Equal(house + 6, save.PlacedFurniture.Count);
         Assert.Equal(500 - 6 * 40, save.Wallet);
 
-        Click(ButtonOf(home, "_tabFloorsButton").Bounds.Center);
-        Click(new Point(20 + 44, 650));
+        _game.Click(ButtonOf(home, "_tabFloorsButton").Bounds.Center);
+        _game.Click(new Point(20 + 44, 650));
         Assert.Equal("carpet_floor", Field<string>(home, "_selectedObject"));
-        Click(ScreenOf(home, 1, 3));
-        Click(ScreenOf(home, 2, 3));
-        Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
+        _game.Click(ScreenOf(home, 1, 3));
+        _game.Click(ScreenOf(home, 2, 3));
+        _game.Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
         Assert.Equal(house + 8, save.PlacedFurniture.Count);
         Assert.Equal(500 - 6 * 40 - 2 * 38, save.Wallet);
 
         // The top-down view draws too; closing build mode keeps what was bought.
-        Click(ButtonOf(home, "_viewButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_viewButton").Bounds.Center);
         Frames(20);
-        Click(ButtonOf(home, "_closeBuildButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_closeBuildButton").Bounds.Center);
         Assert.False(Field<bool>(home, "_buildModeOpen"));
         Assert.Equal(house + 8, save.PlacedFurniture.Count);
     }
@@ -267,7 +251,7 @@ public class HomeTests
     {
         var home = Open(needs);
         ZoomOut(home);
-        Click(ScreenOf(home, col, row, height));
+        _game.Click(ScreenOf(home, col, row, height));
         FramesUntil(() => done(GameState.Instance.Save), 900);
         return home;
     }
@@ -302,14 +286,14 @@ public class HomeTests
     public void TheTownButtonAndTheLotsEdgeLeaveForTown()
     {
         var home = Open();
-        Click(ButtonOf(home, "_townButton").Bounds.Center);
+        _game.Click(ButtonOf(home, "_townButton").Bounds.Center);
         Assert.Equal("TownView", Assert.IsType<Elsewhere>(_game.Screens.Current).Name);
 
         home = Open();
         Field<WelneLia.Core.Movement.ClickToMoveActor>(home, "_player").Position = new Vector2(16, 2);
         home.GetType().GetField("_cameraCenter", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(home, new Vector2(16, 2));
         Frames();
-        Click(ScreenOf(home, 17, 2));
+        _game.Click(ScreenOf(home, 17, 2));
         FramesUntil(() => _game.Screens.Current is not PlayerHomeScreen);
         Assert.Equal("TownView", Assert.IsType<Elsewhere>(_game.Screens.Current).Name);
     }

@@ -25,13 +25,11 @@ namespace WelneLia.Tests;
 [Collection(GameFixture.Collection)]
 public class SchoolTests : IDisposable
 {
-    private static readonly GameTime Tick = new(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 30.0));
     private static readonly string[] SchoolScreens =
         { "Enrol", "SchoolHub", "SchoolDay", "ClassSession", "Homework", "ReportCard", "Plan", "Graduation", "Telnelin", "Budget" };
 
     private readonly GameFixture _game;
     private readonly List<string> _opened = new();
-    private SpriteBatch? _batch;
 
     public SchoolTests(GameFixture game) => _game = game;
 
@@ -94,19 +92,13 @@ public class SchoolTests : IDisposable
         PointerInput.SetStateForTests(0, 0, false);
         _game.Run(() =>
         {
-            _batch ??= new SpriteBatch(_game.GraphicsDevice);
             foreach (string name in SchoolScreens)
                 _game.Screens.Register(name, real.Contains(name) || name == screen ? host[name] : () => new Elsewhere(name, _opened));
             _game.Screens.NavigateToNow(screen);
         });
-        Frame();
+        _game.Frame();
     }
 
-    private void Frame() => _game.Run(() =>
-    {
-        _game.Screens.Update(Tick);
-        _game.Screens.Draw(Tick, _batch!);
-    });
 
     private GameScreen Current => _game.Screens.Current;
 
@@ -123,12 +115,7 @@ public class SchoolTests : IDisposable
     /// <summary>A press and a release on the button, then a frame to lay out what it led to.</summary>
     private void Click(string id)
     {
-        Point p = Btn(id).Bounds.Center;
-        PointerInput.SetStateForTests(p.X, p.Y, true);
-        Frame();
-        PointerInput.SetStateForTests(p.X, p.Y, false);
-        Frame();
-        Frame();
+        _game.Click(Btn(id).Bounds.Center);
     }
 
     /// <summary>Answers the quiz screen's question through its buttons, right or wrong, as the twin
@@ -196,14 +183,14 @@ public class SchoolTests : IDisposable
         for (int i = 0; i < 2; i++)   // back from each class, the day sends on to the next
         {
             _game.Run(() => _game.Screens.Pop());
-            Frame();
+            _game.Frame();
         }
         Assert.Equal(new[] { "ClassSession0", "ClassSession2" }, _opened);
         Assert.Equal(new[] { "math", "", "pe" }, SchoolService.Today(save).Select(p => p.ClassId));
         Assert.True(SchoolService.Log(save, 1).Present);
 
         GameState.Instance.Clock.AdvanceGameMinutes(2 * 60);
-        Frame();
+        _game.Frame();
         double wallet = save.Wallet;
         Click("lunchpacked");
         Assert.True(SchoolService.Log(save, 1).Lunch);
@@ -390,7 +377,7 @@ public class SchoolTests : IDisposable
             List<TelnelinStep> steps = TelnelinCatalog.Lessons[lesson].Exercise;
             for (int step = 1; step < steps.Count; step++)
                 AnswerOnScreen(new QuizRun(new[] { steps[step].Question! }, new Random(step + 7)), right[step - 1]);
-            Frame();   // the exercise is marked on the frame after its last step
+            _game.Frame();   // the exercise is marked on the frame after its last step
         }
         Exercise("exercise", false, true);
         Assert.False(TelnelinCatalog.IsDone(save, lesson));
