@@ -1,18 +1,17 @@
-using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
+using Microsoft.AspNetCore.Builder;
 
 namespace WelneLia.Tests;
 
 /// <summary>
-/// The account stand-in server (stubs/TelnelinServer) started for the tests on a free loopback
-/// port, with its test-only account endpoint on; the game finds it through TELNELIN_API.
+/// The account stand-in (stubs/TelnelinServer) hosted in the test process on a free loopback port;
+/// the game finds it through TELNELIN_API. A test sets an account's fields in its store directly.
 /// </summary>
 public sealed class AccountServer : IDisposable
 {
-    readonly Process _process;
+    readonly Db _db = new();
+    readonly WebApplication _app;
     public string Url { get; }
 
     public AccountServer()
@@ -23,48 +22,21 @@ public sealed class AccountServer : IDisposable
         listener.Stop();
         Url = $"http://127.0.0.1:{port}";
 
-        string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile())!, "..", ".."));
-        var start = new ProcessStartInfo("dotnet", $"run --project \"{Path.Combine(root, "stubs", "TelnelinServer")}\" -- --urls {Url}")
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        start.Environment["TELNELIN_STUB_TEST"] = "1";
-        _process = Process.Start(start)!;
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-
-        using var http = new HttpClient();
-        var until = DateTime.UtcNow.AddMinutes(3);
-        while (true)
-        {
-            try
-            {
-                http.GetAsync(Url + "/rest/v1/profiles").GetAwaiter().GetResult();
-                break;
-            }
-            catch (HttpRequestException) when (DateTime.UtcNow < until && !_process.HasExited)
-            {
-                Thread.Sleep(250);
-            }
-        }
+        _app = AccountApp.Build(["--urls", Url], _db);
+        _app.StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("TELNELIN_API", Url);
     }
 
-    static string SourceFile([CallerFilePath] string path = "") => path;
-
-    /// <summary>Sets an account's tier, XP or subscription through the test-only endpoint.</summary>
-    public void SetAccount(string email, object fields)
+    /// <summary>Sets an account's tier, XP or subscription in the stand-in's store.</summary>
+    public void SetAccount(string email, Action<Account> set)
     {
-        using var http = new HttpClient();
-        http.PostAsJsonAsync($"{Url}/test/accounts/{email}", fields).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+        lock (_db) set(_db.Accounts[email]);
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("TELNELIN_API", null);
-        try { _process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-        _process.Dispose();
+        _app.StopAsync().GetAwaiter().GetResult();
+        _app.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
 }

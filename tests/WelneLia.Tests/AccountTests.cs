@@ -147,7 +147,7 @@ public class AccountTests : IClassFixture<AccountServer>, IDisposable
         Assert.False(Session.IsSignedIn);
 
         // With a subscription the sign-in goes on to play.
-        _server.SetAccount(email, new { xp = 100, sub_status = "active" });
+        _server.SetAccount(email, a => { a.Xp = 100; a.SubStatus = "active"; });
         SignIn(email, "secret-pass");
         Assert.Equal("GameStart", Assert.IsType<Place>(Current).Name);
         Assert.Equal(Session.UserId, GameState.Instance.Save.UserId);
@@ -219,7 +219,7 @@ public class AccountTests : IClassFixture<AccountServer>, IDisposable
     public async Task PlayTimeSpendsXpUntilItRunsOut()
     {
         string email = await NewAccount();
-        _server.SetAccount(email, new { xp = 12, sub_status = "active" });
+        _server.SetAccount(email, a => { a.Xp = 12; a.SubStatus = "active"; });
         var meter = new XpMeter();
         meter.Reset((await AccountService.LoadAccountAsync(claimMonthly: false))!);
         Assert.True(meter.IsPlayable);
@@ -239,7 +239,7 @@ public class AccountTests : IClassFixture<AccountServer>, IDisposable
     public async Task AMeterThatCannotReachTheServerKeepsItsMinutesAndRetries()
     {
         string email = await NewAccount();
-        _server.SetAccount(email, new { xp = 40, sub_status = "active" });
+        _server.SetAccount(email, a => { a.Xp = 40; a.SubStatus = "active"; });
         var now = DateTime.UtcNow;
         var spends = new List<(Guid Session, Task<SpendResult> Result)>();
         var meter = new XpMeter((minutes, session, known) =>
