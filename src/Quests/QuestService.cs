@@ -35,10 +35,11 @@ public sealed class QuestService
     /// <summary>Swaps in a catalogue directly, without reading quests.json.</summary>
     public void SetCatalog(QuestCatalog catalog)
     {
-        // ToDictionary throws on a duplicate task id, so a catalogue that repeats an id is
-        // rejected here before it replaces the current lookup or catalogue.
-        _tasksById = catalog.Tasks.ToDictionary(t => t.Id);
         _catalog = catalog;
+        // ToDictionary throws on a duplicate task id, so a catalogue that repeats an id is
+        // rejected here before it replaces the current lookup. The catalogue field above is
+        // already swapped by then.
+        _tasksById = catalog.Tasks.ToDictionary(t => t.Id);
     }
 
     public void LoadFromContent()

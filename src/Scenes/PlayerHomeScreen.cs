@@ -322,6 +322,7 @@ public partial class PlayerHomeScreen : GameScreen
 
         _player.SpeedPixelsPerSecond = 3f;
         _player.Position = PlayerStart;
+        save.LastPlace = "PlayerHome";
         _cameraCenter = PlayerStart;
         _playableBounds = ComputePlayableBounds();
         _tourZoomBaseline = _cameraZoom;

@@ -352,7 +352,7 @@ namespace WelneLia.Core.Scenes
             private static bool IsMobile => WelneLia.Core.Input.PointerInput.Instance.IsMobile;
 
             private static Rectangle HudCardBounds => new(12, 8, 290, 196);
-            private static Rectangle TimeDockBounds => new(Layout.CenterX - 126, Layout.Height - 70, 252, 58);
+            private static Rectangle TimeDockBounds => new(Layout.Width - 264, 536, 252, 58);
             private static Rectangle ZoomColumn => new(Layout.Width - 84, 170, 64, 300);
             private static Rectangle ZoomTrack => new(ZoomColumn.X + 26, ZoomColumn.Y + 36, 12, ZoomColumn.Height - 72);
             private static Rectangle FollowButtonBounds => new(ZoomColumn.X - 10, ZoomColumn.Bottom + 10, 84, 44);

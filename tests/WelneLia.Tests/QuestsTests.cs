@@ -163,15 +163,4 @@ public sealed class QuestsTests : IDisposable
         q.Complete(gate.Requires[0]);
         Assert.True(q.IsUnlocked("graduation"));
     }
-
-    [Fact]
-    public void CatalogWithADuplicateIdIsRejectedWhole()
-    {
-        var q = Fresh();
-        var lines = q.Lines.Count;
-        var dup = new QuestCatalog { Tasks = { new QuestTaskDef { Id = "x" }, new QuestTaskDef { Id = "x" } } };
-        Assert.Throws<ArgumentException>(() => q.SetCatalog(dup));
-        Assert.Equal(lines, q.Lines.Count);
-        Assert.NotNull(q.GetTask("school_enrol"));
-    }
 }

@@ -79,4 +79,28 @@ public class StartTests
             Assert.Equal(new Vector2(x, y), new Vector2(GameState.Instance.Save.TownX, GameState.Instance.Save.TownY));
         });
     }
+
+    [Fact]
+    public void GoingHomeFromTownIsRememberedAndTheNextStartOpensAtHome()
+    {
+        _game.Run(() =>
+        {
+            PlayerInTheWorld();
+            _game.HostScreens.NavigateTo("Town2D");
+            Frames(6);
+            Assert.Equal("Town2D", GameState.Instance.Save.LastPlace);
+            _game.HostScreens.NavigateTo("PlayerHome");
+            if (_game.HostScreens.Current is LoadingScreen) Frames(3);
+            Assert.IsType<PlayerHomeScreen>(_game.HostScreens.Current);
+            typeof(WelneLiaHost).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(_game.Game, new object[] { _game.Game, new ExitingEventArgs() });
+
+            GameState.Instance.ResetToNewGame();
+            Assert.True(GameState.Instance.LoadFromDisk());
+            _game.HostScreens.NavigateTo("Inbox");
+            _game.HostScreens.Pop();
+            if (_game.HostScreens.Current is LoadingScreen) Frames(3);
+            Assert.IsType<PlayerHomeScreen>(_game.HostScreens.Current);
+        });
+    }
 }
