@@ -21,6 +21,10 @@ public class StartTests
         for (int i = 0; i < count; i++) _game.Game.RunOneFrame();
     }
 
+    /// <summary>The window closing: the host's exit hook, which saves.</summary>
+    void CloseTheGame() => typeof(WelneLiaHost).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance)!
+        .Invoke(_game.Game, new object[] { _game.Game, new ExitingEventArgs() });
+
     /// <summary>A signed-out player past the gate: a save in the world, nothing on the XP meter to stop play.</summary>
     static void PlayerInTheWorld()
     {
@@ -63,8 +67,7 @@ public class StartTests
             save.LastPlace = "Town2D";
             Assert.NotEqual("", save.TownArea);
 
-            typeof(WelneLiaHost).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(_game.Game, new object[] { _game.Game, new ExitingEventArgs() });
+            CloseTheGame();
             (string area, float x, float y) = (save.TownArea, save.TownX, save.TownY);
 
             // A new start: the save comes back from disk and, with nothing left on the stack, the town reopens there.
@@ -92,8 +95,7 @@ public class StartTests
             _game.HostScreens.NavigateTo("PlayerHome");
             if (_game.HostScreens.Current is LoadingScreen) Frames(3);
             Assert.IsType<PlayerHomeScreen>(_game.HostScreens.Current);
-            typeof(WelneLiaHost).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(_game.Game, new object[] { _game.Game, new ExitingEventArgs() });
+            CloseTheGame();
 
             GameState.Instance.ResetToNewGame();
             Assert.True(GameState.Instance.LoadFromDisk());
