@@ -323,6 +323,7 @@ public partial class PlayerHomeScreen : GameScreen
         _player.SpeedPixelsPerSecond = 3f;
         _player.Position = PlayerStart;
         save.LastPlace = "PlayerHome";
+        EnsureHomeworkWeekInitialized();
         _cameraCenter = PlayerStart;
         _playableBounds = ComputePlayableBounds();
         _tourZoomBaseline = _cameraZoom;

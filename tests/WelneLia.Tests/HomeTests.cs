@@ -283,6 +283,27 @@ public class HomeTests
     }
 
     [Fact]
+    public void WeekdayHomeworkDoneInTheFirstWeekComesBackTheNextWeek()
+    {
+        // Monday (day 1) at 18:30 of a new game: the quiz is three answers, each shown for two seconds.
+        var home = Open(s => s.GameTimeSeconds = (1 * 24 + 18.5) * 3600);
+        _game.Click(ButtonOf(home, "_homeworkButton").Bounds.Center);
+        for (int question = 0; question < 3; question++)
+        {
+            _game.Click(ButtonOf(home, "_quizBtnA").Bounds.Center);
+            Frames(61);
+        }
+        var save = GameState.Instance.Save;
+        Assert.True(save.MondayDone);
+        Assert.False(Field<bool>(home, "_homeworkButtonVisible"));
+
+        save.GameTimeSeconds = (8 * 24 + 18.5) * 3600;
+        Frames();
+        Assert.False(save.MondayDone);
+        Assert.True(Field<bool>(home, "_homeworkButtonVisible"));
+    }
+
+    [Fact]
     public void TheTownButtonAndTheLotsEdgeLeaveForTown()
     {
         var home = Open();
