@@ -150,6 +150,12 @@ namespace WelneLia.Core.Health
         public static void NewDay(SaveModel save, int day)
         {
             var h = save.Health;
+            if (!h.GymMember)
+            {
+                // A gym bill kept active after cancelling stops once what was owed is paid.
+                var gymBill = save.Finance.Bills.FirstOrDefault(b => b.Id == "bill_gym");
+                if (gymBill != null && gymBill.Active && gymBill.Owed <= 0) gymBill.Active = false;
+            }
             if (h.InjuryDaysLeft > 0)
             {
                 h.InjuryDaysLeft--;

@@ -302,6 +302,21 @@ public sealed class HealthTests : IDisposable
     }
 
     [Fact]
+    public void ACancelledGymBillStopsOnceWhatWasOwedIsPaid()
+    {
+        var save = NewGame();
+        HealthService.CatchUp(save);
+        ExerciseService.JoinGym(save);
+        var bill = save.Finance.Bills.Single(b => b.Id == "bill_gym");
+        bill.Owed = bill.Amount;   // the month's membership has fallen due
+        ExerciseService.CancelGym(save);
+        BillService.Pay(save, bill, PayMethod.Cash);
+        save.GameTimeSeconds += 86400;
+        HealthService.CatchUp(save);
+        Assert.False(bill.Active);
+    }
+
+    [Fact]
     public void StaleFoodIsThrownAway()
     {
         var save = NewGame();
