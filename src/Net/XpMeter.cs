@@ -156,8 +156,8 @@ public sealed class XpMeter
         if (_inFlight == null || !_inFlight.IsCompleted)
             return;
         var task = _inFlight;
-        // A faulted task is treated as Error, which schedules a retry of the same batch.
-        var outcome = task.IsFaulted ? new SpendResult(SpendOutcome.Error, ServerBalance) : task.Result;
+        // A faulted or cancelled task is treated as Error, which schedules a retry of the same batch.
+        var outcome = !task.IsCompletedSuccessfully ? new SpendResult(SpendOutcome.Error, ServerBalance) : task.Result;
         _inFlight = null;
         _epoch++;
 
@@ -175,6 +175,8 @@ public sealed class XpMeter
             case SpendOutcome.InsufficientXp:
                 // The owed minutes are kept, so they are charged if the balance is refilled.
                 ServerBalance = 0;
+                _retryPending = true;
+                _nextAttemptUtc = _now() + RetryDelay;
                 break;
             case SpendOutcome.SubscriptionRequired:
                 _subscriptionRejected = true;
@@ -214,7 +216,7 @@ public sealed class XpMeter
             return;
         var task = _sync;
         _sync = null;
-        var ent = task.IsFaulted ? null : task.Result;
+        var ent = !task.IsCompletedSuccessfully ? null : task.Result;
 
         if (ent == null)
         {

@@ -271,6 +271,35 @@ public class AccountTests : IClassFixture<AccountServer>, IDisposable
     }
 
     [Fact]
+    public async Task AMeterRefusedForWantOfXpWaitsBeforeItAsksAgain()
+    {
+        string email = await NewAccount();
+        _server.SetAccount(email, a => { a.Xp = 4; a.SubStatus = "active"; });
+        var now = DateTime.UtcNow;
+        var spends = new List<Task<SpendResult>>();
+        var meter = new XpMeter((minutes, session, known) =>
+        {
+            var spend = AccountService.SpendMinutesAsync(minutes, session, known);
+            spends.Add(spend);
+            return spend;
+        }, null, () => now);
+        meter.Reset((await AccountService.LoadAccountAsync(claimMonthly: false))!);
+
+        // Two minutes cost 8 XP, more than the 4 there: the server refuses, and no spend is sent
+        // again before the retry is due.
+        meter.Tick(120);
+        Assert.Equal(SpendOutcome.InsufficientXp, (await spends[0]).Outcome);
+        for (int i = 0; i < 3; i++) { meter.Tick(0); await Task.Delay(20); }
+        Assert.Single(spends);
+
+        // Once the balance is refilled, the owed minutes go through when the retry is due.
+        _server.SetAccount(email, a => a.Xp = 100);
+        now = now.AddSeconds(16);
+        await RunUntil(meter, () => meter.ServerBalance == 92);
+        Assert.True(meter.IsPlayable);
+    }
+
+    [Fact]
     public async Task ACloudSaveIsUploadedAndRestoredAndANewerLocalSaveWins()
     {
         await NewAccount();
