@@ -47,6 +47,7 @@ public class AnimationClip
         // A single-frame clip skips the division, so its SecondsPerFrame may be zero; e.g. 2.35 s
         // at 0.1 s over 10 frames gives 23.5 % 10 = 3.5.
         float frameTime = FrameCount == 1 ? 0f : (timeSeconds / SecondsPerFrame) % FrameCount;
+        if (frameTime < 0f) frameTime += FrameCount;
         int i0 = (int)frameTime;
         float t = frameTime - i0;
 
