@@ -347,6 +347,7 @@ public class CharacterStudioScreen : GameScreen
                 const int columnsFace = 4;
                 var faceKeys = CharacterCatalog.FaceShapesByBodyType[_draft.BodyType].Keys;
                 _activeSwatchGrid = BuildGrid(contentBounds, faceKeys, _draft.FaceShape, columnsFace, cellSizeFace, cellSpacingFace);
+                _colorTarget = ColorTarget.SkinTone;
                 break;
             }
 
