@@ -170,10 +170,10 @@ namespace WelneLia.Core.Scenes
 
             if (_pending != null)
             {
-                // A faulted task is mapped to a generic message rather than reading Result, since
-                // Result on a faulted task rethrows the exception on the game thread.
+                // A faulted or cancelled task is mapped to a generic message rather than reading
+                // Result, since Result on such a task rethrows the exception on the game thread.
                 if (_pending.IsCompleted)
-                    ApplyFlowResult(_pending.IsFaulted
+                    ApplyFlowResult(_pending.IsFaulted || _pending.IsCanceled
                         ? new FlowResult(Next.Message, "Something went wrong. Please try again.")
                         : _pending.Result);
                 // Returning here, even on the frame the task completes, keeps input off for that
