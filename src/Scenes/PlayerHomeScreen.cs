@@ -643,7 +643,7 @@ public partial class PlayerHomeScreen : GameScreen
                 TimeControl.Set(TimeSpeed.Fast);
             }
             KeyboardState now = Keyboard.GetState();
-            if (now.IsKeyDown((Keys)FreeCameraEdgePanMarginPx) && _previousTimeKeys.IsKeyUp((Keys)FreeCameraEdgePanMarginPx) && !_quizActive)
+            if (now.IsKeyDown(Keys.Space) && _previousTimeKeys.IsKeyUp(Keys.Space) && !_quizActive)
             {
                 TimeControl.TogglePause();
             }
