@@ -100,10 +100,10 @@ public partial class Town2DScreen : GameScreen
         foreach (var ring in _waterShapes)
         {
             var polygon = ring.Select(p => ArtToScreenPoint(ProjectArt(p))).ToList();
-            // A ring is skipped only when every point is past the same axis band 50 pixels beyond
-            // the viewport.
-            if (polygon.All(p => p.X < -50f || p.X > viewport.Width + 50)
-                || polygon.All(p => p.Y < -50f || p.Y > viewport.Height + 50))
+            // A ring is skipped only when every point is past the same edge, 50 pixels beyond the
+            // viewport.
+            if (polygon.All(p => p.X < -50f) || polygon.All(p => p.X > viewport.Width + 50)
+                || polygon.All(p => p.Y < -50f) || polygon.All(p => p.Y > viewport.Height + 50))
             {
                 continue;
             }
