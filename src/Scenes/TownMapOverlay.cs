@@ -187,12 +187,13 @@ public sealed class TownMapOverlay
 
     private void ShowView(string key)
     {
-        _view = key;
+        // An area with no map of its own falls back to the whole-town view.
+        _view = _maps.ContainsKey(key) ? key : "town";
         _selected = null;
         // Return the old picture before renting the new one. If the file or decode throws,
         // _texture still refers to the returned texture.
         TexturePool.Return(_texture);
-        using (var stream = TownFiles.Open(_dir, _maps[key].File))
+        using (var stream = TownFiles.Open(_dir, _maps[_view].File))
         {
             var (width, height, pixels) = PngDecoder.Decode(stream);
             _texture = TexturePool.Rent(_device, width, height);
