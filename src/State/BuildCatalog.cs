@@ -151,7 +151,7 @@ public static class BuildCatalog
     /// Rounds half away from zero so refunds are always whole coins, e.g. 45 * 0.7 = 31.5 gives 32,
     /// and 25 * 0.7 = 17.5 gives 18.
     /// </summary>
-    public static int SellRefund(int price) => (int)Math.Round(price * SellRefundFraction, MidpointRounding.AwayFromZero);
+    public static int SellRefund(int price) => (int)Math.Round(price * (decimal)SellRefundFraction, MidpointRounding.AwayFromZero);
 
     /// <summary>
     /// Throws KeyNotFoundException for an unknown key, so callers should pass a key that came from
