@@ -122,6 +122,10 @@ public sealed class PhoneMenu
         bool overPhone = Covered.Contains(m.Position);
         if (!_pressStartedOnPhone)
         {
+            if (!overPhone)
+            {
+                IsOpen = false;
+            }
             return;
         }
 
