@@ -134,6 +134,21 @@ public class IsoCameraController
         Zoom = MathHelper.Clamp(value, _zoomLevels[0], _zoomLevels[^1]);
         _zoomFrom = Zoom;
         _zoomTo = Zoom;
+        _zoomIndex = NearestZoomIndex(Zoom);
+    }
+
+    private int NearestZoomIndex(float zoom)
+    {
+        var best = 0;
+        for (var i = 1; i < _zoomLevels.Length; i++)
+        {
+            if (MathF.Abs(_zoomLevels[i] - zoom) < MathF.Abs(_zoomLevels[best] - zoom))
+            {
+                best = i;
+            }
+        }
+
+        return best;
     }
 
     public void Follow(double elapsedSeconds, Vector2 target, float followSpeed)
@@ -231,7 +246,16 @@ public class IsoCameraController
             return;
         }
 
-        Center = ClampToRectangle(Center + (edgeDir * speed * (float)elapsedSeconds), bounds);
+        Center = ClampToRectangle(Center + (EdgeToWorld(edgeDir) * speed * (float)elapsedSeconds), bounds);
+    }
+
+    /// <summary>Turns a screen edge direction into ground axes at the current yaw, as the keyboard pan does.</summary>
+    private Vector2 EdgeToWorld(Vector2 edgeDir)
+    {
+        var yawRad = MathHelper.ToRadians(YawDegrees);
+        var forward = new Vector2(-MathF.Cos(yawRad), -MathF.Sin(yawRad));
+        var strafe = new Vector2(MathF.Sin(yawRad), -MathF.Cos(yawRad));
+        return (strafe * edgeDir.X) - (forward * edgeDir.Y);
     }
 
     private Vector2 EdgeDelta(Point mousePosition, int marginPx)
@@ -305,7 +329,7 @@ public class IsoCameraController
             return;
         }
 
-        Center = ClampToRectangle(Center + (edgeDir * FreeCameraEdgePanSpeed * (float)elapsedSeconds), bounds);
+        Center = ClampToRectangle(Center + (EdgeToWorld(edgeDir) * FreeCameraEdgePanSpeed * (float)elapsedSeconds), bounds);
         IsDetached = true;
     }
 
