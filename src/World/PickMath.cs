@@ -49,8 +49,15 @@ public static class PickMath
             }
         }
 
-        // The entry distance can be negative when the origin is inside the box or the box is
-        // behind the ray. The function still returns true in that case.
+        // A box that lies entirely behind the ray origin is a miss.
+        if (exitT < 0f)
+        {
+            t = 0f;
+            return false;
+        }
+
+        // The entry distance can be negative when the origin is inside the box. The function
+        // still returns true in that case.
         t = entryT;
         return true;
     }
