@@ -847,8 +847,15 @@ public partial class PlayerHomeScreen : GameScreen
         {
             return;
         }
-        _cameraCenter += pan * 6f * (float)elapsedSeconds;
+        _cameraCenter += EdgePanToGround(pan) * 6f * (float)elapsedSeconds;
         _cameraCenter = ClampToGrassArea(_cameraCenter);
+    }
+
+    /// <summary>Turns a screen edge direction into ground axes at the camera's yaw, as the keyboard pan does.</summary>
+    private Vector2 EdgePanToGround(Vector2 pan)
+    {
+        float yaw = MathHelper.ToRadians(_cameraYawDegrees);
+        return new Vector2(MathF.Sin(yaw), -MathF.Cos(yaw)) * pan.X + new Vector2(MathF.Cos(yaw), MathF.Sin(yaw)) * pan.Y;
     }
 
     private static Vector2 ClampToGrassArea(Vector2 center)
@@ -929,7 +936,7 @@ public partial class PlayerHomeScreen : GameScreen
         {
             return;
         }
-        _cameraCenter = ClampToGrassArea(_cameraCenter + pan * 6f * (float)elapsedSeconds);
+        _cameraCenter = ClampToGrassArea(_cameraCenter + EdgePanToGround(pan) * 6f * (float)elapsedSeconds);
         _cameraDetached = true;
     }
 
@@ -1008,6 +1015,7 @@ public partial class PlayerHomeScreen : GameScreen
         _cameraZoom = MathHelper.Clamp(_cameraZoom + notches * ScrollZoomPerNotch, ZoomLevels[0], ZoomLevels[^1]);
         _cameraZoomFrom = _cameraZoom;
         _cameraZoomTo = _cameraZoom;
+        _zoomIndex = Array.IndexOf(ZoomLevels, ZoomLevels.MinBy(z => MathF.Abs(z - _cameraZoom)));
     }
 
     private void UpdateTouchCameraControls()
@@ -1074,6 +1082,7 @@ public partial class PlayerHomeScreen : GameScreen
             // Matching From and To cancels any zoom button ease that is still running.
             _cameraZoomFrom = _cameraZoom;
             _cameraZoomTo = _cameraZoom;
+            _zoomIndex = Array.IndexOf(ZoomLevels, ZoomLevels.MinBy(z => MathF.Abs(z - _cameraZoom)));
 
             // Twist: rotate the view.
             float angleDelta = MathHelper.WrapAngle(angle - prevAngle);
