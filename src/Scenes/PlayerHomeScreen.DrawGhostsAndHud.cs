@@ -154,7 +154,7 @@ public partial class PlayerHomeScreen : GameScreen
         if (TimeControl.IsPaused)
         {
             Vector2 paused = _font.MeasureString("PAUSED");
-            Rectangle badge = new((int)(Layout.CenterX - paused.X / 2f) - 16, 12, (int)paused.X + FreeCameraEdgePanMarginPx, FreeCameraEdgePanMarginPx);
+            Rectangle badge = new((int)(Layout.CenterX - paused.X / 2f) - 16, 12, (int)paused.X + 32, 32);
             UiSkin.DrawSliced(spriteBatch, "btn_small", badge, Theme.SurfaceRaised);
             spriteBatch.DrawString(_font, "PAUSED", new Vector2(badge.X + 16, badge.Y + (badge.Height - paused.Y) / 2f), Theme.Danger);
         }
@@ -167,12 +167,12 @@ public partial class PlayerHomeScreen : GameScreen
         Rectangle card = HudCardBounds;
         UiSkin.DrawSliced(spriteBatch, "panel_soft", card, Theme.WithAlpha(Theme.Surface, 0.9f));
         string timeText = $"{clock.Weekday}  {clock.Hour:00}:{clock.Minute:00}";
-        spriteBatch.DrawString(_font, timeText, new Vector2(38, 20), Theme.Text);
-        DrawTimeOfDayIcon(spriteBatch, new Vector2(38 + _font.MeasureString(timeText).X + 20, 31), Theme.Surface);
+        spriteBatch.DrawString(_font, timeText, new Vector2(HudInset, 20), Theme.Text);
+        DrawTimeOfDayIcon(spriteBatch, new Vector2(HudInset + _font.MeasureString(timeText).X + 20, 31), Theme.Surface);
         string dayText = $"Day {save.Days}";
         // The day label is right-aligned to the card, but never closer than 44 px after the time
         // text, so a wide clock string pushes it right instead of overlapping.
-        float dayX = MathF.Max(38 + _font.MeasureString(timeText).X + 44, card.Right - HudInset + 10 - _font.MeasureString(dayText).X);
+        float dayX = MathF.Max(HudInset + _font.MeasureString(timeText).X + 44, card.Right - HudInset + 10 - _font.MeasureString(dayText).X);
         spriteBatch.DrawString(_font, dayText, new Vector2(dayX, 20), Theme.TextMuted);
 
         (Rectangle money, Rectangle xp, Rectangle grade) = HudChips();
@@ -194,7 +194,7 @@ public partial class PlayerHomeScreen : GameScreen
         {
             Color warnColor = warning.Level == NeedLevel.Empty ? Theme.Danger : Theme.Warning;
             DrawStatChip(spriteBatch, 12, warningY, warning.Text, warnColor);
-            warningY += FreeCameraEdgePanMarginPx;
+            warningY += 32;
         }
         if (XpMeter.Instance.NeedsConnection)
             DrawStatChip(spriteBatch, 12, warningY, "Reconnect to keep playing", Theme.Danger);
@@ -245,7 +245,7 @@ public partial class PlayerHomeScreen : GameScreen
         for (int i = 0; i < 3; i++)
         {
             int wdt = (int)_font.MeasureString(texts[i]).X + pad;
-            rects[i] = new Rectangle(wx, BuildCameraPanMarginPx, wdt, 28);
+            rects[i] = new Rectangle(wx, 48, wdt, 28);
             wx += wdt + 6;
         }
         return (rects[0], rects[1], rects[2]);
@@ -375,7 +375,7 @@ public partial class PlayerHomeScreen : GameScreen
  spriteBatch.Draw(pixel, wash, isSelected ? Theme.WithAlpha(Theme.Accent, 0.55f) : Theme.WithAlpha(Theme.SurfaceRaised, 0.55f));
  // Items the player cannot afford get a multiplied (darker) tile, a grey icon and a red price.
  // They are still shown and selectable.
- if (!UiSkin.DrawSliced(spriteBatch, "cell", tile, affordable ? tileBase : Theme.Multiply(tileBase, YardScale)))
+ if (!UiSkin.DrawSliced(spriteBatch, "cell", tile, affordable ? tileBase : Theme.Multiply(tileBase, 0.6f)))
  spriteBatch.Draw(pixel, tile, tileBase);
  if (isSelected)
  {

@@ -46,7 +46,7 @@ public partial class PlayerHomeScreen : GameScreen
 
     private List<Renderable> CollectRenderables()
     {
-        var item = _renderablesScratch; item.Clear(); _attachmentCells.Clear();
+        var renderables = _renderablesScratch; renderables.Clear(); _attachmentCells.Clear();
         // Cells hidden by attachments are keyed by column, row and axis, where odd turns mean the
         // other wall side. The ghost's slot is added first so that a placement preview hides the
         // wall too.
@@ -57,7 +57,7 @@ public partial class PlayerHomeScreen : GameScreen
         foreach (PlacedItem f in GameState.Instance.Save.PlacedFurniture) if (!ReferenceEquals(f,_carriedItem) && BuildCatalog.Get(f.Kind).Category==BuildCategory.WallAttachments) _attachmentCells.Add((f.Col,f.Row,f.RotationTurns%2==1));
         // A wall piece is left out when an attachment sits in the same cell on the same axis.
         // Floor-layer decor is drawn separately in DrawFloors3D.
-        foreach (DecorInstance d in ActiveFixedDecor) if (d.Layer != DecorLayer.Floor && !(d.Layer == DecorLayer.Wall && _attachmentCells.Contains((d.Col,d.Row,d.RotationTurns%2==1)))) item.Add(BuildRenderable(d));
+        foreach (DecorInstance d in ActiveFixedDecor) if (d.Layer != DecorLayer.Floor && !(d.Layer == DecorLayer.Wall && _attachmentCells.Contains((d.Col,d.Row,d.RotationTurns%2==1)))) renderables.Add(BuildRenderable(d));
         foreach (PlacedItem f in GameState.Instance.Save.PlacedFurniture)
         {
             if (ReferenceEquals(f, _carriedItem)) continue;
@@ -66,9 +66,9 @@ public partial class PlayerHomeScreen : GameScreen
             var category = BuildCatalog.Get(f.Kind).Category;
             if (category == BuildCategory.Floors) continue;
             if (category == BuildCategory.Walls && _attachmentCells.Contains((f.Col,f.Row,f.RotationTurns%2==1))) continue;
-            item.Add(BuildRenderable(f));
+            renderables.Add(BuildRenderable(f));
         }
-        return item;
+        return renderables;
     }
     private (int Col,int Row,bool Side)? GhostAttachmentSlot()
     {
@@ -192,11 +192,11 @@ public partial class PlayerHomeScreen : GameScreen
         float angle = IsDoorKey(key) ? _doorOpenAngleRadians.GetValueOrDefault(new Point(col, row)) : 0f;
         // The hinge sits 0.4 units left of centre, scaled by the model's X scale, so it stays on
         // the door edge when the door is resized.
-        float hingeX = -0.4f * (ModelCatalog.TryGet(key, out ModelCatalog.Entry init) ? init.EffectiveScale.X : 1f);
+        float hingeX = -0.4f * (ModelCatalog.TryGet(key, out ModelCatalog.Entry hingeEntry) ? hingeEntry.EffectiveScale.X : 1f);
         // A door swings about a hinge line at local x = hingeX, z = 0.5. The model is moved so the
         // hinge sits on the origin, rotated, then moved back before the tile rotation is applied.
         // A zero angle skips this and uses the plain rotation.
-        Matrix yard = angle == 0f
+        Matrix orientation = angle == 0f
             ? rot
             : Matrix.CreateTranslation(hingeX, 0f, 0.5f)
                 * Matrix.CreateRotationY(angle)
@@ -219,7 +219,7 @@ public partial class PlayerHomeScreen : GameScreen
                     // Each part is offset vertically before scaling, so YOffset is in model units.
                     Matrix constituent = Matrix.CreateTranslation(0, part.YOffset, 0)
                         * Matrix.CreateScale(entry.EffectiveScale)
-                        * yard
+                        * orientation
                         * Matrix.CreateTranslation(p);
                     DrawModel(partModel, constituent, tint, alpha, textureOverride, null);
                 }
@@ -227,7 +227,7 @@ public partial class PlayerHomeScreen : GameScreen
             }
             if (entry.ModelPath is { } singlePath && _decorModels.TryGetValue(singlePath, out Model? model))
             {
-                Matrix world = entry.BaseMatrix * yard * Matrix.CreateTranslation(p);
+                Matrix world = entry.BaseMatrix * orientation * Matrix.CreateTranslation(p);
                 DrawModel(
                     model,
                     world,
@@ -250,8 +250,8 @@ public partial class PlayerHomeScreen : GameScreen
         if (key != "Fridge_classic" || !_fridgeDoorOpenAngleRadians.TryGetValue(new Point(col, row), out float angle) || angle == 0f) return null;
         // Same hinge pattern as the doors, using a pivot at (0.45, -0.35) and a negated angle so
         // the door opens the other way.
-        Matrix yard = Matrix.CreateTranslation(0.45f, 0f, -0.35f) * Matrix.CreateRotationY(-angle) * Matrix.CreateTranslation(-0.45f, 0f, 0.35f) * baseRotation;
-        Matrix doorWorld = Matrix.CreateTranslation(0, entry.YOffset, 0) * Matrix.CreateScale(entry.EffectiveScale) * yard * Matrix.CreateTranslation(position);
+        Matrix orientation = Matrix.CreateTranslation(0.45f, 0f, -0.35f) * Matrix.CreateRotationY(-angle) * Matrix.CreateTranslation(-0.45f, 0f, 0.35f) * baseRotation;
+        Matrix doorWorld = Matrix.CreateTranslation(0, entry.YOffset, 0) * Matrix.CreateScale(entry.EffectiveScale) * orientation * Matrix.CreateTranslation(position);
         // Only the door-panel meshes get the swung transform; every other mesh keeps the closed
         // world.
         return mesh => mesh.Name is "object1" or "object3" ? doorWorld : closedWorld;
@@ -336,10 +336,10 @@ public partial class PlayerHomeScreen : GameScreen
             // be trusted; the view widens by half instead. With a 3.2 start, that gives 4.8, then
             // 7.2.
             bool croppedByFrame = bounds.Left<=0 || bounds.Top<=0 || bounds.Right>=CatalogIconSize || bounds.Bottom>=CatalogIconSize;
-            float cssDiameter = Math.Max(bounds.Width,bounds.Height)*scale;
+            float contentDiameter = Math.Max(bounds.Width,bounds.Height)*scale;
             // Dividing by 0.88 lets the content fill about 88% of the frame. Example: content 2.2
-            // units wide gives 2.2 / 0.88 = 2.5, kept within YardScale..8.
-            EnclosingDiameter = croppedByFrame ? EnclosingDiameter*1.5f : Math.Clamp(cssDiameter/0.88f,YardScale,8);
+            // units wide gives 2.2 / 0.88 = 2.5, kept within 0.6..8.
+            EnclosingDiameter = croppedByFrame ? EnclosingDiameter*1.5f : Math.Clamp(contentDiameter/0.88f,0.6f,8);
         }
         GraphicsDevice.SetRenderTargets(prior);
         _view = oldView;

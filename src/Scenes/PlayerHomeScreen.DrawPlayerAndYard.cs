@@ -87,7 +87,7 @@ public partial class PlayerHomeScreen : GameScreen
 	private Matrix BuildPlayerWorldMatrix()
 	{
 		// Turn the model to the character's facing.
-		Matrix upright = Matrix.CreateRotationY(MathHelper.ToRadians(GhostGrabRadiusPx - _characterFacingYawDegrees));
+		Matrix upright = Matrix.CreateRotationY(MathHelper.ToRadians(90f - _characterFacingYawDegrees));
 		// At a lie amount of 0 or less, the player is drawn upright at the bathing-adjusted
 		// position.
 		if (_sleepLieAmount <= 0f)
@@ -418,11 +418,11 @@ public partial class PlayerHomeScreen : GameScreen
 		_yardTexture ??= Content.Load<Texture2D>("Textures/" + entry.TexturePath);
 		// A fixed yaw per position, so the models don't all face the same way.
 		float yaw = MathHelper.ToRadians((decor.WorldX * 73f + decor.WorldY * 151f) % 360f);
-		float womb = entry.Scale * (entry.ModelPath!.Contains("Tree") ? YardScale : 0.8f);
+		float scale = entry.Scale * (entry.ModelPath!.Contains("Tree") ? YardScale : 0.8f);
 		// The order is vertical offset, then scale, then yaw, then placement, so scaling and
 		// turning happen about the model's base.
 		var world = Matrix.CreateTranslation(0, entry.YOffset, 0)
-			* Matrix.CreateScale(womb) * Matrix.CreateRotationY(yaw)
+			* Matrix.CreateScale(scale) * Matrix.CreateRotationY(yaw)
 			* Matrix.CreateTranslation(position);
 		DrawModel(model, world, Color.White, 1f, _yardTexture);
 	}

@@ -393,12 +393,11 @@ namespace WelneLia.Core.Scenes
             UiSkin.DrawSliced(spriteBatch, "panel_soft", ToastBounds, Theme.WithAlpha(Theme.Surface, 0.96f));
             spriteBatch.DrawString(_font, NotificationInboxScreen.KindLabel(n.Kind), new Vector2(ToastBounds.X + 22, ToastBounds.Y + 12), NotificationInboxScreen.KindColor(n.Kind));
             spriteBatch.DrawString(_font, n.Title, new Vector2(ToastBounds.X + 22, ToastBounds.Y + 12 + _font.LineSpacing), Theme.Text);
-            var line1 = n.Body.Split('\n')[0];
-            var line2 = line1; var clipped = line2.Length;
+            var line2 = n.Body.Split('\n')[0]; var originalLength = line2.Length;
             while (line2.Length > 4 && _font.MeasureString(line2 + "...").X > ToastBounds.Width - 44) line2 = line2[..^1];
             // The comparison is with the original length, so the ellipsis is only added when
             // characters were actually removed.
-            if (line2.Length < clipped) line2 += "...";
+            if (line2.Length < originalLength) line2 += "...";
             spriteBatch.DrawString(_font, line2, new Vector2(ToastBounds.X + 22, ToastBounds.Y + 12 + _font.LineSpacing * 2 + 4), Theme.TextMuted);
             spriteBatch.DrawString(_font, "Tap to dismiss. Read it in your Inbox.", new Vector2(ToastBounds.X + 22, ToastBounds.Bottom - _font.LineSpacing - 10), Theme.Accent);
         }
@@ -407,11 +406,11 @@ namespace WelneLia.Core.Scenes
             // The timer is divided by action.Seconds, so a zero duration gives an infinity or NaN
             // result before clamping.
             float progress = (float)Math.Clamp(_interactionTimer / action.Seconds, 0.0, 1.0);
-            var r = Layout.CenterH(400, TouchLiftPx, 590);
+            var r = Layout.CenterH(400, 64, 590);
             UiSkin.DrawSliced(spriteBatch, "panel_soft", r, Theme.WithAlpha(Theme.Surface, 0.94f));
             var ts = _font.MeasureString(action.Label);
             spriteBatch.DrawString(_font, action.Label, new Vector2(r.Center.X - ts.X / 2f, r.Y + 12), Theme.Text);
-            _useBar.Bounds = new Rectangle(r.X + 24, r.Y + 40, r.Width - BuildCameraPanMarginPx, 14);
+            _useBar.Bounds = new Rectangle(r.X + 24, r.Y + 40, r.Width - 48, 14);
             _useBar.Value = progress * 100f;
             _useBar.FillColor = Theme.Accent;
             _useBar.Draw(spriteBatch);
@@ -538,15 +537,15 @@ namespace WelneLia.Core.Scenes
         {
             SaveModel save = GameState.Instance.Save;
             ItemEffect? effect = BuildCatalog.Get(bedKey).Effect;
-            double fedStop = effect?.SleepRestoreTo ?? 100.0;
+            double restoreTo = effect?.SleepRestoreTo ?? 100.0;
             // Sleep only raises the sleep need up to the bed's restore level and never lowers a
             // higher value. Beds without an effect restore to 100.
-            save.Sleep = Math.Max(save.Sleep, fedStop);
+            save.Sleep = Math.Max(save.Sleep, restoreTo);
             double secondsSlept = GameClock.SecondsUntilWake(save.GameTimeSeconds);
             save.GameTimeSeconds += secondsSlept;
             // The hours shown are rounded. For example, 30600 seconds of sleep shows as 9 hours.
             int hoursSlept = (int)Math.Round(secondsSlept / 3600.0);
-            ShowFeedback(fedStop >= 100 ? $"Zzz... slept {hoursSlept} hours and woke up at 6:00 fully rested" : $"Zzz... slept {hoursSlept} hours, woke up at 6:00 ({fedStop:0}% rested)");
+            ShowFeedback(restoreTo >= 100 ? $"Zzz... slept {hoursSlept} hours and woke up at 6:00 fully rested" : $"Zzz... slept {hoursSlept} hours, woke up at 6:00 ({restoreTo:0}% rested)");
             NeedsSystem.AdjustMood(save, effect?.MoodBoost ?? 10);
             AudioService.PlaySfx("sleep");
             QuestService.Instance.Report("slept", 1);
@@ -612,10 +611,10 @@ namespace WelneLia.Core.Scenes
             // yet.
             if (_quizBtnD == null || _homeworkButton == null) return; // screen not built yet
             var d = TimeDockBounds;
-            _pauseButton.Bounds = new Rectangle(d.X + 10, d.Y + 10, 52, HudInset);
-            _playButton.Bounds = new Rectangle(d.X + 10 + 60, d.Y + 10, 52, HudInset);
-            _fastButton.Bounds = new Rectangle(d.X + 10 + 120, d.Y + 10, 52, HudInset);
-            _closeButton.Bounds = new Rectangle(d.X + 10 + 180, d.Y + 10, 52, HudInset);
+            _pauseButton.Bounds = new Rectangle(d.X + 10, d.Y + 10, 52, 38);
+            _playButton.Bounds = new Rectangle(d.X + 10 + 60, d.Y + 10, 52, 38);
+            _fastButton.Bounds = new Rectangle(d.X + 10 + 120, d.Y + 10, 52, 38);
+            _closeButton.Bounds = new Rectangle(d.X + 10 + 180, d.Y + 10, 52, 38);
             // The right column starts 200 px from the edge. The zoom-out button sits 98 px in, so
             // the 86 px zoom-in button leaves a 12 px gap.
             int bx = Layout.Width - 200; int bx2 = bx + 98; // build view buttons, shared by both modes

@@ -20,7 +20,7 @@ namespace WelneLia.Core.Scenes
     public partial class PlayerHomeScreen : GameScreen
     {
 
-        #region ----SECTION 4, 5 -------
+        #region ----Placement rules-------
 
 
         // Returns null if (category, key, col, row, rotationTurns) would be a valid placement;
@@ -79,8 +79,7 @@ namespace WelneLia.Core.Scenes
 
             // Furniture and bathroom pieces: the whole footprint is checked against the lot, the
             // floor, and any wall or wall attachment between its cells.
-            bool footprintRule5 = category == BuildCategory.Furniture || category == BuildCategory.Bathroom;
-            if (footprintRule5)
+            if (category == BuildCategory.Furniture || category == BuildCategory.Bathroom)
             {
                 string err = PlacementRules.CheckFurniture(
                     GetOccupiedCells(key, col, row, rotationTurns).ToList(),
@@ -102,8 +101,7 @@ namespace WelneLia.Core.Scenes
                 return "Garden plants go outside.";
 
             // Footprint check for solid categories (furniture, bathroom, garden).
-            bool isSolid = IsSolidCategory(category);
-            if (isSolid)
+            if (IsSolidCategory(category))
             {
                 string footprintError = ValidateFootprint(key, col, row, rotationTurns);
                 if (footprintError != null)
@@ -190,7 +188,7 @@ namespace WelneLia.Core.Scenes
 
 
 
-        #region ------SECTION 12-----------
+        #region ------Delete mode and homework-----------
 
         // --- Delete mode: tap an existing placed item to select it, then confirm to sell it back
         // or cancel. Multi-cell footprints count for any cell they cover; the highest layer wins
@@ -449,7 +447,7 @@ namespace WelneLia.Core.Scenes
             var viewport = GraphicsDevice.Viewport;
             // Pixels per world cell: about 14 cells fill the viewport height at zoom 1. The zoom
             // is clamped from below so the divisor never reaches zero.
-            float scale = viewport.Height / (14f / MathF.Max(_cameraZoom, PinchZoomPerPixel));
+            float scale = viewport.Height / (14f / MathF.Max(_cameraZoom, 0.01f));
             Texture2D glow = SoftShapes.Glow(GraphicsDevice);
             Vector2 origin = new Vector2(glow.Width / 2f, glow.Height / 2f);
 
@@ -521,7 +519,7 @@ namespace WelneLia.Core.Scenes
 
             // Night times 1.6 reaches full orange at a night level of 0.625, just before the
             // switch to the moon.
-            Color sun = Color.Lerp(new Color(255, 214, 92), new Color(255, 150, TouchLiftPx), MathHelper.Clamp(night * 1.6f, 0f, 1f));
+            Color sun = Color.Lerp(new Color(255, 214, 92), new Color(255, 150, 64), MathHelper.Clamp(night * 1.6f, 0f, 1f));
             spriteBatch.Draw(disc, center, null, sun, 0f, origin, scale, SpriteEffects.None, 0f);
             for (int i = 0; i < 8; i++)
             {
@@ -563,7 +561,7 @@ namespace WelneLia.Core.Scenes
         }
 
         #endregion
-        #region -------------------- SECTION 18 -------------------
+        #region -------------------- Drawing -------------------
 
         public override void Draw(GameTime gameTime, SpriteBatch spriteBatch)
         {
@@ -614,7 +612,7 @@ namespace WelneLia.Core.Scenes
             if (_homeworkButtonVisible && !_quizActive && !_buildModeOpen)
             {
                 // The homework button bobs gently up and down.
-                float bobY = 340f + MathF.Sin((float)GameState.Instance.Clock.GameTimeSeconds * 0.052f) * CameraDragThresholdPx;
+                float bobY = 340f + MathF.Sin((float)GameState.Instance.Clock.GameTimeSeconds * 0.052f) * 10f;
                 _homeworkButton.Bounds = new Rectangle(_homeworkButton.Bounds.X, (int)bobY, _homeworkButton.Bounds.Width, _homeworkButton.Bounds.Height);
                 _homeworkButton.Draw(spriteBatch, _font);
             }

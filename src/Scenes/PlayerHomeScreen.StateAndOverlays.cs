@@ -144,7 +144,7 @@ public partial class PlayerHomeScreen : GameScreen
     private void DrawHintChip(SpriteBatch spriteBatch, string text, int centerX, int y, Color? textColor = null)
     {
         Vector2 size = _font.MeasureString(text);
-        int width = (int)size.X + FreeCameraEdgePanMarginPx;
+        int width = (int)size.X + 32;
         // While build mode has a selected object, a chip whose vertical position falls between 330
         // and 546 and whose left edge would be under x = 372 is pushed right so that its left edge
         // starts exactly at 372.
@@ -200,10 +200,10 @@ public partial class PlayerHomeScreen : GameScreen
         int x = Math.Clamp((int)anchor.X - totalWidth / 2, 8, Math.Max(8, viewport.Width - totalWidth - 8));
         // The row sits above the anchor by one button height plus 14 px, and its top is held
         // between 8 and 500 px on screen.
-        int y = Math.Clamp((int)anchor.Y - BuildCameraPanMarginPx - 14, 8, 500);
+        int y = Math.Clamp((int)anchor.Y - 48 - 14, 8, 500);
         for (int i = 0; i < buttons.Length; i++)
         {
-            buttons[i].Bounds = new Rectangle(x, y, widths[i], BuildCameraPanMarginPx);
+            buttons[i].Bounds = new Rectangle(x, y, widths[i], 48);
             Rectangle hitArea = buttons[i].Bounds;
             hitArea.Inflate(6, 6);
             // Each button's hit area is inflated by 6 px on every side and recorded so clicks near

@@ -22,17 +22,15 @@ public partial class PlayerHomeScreen : GameScreen
 {
     // ----- fixed tuning -------------------------------------------------------
 
-    /// <summary>Screen-edge band that scrolls the free camera; also the HUD's chip-row step and the
-    /// badge height. As a key code (32) it is Space, the pause key.</summary>
+    /// <summary>Screen-edge band that scrolls the free camera.</summary>
     private const int FreeCameraEdgePanMarginPx = 32;
-    /// <summary>Screen-edge band that scrolls the build camera; also the floating button height.</summary>
+    /// <summary>Screen-edge band that scrolls the build camera.</summary>
     private const int BuildCameraPanMarginPx = 48;
-    /// <summary>Left inset of the HUD text and bars; also the height of the time-dock buttons.</summary>
+    /// <summary>Left inset of the HUD text and bars.</summary>
     private const int HudInset = 38;
     /// <summary>A press must move this far before it becomes a camera drag.</summary>
     private const float CameraDragThresholdPx = 10f;
-    /// <summary>A press this close to the pending ghost grabs it. 90 is also the quarter turn between
-    /// a facing angle and the model's yaw.</summary>
+    /// <summary>A press this close to the pending ghost grabs it.</summary>
     private const float GhostGrabRadiusPx = 90f;
     /// <summary>On touch, the build cell is taken this far above the fingertip.</summary>
     private const int TouchLiftPx = 64;
@@ -43,7 +41,7 @@ public partial class PlayerHomeScreen : GameScreen
     private const float KeyboardPanSpeedFast = 14f;
     /// <summary>Alpha of walls and wall pieces drawn in front of the player.</summary>
     private const float OccludedWallAlpha = 0.35f;
-    /// <summary>Yard trees' scale; also the dimming of unaffordable tiles and the door volume.</summary>
+    /// <summary>Yard trees' scale.</summary>
     private const float YardScale = 0.6f;
     /// <summary>In the top-down view the eye leans this far sideways per unit of height, so the
     /// yaw still turns the view.</summary>
@@ -439,7 +437,7 @@ public partial class PlayerHomeScreen : GameScreen
         {
             // While walking, a step plays every 0.38 s of scaled time.
             _footstepTimer = 0.38d;
-            AudioService.PlaySfx("footstep", 0.5f, ScrollZoomPerNotch, 0f);
+            AudioService.PlaySfx("footstep", 0.5f, 0.25f, 0f);
         }
     }
 
@@ -616,7 +614,7 @@ public partial class PlayerHomeScreen : GameScreen
             Screens.NavigateTo("TownView");
         }
 
-        // PRO-029 - walk off the lot to leave for town.
+        // Walk off the lot to leave for town.
         if (!_leavingForTown && !_buildModeOpen && _interactionKind == null && IsOffTheLot(_player.Position))
         {
             _leavingForTown = true;
@@ -847,7 +845,7 @@ public partial class PlayerHomeScreen : GameScreen
         {
             return;
         }
-        _cameraCenter += EdgePanToGround(pan) * 6f * (float)elapsedSeconds;
+        _cameraCenter += EdgePanToGround(pan) * BuildCameraPanWorldSpeed * (float)elapsedSeconds;
         _cameraCenter = ClampToGrassArea(_cameraCenter);
     }
 
@@ -869,7 +867,7 @@ public partial class PlayerHomeScreen : GameScreen
     }
 
     /// <summary>
-    /// Grab-the-ground camera (PRO-026): the press records where it
+    /// Grab-the-ground camera: the press records where it
     /// lands in screen space; once the pointer has held the press past
     /// the drag threshold it is a camera drag, and from then on the
     /// point that was grabbed stays glued to the cursor. No grab
@@ -960,7 +958,7 @@ public partial class PlayerHomeScreen : GameScreen
         _cameraYawDegrees = _rotateStartYawDegrees - dragX * MouseRotateDegreesPerPixel;
     }
 
-    // KEYS-001: WASD pans along the camera's ground axes (up = away from the
+    // WASD pans along the camera's ground axes (up = away from the
     // viewer along the rotated screen-up direction); holding Shift pans faster.
     // The arrow keys pan the same way. Typing in a search box keeps the keys
     // for itself.

@@ -574,7 +574,7 @@ public partial class PlayerHomeScreen
             if (!_doorOpenAngleRadians.ContainsKey(cell))
             {
                 doors.Add(cell);
-                AudioService.PlaySfx("door", YardScale, TopDownElevationRatio, 0f);
+                AudioService.PlaySfx("door", 0.6f, 0.1f, 0f);
             }
         }
 
