@@ -408,23 +408,23 @@ public partial class Town2DScreen : GameScreen
         var intensity = MathHelper.Clamp(night * 1.4f, 0f, 1f);
         var size = model.Mesh.Size;
         var scale = model.Length / Math.Max(size.X, size.Z);
-        // Named half width but it holds the full scaled short side.
-        var halfWidth = Math.Min(size.X, size.Z) * scale;
+        // The full scaled short side.
+        var width = Math.Min(size.X, size.Z) * scale;
         var height = size.Y * scale;
         var halfLength = model.Length * 0.5f;
-        var reach = halfWidth * 0.34f;
+        var reach = width * 0.34f;
         foreach (var side in new[] { -reach, reach })
         {
             if (headlit > 0)
             {
                 var point = ArtToScreenPoint(ProjectArt(car.Position + forward * halfLength + right * side, height * 0.26f));
-                FillRect(point, 0.075f * halfWidth * pixel, 0.055f * halfWidth * pixel,
+                FillRect(point, 0.075f * width * pixel, 0.055f * width * pixel,
                     new Color(255, 248, 210) * (intensity * headlit));
             }
             if (taillit > 0)
             {
                 var point = ArtToScreenPoint(ProjectArt(car.Position - forward * halfLength + right * side, height * 0.34f));
-                FillRect(point, 0.06f * halfWidth * pixel, 0.045f * halfWidth * pixel,
+                FillRect(point, 0.06f * width * pixel, 0.045f * width * pixel,
                     new Color(255, 40, 30) * (intensity * taillit));
             }
         }

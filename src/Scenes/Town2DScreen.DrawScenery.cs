@@ -84,10 +84,10 @@ namespace WelneLia.Core.Scenes
             foreach (var def in _exitRoads)
             {
                 Vector2 a = def.A, dir = def.Dir, perp = def.Perp;
-                // The road starts CarScale units behind the gate point and runs 60 units outward.
+                // The road starts 0.7 units behind the gate point and runs 60 units outward.
                 // The sidewalk (half-width 2.9) draws first, and the asphalt (half-width 1.9) is
                 // laid on top, which leaves a 1-unit kerb on each side.
-                Vector2 s = a - dir * CarScale, e = a + dir * 60f;
+                Vector2 s = a - dir * 0.7f, e = a + dir * 60f;
                 AddWorldQuad(geom, s + perp * 2.9f, e + perp * 2.9f, e - perp * 2.9f, s - perp * 2.9f, sidewalk, sidewalk, sidewalk, sidewalk);
                 AddWorldQuad(geom, s + perp * 1.9f, e + perp * 1.9f, e - perp * 1.9f, s - perp * 1.9f, asphalt, asphalt, asphalt, asphalt);
                 // Centre dashes are 1.6 long on a 4-unit pitch, starting at 1.2. The last one
@@ -136,7 +136,7 @@ namespace WelneLia.Core.Scenes
                     // radius grows by i, and by 2i on the vertical axis, so their paths don't
                     // overlap.
                     float ph = i * 1.37f;
-                    Vector2 gp = origin + new Vector2((float)Math.Cos(t * 0.22f + ph) * (GridCell * 0.5f + i), (float)Math.Sin(t * 0.17f + ph * 1.3f) * (GridCell * 0.75f + i * 2f));
+                    Vector2 gp = origin + new Vector2((float)Math.Cos(t * 0.22f + ph) * (8f + i), (float)Math.Sin(t * 0.17f + ph * 1.3f) * (12f + i * 2f));
                     Vector2 at = ArtToScreenPoint(ProjectArt(gp, 5.5f + 1.2f * (float)Math.Sin(t * 0.5f + ph)));
                     // Wing flap ranges over -1..1 and flips the wing tip's vertical offset, giving
                     // the flapping look.
@@ -153,7 +153,7 @@ namespace WelneLia.Core.Scenes
                     float ph = (t * 0.12f + i * 0.31f) % 1f;
                     // The start spot uses only i, so each leaf keeps a fixed place around the park
                     // from frame to frame.
-                    Vector2 gp = origin + new Vector2((float)Math.Sin(i * 12.9f) * GridCell, (float)Math.Cos(i * 7.7f) * 14f);
+                    Vector2 gp = origin + new Vector2((float)Math.Sin(i * 12.9f) * 16f, (float)Math.Cos(i * 7.7f) * 14f);
                     Vector2 drift = new Vector2((float)Math.Sin(ph * 9f + i) * 0.8f + ph * 1.6f, (float)Math.Cos(ph * 7f + i) * 0.5f);
                     Vector2 at = ArtToScreenPoint(ProjectArt(gp + drift, 4.2f * (1f - ph)));
                     FillRect(at, 0.045f * p, 0.03f * p, new Color(196 - (i % 3) * 30, 150 - (i % 2) * 40, 54) * (1f - night));
@@ -167,27 +167,27 @@ namespace WelneLia.Core.Scenes
         {
             // Everything scales with the backdrop
             float s = UnitPx / 20f;
-            float diamond = 120f * s;            // plate width
-            float tall = diamond * 0.34f;        // plate height
-            Vector2 right = ArtToScreenPoint(ProjectArt(foot));
+            float plateWidth = 120f * s;            // plate width
+            float tall = plateWidth * 0.34f;        // plate height
+            Vector2 footScreen = ArtToScreenPoint(ProjectArt(foot));
             // The plate centre sits 52*s above the foot plus half the plate height, so the plate's
             // bottom edge is 52*s above the ground.
-            Vector2 plateRight = right - new Vector2(0, 52f * s + tall / 2f);
-            float plateLeft = plateRight.X - diamond / 2f;
+            Vector2 plateCentre = footScreen - new Vector2(0, 52f * s + tall / 2f);
+            float plateLeft = plateCentre.X - plateWidth / 2f;
 
             // Supports: two skinny posts dropping to the ground
             foreach (float off in new[] { -0.32f, 0.32f })
                 FillScreenPolygon(new Vector2[] {
-                    new Vector2(plateRight.X + off * diamond - 3 * s, plateRight.Y + tall * 0.4f),
-                    new Vector2(plateRight.X + off * diamond + 3 * s, plateRight.Y + tall * 0.4f),
-                    new Vector2(plateRight.X + off * diamond + 3 * s, right.Y),
-                    new Vector2(plateRight.X + off * diamond - 3 * s, right.Y) }, new Color(96, 100, 110));
+                    new Vector2(plateCentre.X + off * plateWidth - 3 * s, plateCentre.Y + tall * 0.4f),
+                    new Vector2(plateCentre.X + off * plateWidth + 3 * s, plateCentre.Y + tall * 0.4f),
+                    new Vector2(plateCentre.X + off * plateWidth + 3 * s, footScreen.Y),
+                    new Vector2(plateCentre.X + off * plateWidth - 3 * s, footScreen.Y) }, new Color(96, 100, 110));
 
             // Plate shadow
-            FillScreenPolygon(new Vector2[] { right + new Vector2(-diamond * 0.34f, 2f), right + new Vector2(diamond * 0.4f, -tall * 0.12f), right + new Vector2(diamond * 0.42f, tall * 0.05f), right + new Vector2(-diamond * 0.32f, tall * 0.2f) }, new Color(0, 0, 0, 40));
+            FillScreenPolygon(new Vector2[] { footScreen + new Vector2(-plateWidth * 0.34f, 2f), footScreen + new Vector2(plateWidth * 0.4f, -tall * 0.12f), footScreen + new Vector2(plateWidth * 0.42f, tall * 0.05f), footScreen + new Vector2(-plateWidth * 0.32f, tall * 0.2f) }, new Color(0, 0, 0, 40));
 
             // Plate: a green panel edged in near-white.
-            Rectangle band = new Rectangle((int)plateLeft, (int)(plateRight.Y - tall / 2f), (int)diamond, (int)tall);
+            Rectangle band = new Rectangle((int)plateLeft, (int)(plateCentre.Y - tall / 2f), (int)plateWidth, (int)tall);
             SpriteBatch spriteBatch = _sb;
             FillScreenPolygon(new Vector2[] { new Vector2(band.X - 4 * s, band.Y - 4 * s), new Vector2(band.Right + 4 * s, band.Y - 4 * s), new Vector2(band.Right + 4 * s, band.Bottom + 4 * s), new Vector2(band.X - 4 * s, band.Bottom + 4 * s) }, new Color(246, 246, 240));
             FillScreenPolygon(new Vector2[] { new Vector2(band.X, band.Y), new Vector2(band.Right, band.Y), new Vector2(band.Right, band.Bottom), new Vector2(band.X, band.Bottom) }, new Color(22, 112, 70));
@@ -203,7 +203,7 @@ namespace WelneLia.Core.Scenes
             Vector2 dir = dirRaw, cross = new Vector2(-dir.Y, dir.X);
             // The arrow sits 0.55 plate heights in from the right edge. The title's width limit
             // below keeps clear of it.
-            Vector2 chevronCenter = new Vector2(band.Right - tall * 0.55f, plateRight.Y);
+            Vector2 chevronCenter = new Vector2(band.Right - tall * 0.55f, plateCentre.Y);
             float span = tall * 0.3f, halfBar = tall * 0.07f;
             FillScreenPolygon(new Vector2[] { chevronCenter - dir * span + cross * halfBar, chevronCenter + dir * span * 0.25f + cross * halfBar, chevronCenter + dir * span * 0.25f - cross * halfBar, chevronCenter - dir * span - cross * halfBar }, Color.White);
             FillScreenPolygon(new Vector2[] { chevronCenter + dir * span * 0.2f + cross * halfBar * 3, chevronCenter + dir * span, chevronCenter + dir * span * 0.2f - cross * halfBar * 3 }, Color.White);
@@ -217,12 +217,12 @@ namespace WelneLia.Core.Scenes
             Vector2 size = _font.MeasureString(text) * scale;
             // The width left for text is the plate width minus 1.55 plate heights, which covers
             // the 0.28 left inset and the arrow region. At s = 1: 120 - 40.8*1.55 = 56.76 px.
-            float availableTextWidth = diamond - tall * 1.55f;
+            float availableTextWidth = plateWidth - tall * 1.55f;
             if (size.X > availableTextWidth) { scale *= availableTextWidth / size.X; size = _font.MeasureString(text) * scale; }
             // Text goes through its own Begin/End pair, so this method must not be called while
             // _sb is already inside a Begin.
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp);
-            spriteBatch.DrawString(_font, text, new Vector2(band.X + tall * 0.28f, plateRight.Y - size.Y / 2f), Color.White, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
+            spriteBatch.DrawString(_font, text, new Vector2(band.X + tall * 0.28f, plateCentre.Y - size.Y / 2f), Color.White, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
             spriteBatch.End();
         }
 

@@ -184,7 +184,7 @@ public partial class Town2DScreen : GameScreen
                 float reach = System.Math.Max(lot.World.Z - lot.World.X, lot.World.W - lot.World.Y);
                 switch (lot.Name)
                 {
-                    case "Park": emitters.Add(new Emitter(c, reach * CarScale + 16f, EmitterKind.Playground));
+                    case "Park": emitters.Add(new Emitter(c, reach * 0.7f + 16f, EmitterKind.Playground));
                                  // A park is also a gathering spot for up to 6 people within a
                                  // third of its size; crowded venues take 3.
                                  _parkSpots.Add(c); _gatherSpots.Add((c, reach * 0.32f, 6)); break;

@@ -29,8 +29,8 @@ namespace WelneLia.Core.Scenes
         private void DrawStopSign(Vector2 foot)
         {
             float unit = UnitPx;
-            // The pole width never falls below the car scale.
-            DrawPole(foot, 1.2f, MathF.Max(CarScale, 0.03f * unit));
+            // The pole width never falls below 0.7 pixel.
+            DrawPole(foot, 1.2f, MathF.Max(0.7f, 0.03f * unit));
             Vector2 centre = ArtToScreenPoint(ProjectArt(foot, 1.38f));
             var rim = new List<Vector2>();
             var face = new List<Vector2>();
@@ -95,7 +95,7 @@ namespace WelneLia.Core.Scenes
                     }
                     // The stop line sits 3.6 back, behind the stripes, and covers only one side of
                     // the road, from 0.1 to 1.9 across.
-                    Vector2 stopLine = junction.Position - along * 3.6f;
+                    Vector2 stopLine = junction.Position - along * TownTraffic.StopLine;
                     Quad(stopLine - along * 0.12f + across * 0.1f, stopLine - along * 0.12f + across * 1.9f,
                          stopLine + along * 0.12f + across * 1.9f, stopLine + along * 0.12f + across * 0.1f);
                 }

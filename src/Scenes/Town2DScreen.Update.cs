@@ -267,7 +267,7 @@ namespace WelneLia.Core.Scenes
                     // _fadeAction is cleared before it runs, so the action may queue a new fade
                     // action without it being lost. The method returns so the rest of this frame
                     // does not run against the state the action just replaced.
-                    _fade = _leavingThrough == null ? CarScale : 1f;
+                    _fade = _leavingThrough == null ? 0.7f : 1f;
                     return;
                 }
             }

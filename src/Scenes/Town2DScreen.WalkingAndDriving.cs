@@ -319,7 +319,7 @@ public partial class Town2DScreen : GameScreen
             _drive.SetTargetMph(request.StartMph);
             // The car starts already moving at the requested speed, divided by 4.1 to get the
             // car's speed units, instead of accelerating from rest.
-            car.Speed = request.StartMph / 4.1f;
+            car.Speed = request.StartMph / TownTraffic.MphPerUnit;
         }
         _driveHud = new Scenes.Driving.DriveHud(Content);
         _player.SetPosition(car.Position);

@@ -338,7 +338,7 @@ namespace WelneLia.Core.Scenes
             private static string? _busToast;
 
             /// <summary>Vehicles and the sprites that are not trees are drawn at this share of their nominal
-            /// size; it is also the thinnest a pole is drawn, in pixels.</summary>
+            /// size.</summary>
             private const float CarScale = 0.7f;
             /// <summary>Art pixels across per world unit (and 16 down): the 2:1 projection of the art.</summary>
             private const float ArtPerUnitX = 32f;

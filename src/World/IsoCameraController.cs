@@ -419,7 +419,7 @@ public class IsoCameraController
         View = Matrix.CreateLookAt(Position, lookTarget, Vector3.Up);
         // A larger zoom gives a smaller visible height. The 0.01 floor guards against dividing by
         // zero or a negative zoom.
-        var orthoHeight = BaseOrthoHeight / MathF.Max(Zoom, PinchZoomPerPixel);
+        var orthoHeight = BaseOrthoHeight / MathF.Max(Zoom, 0.01f);
         // The height is clamped to at least 1 so a zero-height viewport does not divide by zero.
         var aspect = viewport.Width / (float)MathHelper.Max(viewport.Height, 1);
         var orthoWidth = orthoHeight * aspect;

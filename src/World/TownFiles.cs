@@ -102,9 +102,9 @@ public static class TownFiles
         // The asset stream is closed here; only the memory copy is returned, positioned at its
         // start.
         using var input = TitleContainer.OpenStream(Packaged + "/" + name);
-        var gz = new MemoryStream();
-        input.CopyTo(gz);
-        gz.Position = 0;
-        return gz;
+        var copy = new MemoryStream();
+        input.CopyTo(copy);
+        copy.Position = 0;
+        return copy;
     }
 }

@@ -57,8 +57,8 @@ public static class TownGround
         for (int col = 0; col < 3; col++)
             for (int row = 0; row < 3; row++)
             {
-                var z = TownMap.Block(col, row);
-                Box(z.Item1, z.Item2, z.Item3, z.Item4, 0.01f, Lawn);
+                var block = TownMap.Block(col, row);
+                Box(block.Item1, block.Item2, block.Item3, block.Item4, 0.01f, Lawn);
             }
 
         // Streets: a sidewalk strip under each, asphalt on top.
@@ -67,7 +67,7 @@ public static class TownGround
         // Sidewalk strips span the full 10 metre road width; asphalt is 6 metres, leaving 2 metres
         // of sidewalk on each side.
         half = 5f;
-        float sidewalk = 3f;
+        float asphaltHalf = 3f;
         // Each strip runs from the first to the last street plus half a width, so the outer
         // streets end flush with the crossing streets.
         float left = X[0] - half, right = X[X.Length - 1] + half,
@@ -77,9 +77,9 @@ public static class TownGround
         foreach (float z in Z)
             Box(left, z - half, right, z + half, 0.02f, Sidewalk);
         foreach (float x in X)
-            Box(x - sidewalk, near + 2, x + sidewalk, far - 2, 0.04f, Asphalt);
+            Box(x - asphaltHalf, near + 2, x + asphaltHalf, far - 2, 0.04f, Asphalt);
         foreach (float z in Z)
-            Box(left + 2, z - sidewalk, right - 2, z + sidewalk, 0.04f, Asphalt);
+            Box(left + 2, z - asphaltHalf, right - 2, z + asphaltHalf, 0.04f, Asphalt);
 
         // Dashed centre line, a 2 metre dash every 4 metres, skipping every
         // junction.
@@ -127,8 +127,8 @@ public static class TownGround
         Box(pitch.Item1 + 0.5f, pitch.Item2 + 0.5f, pitch.Item1 + 0.7f, pitch.Item4 - 0.5f, 0.03f, Marking);
         Box(pitch.Item3 - 0.7f, pitch.Item2 + 0.5f, pitch.Item3 - 0.5f, pitch.Item4 - 0.5f, 0.03f, Marking);
         // x of the halfway line.
-        float half_mid = (pitch.Item1 + pitch.Item3) / 2f;
-        Box(half_mid - 0.1f, pitch.Item2 + 0.5f, half_mid + 0.1f, pitch.Item4 - 0.5f, 0.03f, Marking);
+        float halfwayX = (pitch.Item1 + pitch.Item3) / 2f;
+        Box(halfwayX - 0.1f, pitch.Item2 + 0.5f, halfwayX + 0.1f, pitch.Item4 - 0.5f, 0.03f, Marking);
 
         return v.ToArray();
     }

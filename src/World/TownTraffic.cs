@@ -149,8 +149,8 @@ public sealed class TownTraffic
     /// <summary>A player-driven car, stepped by the player rules rather than the traffic ones.</summary>
     public Traveller AddPlayerCar(object tag, float length, int from, int to, float distance, IEnumerable<int> route = null)
     {
-        // MaxSpeed reuses GreenSeconds (12) as the player's top speed in units per second.
-        var t = new Traveller { IsCar = true, Player = true, MaxSpeed = GreenSeconds, Offset = CarLane, Length = length, Tag = tag, From = from, To = to, Distance = distance };
+        // MaxSpeed 12 is the player's top speed in units per second.
+        var t = new Traveller { IsCar = true, Player = true, MaxSpeed = 12f, Offset = CarLane, Length = length, Tag = tag, From = from, To = to, Distance = distance };
         if (route is not null) t.Route = new(route);
         Cars.Insert(0, t);
         ActiveCars++;
@@ -208,7 +208,7 @@ public sealed class TownTraffic
         var walker = Place(new Traveller
         {
             IsCar = false,
-            MaxSpeed = AllRedSeconds + (float)_rng.NextDouble() * 0.7f,
+            MaxSpeed = 1.5f + (float)_rng.NextDouble() * 0.7f,
             Offset = SidewalkLane + (float)_rng.NextDouble() * 0.5f,
             Length = 0.6f,
             Tag = tag
@@ -441,7 +441,7 @@ public sealed class TownTraffic
                 if (!yields) continue;
                 // Close to the node it stops; further back it creeps.
                 if (distToNode < 3.2f + LineExtra(car)) { target = 0f; car.Waiting = true; }
-                else target = Math.Min(target, AllRedSeconds);
+                else target = Math.Min(target, 1.5f);
                 break;
             }
         }
