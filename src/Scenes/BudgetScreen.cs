@@ -161,7 +161,7 @@ namespace WelneLia.Core.Scenes
             var panel = PanelBounds;
             Text("Budget", panel.X + 30, panel.Y + 24, Theme.Text);
             // The month is always shown as 28 days long.
-            Text($"{GameCalendar.MonthName(GameCalendar.MonthOfYear(save.Days))}, day {GameCalendar.DayOfMonth(save.Days)} of {28}"
+            Text($"{GameCalendar.MonthName(GameCalendar.MonthOfYear(save.Days))}, day {GameCalendar.DayOfMonth(save.Days)} of {GameCalendar.DaysPerMonth}"
                 + "   -   educational example", panel.X + 30, panel.Y + 24 + _font.LineSpacing + 4,
                 Theme.TextMuted);
 
@@ -502,7 +502,7 @@ namespace WelneLia.Core.Scenes
                     foreach (string cat in BudgetPlanner.NeedCategories)
                     {
                         Stepper("n" + cat, cat, Hints[cat], _draft.LimitOf(cat),
-                            value => _draft.Limits[cat] = value, content.X, y, content.Width, 5m);
+                            value => _draft.Limits[cat] = value, content.X, y, content.Width, BudgetPlanner.Step);
                         y += 60;
                     }
                     break;
@@ -515,7 +515,7 @@ namespace WelneLia.Core.Scenes
                     foreach (string cat in BudgetPlanner.WantCategories)
                     {
                         Stepper("w" + cat, cat, Hints[cat], _draft.LimitOf(cat),
-                            value => _draft.Limits[cat] = value, content.X, y, content.Width, 5m);
+                            value => _draft.Limits[cat] = value, content.X, y, content.Width, BudgetPlanner.Step);
                         y += 60;
                     }
                     break;
@@ -528,12 +528,12 @@ namespace WelneLia.Core.Scenes
                     // The percent label is rounded to two places, and it shows "0%" when income is
                     // zero to avoid dividing by zero.
                     Stepper("sav", "Savings each month", (_draft.Income > 0m ? Money.Percent(Math.Round(_draft.Savings / _draft.Income, 2)) : "0%") + " of your income",
-                        _draft.Savings, value => _draft.Savings = value, content.X, y, content.Width, 5m);
+                        _draft.Savings, value => _draft.Savings = value, content.X, y, content.Width, BudgetPlanner.Step);
                     y += 70;
                     if (Btn("sav10", "Save 10%", new Rectangle(content.X, y, 130, 38), ButtonStyle.Secondary))
-                        _draft.Savings = Math.Round(_draft.Income * 0.10m / 5m) * 5m;
+                        _draft.Savings = Math.Round(_draft.Income * 0.10m / BudgetPlanner.Step) * BudgetPlanner.Step;
                     if (Btn("sav20", "Save 20%", new Rectangle(content.X + 140, y, 130, 38), ButtonStyle.Secondary))
-                        _draft.Savings = Math.Round(_draft.Income * 0.20m / 5m) * 5m;
+                        _draft.Savings = Math.Round(_draft.Income * 0.20m / BudgetPlanner.Step) * BudgetPlanner.Step;
                     break;
 
                 default:
@@ -743,7 +743,7 @@ namespace WelneLia.Core.Scenes
             // amount.
             decimal dueNow = bill.Active ? BillService.AmountToPay(bill) : bill.Amount;
             // An interval of 336 days or more counts as yearly; this is tested before OneTime.
-            string cadence = bill.IntervalDays >= 336 ? "a year" : bill.OneTime ? "once" : "a month";
+            string cadence = bill.IntervalDays >= GameCalendar.DaysPerYear ? "a year" : bill.OneTime ? "once" : "a month";
             // "You owe" appears only once more than the base amount is owed, for example a late
             // fee on top.
             string owed = bill.Active && bill.Owed > bill.Amount ? "You owe " + Money.Format(dueNow)

@@ -26,10 +26,9 @@ public class CharacterStudioScreen : GameScreen
     private const int TabStripHeight = 64;
     private static readonly int GridTopMargin = 10;
     /// <summary>
-    /// The literal 64 is the same as TabStripHeight; if one changes, the other has to change too.
     /// With the panel at Y = 20 this gives 20 + 64 + 10 = 94.
     /// </summary>
-    private static readonly int GridBoundsY = PanelBounds.Y + 64 /* tab strip height */ + GridTopMargin;
+    private static readonly int GridBoundsY = PanelBounds.Y + TabStripHeight + GridTopMargin;
 
     // Swatch grid region height. The fixed widgets below (region selectors, wheel, name,
     // randomize) all sit under it.

@@ -233,16 +233,16 @@ public class CreditScreen : GameScreen
 
             var bx = row.Right - 12 - 268 - 6;
             var by = row.Y + 10;
-            var pays = _fromCash || f.Checking == null;
+            var fromCash = _fromCash || f.Checking == null;
             // Also capped at the current balance. For example, with a minimum due of 35, 10
             // already paid and a balance of 15, the button pays 15, not 25.
             var minDue = Math.Min(c.Balance, Math.Max(0m, c.MinimumDue - c.PaidSinceStatement));
-            if (Btn("pm" + c.Id, "Pay minimum", new Rectangle(bx, by, 134, 36), ButtonStyle.Secondary, minDue > 0)) Say(CreditService.Pay(save, c, minDue, pays));
+            if (Btn("pm" + c.Id, "Pay minimum", new Rectangle(bx, by, 134, 36), ButtonStyle.Secondary, minDue > 0)) Say(CreditService.Pay(save, c, minDue, fromCash));
             // Pays only what is left of the statement. For example, a statement of 400 with 150
             // paid sends 250.
-            if (Btn("ps" + c.Id, "Pay statement", new Rectangle(bx + 140, by, 134, 36), ButtonStyle.Secondary, c.Balance > 0 && c.StatementBalance > c.PaidSinceStatement)) Say(CreditService.Pay(save, c, c.StatementBalance - c.PaidSinceStatement, pays));
-            if (Btn("pa" + c.Id, "Pay all", new Rectangle(bx, by + 42, 134, 36), ButtonStyle.Primary, c.Balance > 0)) Say(CreditService.Pay(save, c, c.Balance, pays));
-            if (Btn("pt" + c.Id, "Pay $20", new Rectangle(bx + 140, by + 42, 134, 36), ButtonStyle.Secondary, c.Balance > 0)) Say(CreditService.Pay(save, c, 20m, pays));
+            if (Btn("ps" + c.Id, "Pay statement", new Rectangle(bx + 140, by, 134, 36), ButtonStyle.Secondary, c.Balance > 0 && c.StatementBalance > c.PaidSinceStatement)) Say(CreditService.Pay(save, c, c.StatementBalance - c.PaidSinceStatement, fromCash));
+            if (Btn("pa" + c.Id, "Pay all", new Rectangle(bx, by + 42, 134, 36), ButtonStyle.Primary, c.Balance > 0)) Say(CreditService.Pay(save, c, c.Balance, fromCash));
+            if (Btn("pt" + c.Id, "Pay $20", new Rectangle(bx + 140, by + 42, 134, 36), ButtonStyle.Secondary, c.Balance > 0)) Say(CreditService.Pay(save, c, 20m, fromCash));
 
             var auto = c.Autopay switch { AutopayMode.Minimum => "Autopay: minimum", AutopayMode.Full => "Autopay: full", _ => "Autopay: off" };
             // Autopay draws from checking, so it can only be turned on when the player has a

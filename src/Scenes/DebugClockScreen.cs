@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework.Input;
 namespace WelneLia.Core.Scenes
 {
     /// <summary>
-    /// Phase 0 scene. Shows the in-game clock and lets you fast-forward time.
+    /// Shows the in-game clock and lets you fast-forward time.
     ///
     /// A GameScreen (see Core.Screens): the ScreenManager supplies the batch, device and content.
     /// </summary>

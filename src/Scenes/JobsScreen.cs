@@ -265,7 +265,7 @@ namespace WelneLia.Core.Scenes
                       + (j.Strikes > 0 ? $"Missed shifts: {j.Strikes} of 3. " : "")
                       + (j.Warnings > 0 ? "Performance warning on file. " : "")
                       + (next == null ? "Top level reached."
-                        : $"Next: {next.Title} ({Money.Format(next.HourlyPay)}/h): {next.HoursRequired} h, skill tasks {Math.Min(j.GoodTasksAtLevel, ProgressionService.SkillTasksNeeded(j))}/{ProgressionService.SkillTasksNeeded(j)}, score {75d:0}.");
+                        : $"Next: {next.Title} ({Money.Format(next.HourlyPay)}/h): {next.HoursRequired} h, skill tasks {Math.Min(j.GoodTasksAtLevel, ProgressionService.SkillTasksNeeded(j))}/{ProgressionService.SkillTasksNeeded(j)}, score {ProgressionService.PromotionScore:0}.");
                 // Blocker notes are added only for an onboarded job with no notice given and a
                 // level still to reach. A non-null blocker means the requirement is not met.
                 if (j.Onboarded && j.NoticeDay < 0 && next != null && ProgressionService.CertificateBlocker(save, j) != null)
@@ -356,7 +356,7 @@ namespace WelneLia.Core.Scenes
                 y += Font.LineSpacing + 6;
                 var row = new Rectangle(x, y, w, 40);
                 Card(row, highlight: true);
-                Text($"{ShiftService.Describe(c.StartMinute, c.Hours)}   {job.Employer}   +{0.25m:P0} pay", row.X + 16, row.Y + 9, Theme.Text);
+                Text($"{ShiftService.Describe(c.StartMinute, c.Hours)}   {job.Employer}   +{ProgressionService.CoverPremium:P0} pay", row.X + 16, row.Y + 9, Theme.Text);
                 if (Btn("cva" + c.Id, "Cover it", new Rectangle(row.Right - 250, row.Y + 3, 120, 34), ButtonStyle.Primary))
                     Say(ProgressionService.AcceptCover(save, c).Message, true);
                 if (Btn("cvd" + c.Id, "No thanks", new Rectangle(row.Right - 120, row.Y + 3, 110, 34), ButtonStyle.Secondary))

@@ -172,7 +172,7 @@ public class LayoutsScreen : GameScreen
 
         spriteBatch.DrawString(_font!, "Saved layouts", new Vector2(PanelBounds.X + 40, PanelBounds.Y + 28), Theme.Text);
         spriteBatch.DrawString(_font!, $"{save.SavedLayouts.Count}/5 slots used. Rearranging what you own is free; extra items are bought, spare ones sold.",
-            new Vector2(PanelBounds.X + 40, PanelBounds.Y + RowHeight), Theme.TextMuted);
+            new Vector2(PanelBounds.X + 40, PanelBounds.Y + 62), Theme.TextMuted);
         _backButton!.Draw(spriteBatch, _font);
 
         if (save.SavedLayouts.Count == 0)

@@ -99,12 +99,12 @@ public class LoansScreen : ImmediateScreen
             int cx = card.Right - 12 - 378;
             // Passed to PayExtra as the pay-from-cash flag, and always true when there is no
             // checking account.
-            bool ok = _fromCash || f.Checking == null;
-            if (Btn("e50" + l.Id, "Extra $50", new Rectangle(cx, card.Y + 10, 120, 36), ButtonStyle.Secondary)) Say(LoanService.PayExtra(save, l, 50m, ok));
-            if (Btn("e200" + l.Id, "Extra $200", new Rectangle(cx + 126, card.Y + 10, 120, 36), ButtonStyle.Secondary)) Say(LoanService.PayExtra(save, l, 200m, ok));
+            bool fromCash = _fromCash || f.Checking == null;
+            if (Btn("e50" + l.Id, "Extra $50", new Rectangle(cx, card.Y + 10, 120, 36), ButtonStyle.Secondary)) Say(LoanService.PayExtra(save, l, 50m, fromCash));
+            if (Btn("e200" + l.Id, "Extra $200", new Rectangle(cx + 126, card.Y + 10, 120, 36), ButtonStyle.Secondary)) Say(LoanService.PayExtra(save, l, 200m, fromCash));
             // Paying the whole balance as an extra payment clears the loan through the same call
             // as the fixed extras.
-            if (Btn("eall" + l.Id, "Pay it off", new Rectangle(cx + 252, card.Y + 10, 120, 36), ButtonStyle.Primary)) Say(LoanService.PayExtra(save, l, l.Balance, ok));
+            if (Btn("eall" + l.Id, "Pay it off", new Rectangle(cx + 252, card.Y + 10, 120, 36), ButtonStyle.Primary)) Say(LoanService.PayExtra(save, l, l.Balance, fromCash));
             // Only one schedule is open at a time, and pressing the open one again closes it.
             if (Btn("sch" + l.Id, _scheduleOf == l.Id ? "Hide schedule" : "Payment schedule", new Rectangle(cx, card.Y + 56, 372, 36), ButtonStyle.Secondary)) _scheduleOf = _scheduleOf == l.Id ? null : l.Id;
             y += 126;

@@ -97,7 +97,7 @@ public class PurchaseScreen : ImmediateScreen
         decimal total = BigPurchases.TotalPrice(_offer);
         if (_offer.Kind == PurchaseKind.Car)
         {
-            y2 += Wrapped($"Sticker price {Money.Format(_offer.Price)} + {Money.Percent(0.07m)} sales tax + {Money.Format(300m)} documentation fee = {Money.Format(total)}. A yearly registration fee ({Money.Format(75m)}) and insurance come after.",
+            y2 += Wrapped($"Sticker price {Money.Format(_offer.Price)} + {Money.Percent(BigPurchases.SalesTaxRate)} sales tax + {Money.Format(BigPurchases.DocumentFee)} documentation fee = {Money.Format(total)}. A yearly registration fee ({Money.Format(BigPurchases.RegistrationFee)}) and insurance come after.",
                 pane.X, y2, pane.Width, Theme.Text) + 6;
         }
         else
@@ -190,8 +190,8 @@ public class PurchaseScreen : ImmediateScreen
         {
             // Shares are rounded to two places for display, e.g. 300 over 1,500 shows 20%; the
             // colour test uses the unrounded ratio.
-            Text($"Payment is {Money.Percent(decimal.Round(quote.Payment / income, 2))} of your monthly income (lenders want under {Money.Percent(0.25m)})",
-                pane.X, y2, quote.Payment / income <= 0.25m ? Theme.Success : Theme.Warning);
+            Text($"Payment is {Money.Percent(decimal.Round(quote.Payment / income, 2))} of your monthly income (lenders want under {Money.Percent(LoanService.MaxPaymentShare)})",
+                pane.X, y2, quote.Payment / income <= LoanService.MaxPaymentShare ? Theme.Success : Theme.Warning);
             y2 += Font.LineSpacing + 4;
         }
         if (_coSigner || finance.PlayerAge < 18)

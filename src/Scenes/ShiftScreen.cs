@@ -61,7 +61,7 @@ namespace WelneLia.Core.Scenes
             if (NextDemoJob != null)
             {
                 _demo = true;
-                var level = new Employment { JobId = NextDemoJob, Level = NextDemoLevel, Onboarded = true };
+                var employment = new Employment { JobId = NextDemoJob, Level = NextDemoLevel, Onboarded = true };
                 _slot = new ShiftSlot
                 {
                     Id = "practice",
@@ -69,14 +69,14 @@ namespace WelneLia.Core.Scenes
                     StartMinute = ShiftService.NowMinute(save),
                     Hours = 3,
                 };
-                _employment = level;
+                _employment = employment;
                 _job = JobCatalog.Get(NextDemoJob);
                 StartSound();
                 // Cleared here so that the next time this screen opens it looks for a booked shift
                 // unless a new practice job is set.
                 NextDemoJob = null;
                 // Seeded from the tick count, so each practice run gets a different set of tasks.
-                _tasks = WorkTasks.Generate(_slot.JobId, level.Level, Environment.TickCount);
+                _tasks = WorkTasks.Generate(_slot.JobId, employment.Level, Environment.TickCount);
                 return;
             }
             if (_slot == null) return;
@@ -254,12 +254,11 @@ namespace WelneLia.Core.Scenes
             }
             // The last argument counts tasks scoring 0.9 or more. For example, scores 1.0, 0.92
             // and 0.6 give 2.
-            var result = ShiftService.Complete(save, _slot, average, _late, _scores.Count(s => s >= 0.9));
-            // Despite its name this value is in minutes. For example, a 3-hour slot gives 180. The
-            // same number is passed to the needs tick.
-            double hours = _slot.Hours * 60.0;
-            GameState.Instance.Clock.AdvanceGameMinutes(hours);
-            _needs.Tick(save, hours);
+            var result = ShiftService.Complete(save, _slot, average, _late, _scores.Count(s => s >= ProgressionService.GoodTaskScore));
+            // The minutes worked: a 3-hour slot gives 180. The same number is passed to the needs tick.
+            double minutes = _slot.Hours * 60.0;
+            GameState.Instance.Clock.AdvanceGameMinutes(minutes);
+            _needs.Tick(save, minutes);
             // A mood change of +3 for an average of at least 0.8, 0 for at least 0.5, and -4 below
             // that.
             NeedsSystem.AdjustMood(save, average >= 0.8 ? 3 : average >= 0.5 ? 0 : -4);

@@ -359,9 +359,9 @@ namespace WelneLia.Core.Scenes
                     Text("Your deduction and taxable income", content.X, y, Theme.Text);
                     y += _font.LineSpacing + 8;
                     y += Wrapped(_dependent
-                        ? "As a dependent your standard deduction is the larger of " + Money.Format(1350m) +
-                          " or your wages plus " + Money.Format(450m) + ", up to " + Money.Format(16100m) + "."
-                        : "Your standard deduction is " + Money.Format(16100m) + ".",
+                        ? "As a dependent your standard deduction is the larger of " + Money.Format(TaxService.DependentMinimum) +
+                          " or your wages plus " + Money.Format(TaxService.DependentEarnedExtra) + ", up to " + Money.Format(TaxService.StandardDeductionSingle) + "."
+                        : "Your standard deduction is " + Money.Format(TaxService.StandardDeductionSingle) + ".",
                         content.X, y, content.Width, Theme.TextMuted) + 10;
                     void Row(string label, string value, bool total = false)
                     {

@@ -140,7 +140,7 @@ public sealed class DmvScreen : QuizScreenBase
             bool have = save.Driving.Documents.Contains(doc.Id);
             // Text wraps 260 pixels short of the card's width so it never runs under the 220 pixel
             // button at the right edge.
-            int waitW = a.Width - 260;
+            int textW = a.Width - 260;
 
             string accepted = doc.Accepted;
             // A document already held is never checked for blockers; the null also keeps the
@@ -153,8 +153,8 @@ public sealed class DmvScreen : QuizScreenBase
             {
                 // Measure the wrapped text so the card grows with it instead of overlapping
                 // the button below.
-                lines += TextWrap.Lines(Font, accepted, waitW).Count;
-                lines += TextWrap.Lines(Font, how, waitW).Count;
+                lines += TextWrap.Lines(Font, accepted, textW).Count;
+                lines += TextWrap.Lines(Font, how, textW).Count;
             }
             // The card holds one title line plus 18 pixels, then each wrapped line at LineSpacing
             // + 4, plus 6. With LineSpacing 20 and 3 lines that is 20 + 18 + 72 + 6 = 116.
@@ -166,8 +166,8 @@ public sealed class DmvScreen : QuizScreenBase
             Text(doc.Name + (have ? "   (ready)" : ""), row.X + 16, row.Y + 8,
                  have ? Theme.Success : Theme.Text);
             int wy = row.Y + 8 + Font.LineSpacing + 4;
-            wy += Wrapped(accepted, row.X + 16, wy, waitW, Theme.TextMuted);
-            Wrapped(how, row.X + 16, wy, waitW, have || blocker == null ? Theme.TextMuted : Theme.Warning);
+            wy += Wrapped(accepted, row.X + 16, wy, textW, Theme.TextMuted);
+            Wrapped(how, row.X + 16, wy, textW, have || blocker == null ? Theme.TextMuted : Theme.Warning);
 
             // A fee of zero shows "Bring it", because there is no price to print.
             string buttonLabel = have ? "Done" : doc.Fee > 0 ? "Get it  " + Money(doc.Fee) : "Bring it";

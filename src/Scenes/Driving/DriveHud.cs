@@ -183,18 +183,18 @@ public sealed class DriveHud
         DrawIndicator(sb, px, _rightCell, s.Indicator > 0, blinkOn, flip: false, s.AutoSignal);
 
         // Speedometer — biggest number on screen.
-        int kmh = (int)System.Math.Round(s.SpeedMph);
+        int mph = (int)System.Math.Round(s.SpeedMph);
         // Red speed text only starts more than 5 mph over the limit. The tolerance lives here in
         // the HUD, not in the session.
         bool speeding = s.SpeedMph > s.LimitMph + 5;
-        string kmhText = kmh.ToString();
-        Vector2 kmhSize = font.MeasureString(kmhText) * 2.4f;
+        string mphText = mph.ToString();
+        Vector2 mphSize = font.MeasureString(mphText) * 2.4f;
         Rectangle spd = _speedCell;
-        sb.DrawString(font, kmhText,
-            new Vector2(spd.X + 4, spd.Y + (spd.Height - kmhSize.Y) / 2f - 4), speeding ? Theme.Danger : Theme.Text,
+        sb.DrawString(font, mphText,
+            new Vector2(spd.X + 4, spd.Y + (spd.Height - mphSize.Y) / 2f - 4), speeding ? Theme.Danger : Theme.Text,
             0, Vector2.Zero, 2.4f, SpriteEffects.None, 0);
         sb.DrawString(font, "mph",
-            new Vector2(spd.X + 4 + kmhSize.X + 4, spd.Y + spd.Height - font.LineSpacing - 6), Theme.TextMuted);
+            new Vector2(spd.X + 4 + mphSize.X + 4, spd.Y + spd.Height - font.LineSpacing - 6), Theme.TextMuted);
         // Posted limit, road sign style.
         Rectangle lim = new(spd.Right - 62, spd.Y + 4, 60, spd.Height - 8);
         sb.Draw(px, lim, Color.White);
@@ -213,9 +213,8 @@ public sealed class DriveHud
         DrawPanel(sb, px, panel);
         var (upcoming, at) = s.Upcoming();
         // Rounds and snaps to a multiple of 10 after scaling by 6/10: at = 47 gives 28.2, which
-        // rounds to 28 and becomes 280 ft. The label says tenths, but the value is whole tens of
-        // feet.
-        int tenths = ((int)System.Math.Round(at * 6f / 10f)) * 10;
+        // rounds to 28 and becomes 280 ft.
+        int feet = ((int)System.Math.Round(at * 6f / 10f)) * 10;
         string modeTag = s.Mode == DriveMode.RoadTest && s.Sheet != null ? $"Road test  -  score {s.Sheet.Score}" : title;
         string hint;
         bool signallingNow = false;
@@ -240,7 +239,7 @@ public sealed class DriveHud
             string dir = upcoming == TurnKind.Left ? "left" : "right";
             bool already = (upcoming == TurnKind.Left && s.Indicator < 0) ||
                            (upcoming == TurnKind.Right && s.Indicator > 0);
-            hint = $"Turn {dir} ahead in {tenths} ft" + (already || s.AutoSignal ? "" : ": signal now");
+            hint = $"Turn {dir} ahead in {feet} ft" + (already || s.AutoSignal ? "" : ": signal now");
             // Highlighted as a warning only when the player still has to act.
             signallingNow = !already && !s.AutoSignal;
         }

@@ -146,7 +146,7 @@ public sealed class GroceryScreen : ImmediateScreen
         int clearX = checkX - 8 - clearW;
         string line = units == 0
             ? "Your basket is empty. Shelf prices do not include sales tax."
-            : $"{units} item{(units == 1 ? "" : "s")}   Subtotal {Money.Format(sub)}   Sales tax ({Money.Percent(0.07m)}) {Money.Format(tax)}   Total {Money.Format(sub + tax)}";
+            : $"{units} item{(units == 1 ? "" : "s")}   Subtotal {Money.Format(sub)}   Sales tax ({Money.Percent(SalesTax.Rate)}) {Money.Format(tax)}   Total {Money.Format(sub + tax)}";
         Text(line, x, checkY + 8, units == 0 ? Theme.TextMuted : Theme.Text);
         // Clear and Check out are gated on a non-empty basket.
         if (Btn("clear", "Clear", new Rectangle(clearX, checkY, clearW, 40), ButtonStyle.Secondary, units > 0))

@@ -117,7 +117,7 @@ public sealed class HealthScreen : ImmediateScreen
             Screens.Push("Grocery");
         int dirty = save.Health.DirtyLaundry;
         // Disabled with no dirty laundry; more than 7 items adds the exclamation mark.
-        if (Btn("laundry", dirty > 7 ? "Do laundry!" : "Do laundry",
+        if (Btn("laundry", dirty > ExerciseService.LaundryLimit ? "Do laundry!" : "Do laundry",
                 new Rectangle(x + 364, p.Bottom - 70, 190, 44), ButtonStyle.Secondary, dirty > 0))
         {
             Say(ExerciseService.DoLaundry(save));

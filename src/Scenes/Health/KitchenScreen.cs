@@ -209,7 +209,7 @@ public sealed class KitchenScreen : ImmediateScreen
         string key = res.Outcome == "burnt" ? "dish_burnt" : res.Outcome == "undercooked" ? "dish_raw" : r.Dish;
         var dish = new Rectangle(x, p.Y + 96, 220, 160);
         AddDraw(sb => SpriteDraw.Fit(sb, key, dish));
-        int tx = p.Y + 100, left = x + 250;
+        int ty = p.Y + 100, left = x + 250;
         Text(res.Outcome switch
         {
             "perfect" => "Perfect!",
@@ -217,13 +217,13 @@ public sealed class KitchenScreen : ImmediateScreen
             "burnt" => "Burnt",
             "undercooked" => "Undercooked",
             _ => "Cannot cook"
-        }, left, tx, res.Outcome is "burnt" or "undercooked" ? Theme.Danger : Theme.Success);
-        tx += Font.LineSpacing + 8;
-        tx += Wrapped(res.Message, left, tx, w - 250, Theme.Text) + 8;
+        }, left, ty, res.Outcome is "burnt" or "undercooked" ? Theme.Danger : Theme.Success);
+        ty += Font.LineSpacing + 8;
+        ty += Wrapped(res.Message, left, ty, w - 250, Theme.Text) + 8;
         if (_prepNote.Length > 0)
-            tx += Wrapped(_prepNote, left, tx, w - 250, Theme.TextMuted) + 8;
+            ty += Wrapped(_prepNote, left, ty, w - 250, Theme.TextMuted) + 8;
         Wrapped($"Hunger {save.Hunger:0}   Nutrition {HealthService.NutritionValue(save):0}   Mood {save.Mood:0}",
-            left, tx, w - 250, Theme.TextMuted);
+            left, ty, w - 250, Theme.TextMuted);
 
         if (Btn("again", "Cook something else", new Rectangle(x, p.Bottom - 80, 260, 48), ButtonStyle.Primary))
         {

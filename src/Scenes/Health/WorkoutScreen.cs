@@ -81,8 +81,8 @@ public sealed class WorkoutScreen : ImmediateScreen
                 $"  Injury risk {risk:P0}";
             int bw = w - 330;
             // Each card is at least 96 pixels tall, taller when three text lines need more room.
-            int rows = Math.Max(96, Font.LineSpacing * 3 + 24);
-            var box = new Rectangle(x, y, w, rows);
+            int cardH = Math.Max(96, Font.LineSpacing * 3 + 24);
+            var box = new Rectangle(x, y, w, cardH);
             Card(box);
             var icon = new Rectangle(box.X + 10, box.Y + 12, 70, 70);
             string iconKey = entry.Sprite;
@@ -93,7 +93,7 @@ public sealed class WorkoutScreen : ImmediateScreen
             Wrapped(detail, box.X + 96, dy, bw, risk > 0.2 ? Theme.Warning : Theme.TextMuted);
             if (Btn("go" + entry.Id,
                     price > 0 ? $"Start  ${price:0}" : "Start",
-                    new Rectangle(box.Right - 200, box.Y + rows / 2 - 24, 180, 48),
+                    new Rectangle(box.Right - 200, box.Y + cardH / 2 - 24, 180, 48),
                     ButtonStyle.Primary, blocker == null))
             {
                 _workout = entry;
@@ -104,15 +104,15 @@ public sealed class WorkoutScreen : ImmediateScreen
             // A blocked workout still shows its card with a disabled Start, and the reason goes to
             // the message line.
             if (blocker != null) Say(blocker, false);
-            y += rows + 8;
+            y += cardH + 8;
         }
 
         if (_place == "Gym") // Membership only at the gym.
         {
             bool member = ExerciseService.HasMembership(save);
             string line = member
-                ? "Member: workouts are free (" + Money.Format(25m) + " a month)"
-                : "Join the gym: " + Money.Format(25m) + " a month, then workouts are free";
+                ? "Member: workouts are free (" + Money.Format(ExerciseService.MembershipPrice) + " a month)"
+                : "Join the gym: " + Money.Format(ExerciseService.MembershipPrice) + " a month, then workouts are free";
             Wrapped("A membership costs more each month but pays off if you train three or more times a week.",
                 x, y + 56, w, Theme.TextMuted);
             if (Btn("member", member ? "Cancel membership" : "Join the gym", new Rectangle(x, y, 300, 46),

@@ -97,7 +97,7 @@ public sealed class ClassSessionScreen : QuizScreenBase
         switch (format)
         {
             case CheckFormat.RapidFire:
-                _rapid = RapidFireRun.Build(s.ClassId, s.Level, s.LessonIndex, 6, rng);
+                _rapid = RapidFireRun.Build(s.ClassId, s.Level, s.LessonIndex, RapidFireRun.Statements, rng);
                 // Build returns null when the lesson lacks the material for this format; the plain
                 // quiz over the session questions takes over.
                 if (_rapid == null)
@@ -116,7 +116,7 @@ public sealed class ClassSessionScreen : QuizScreenBase
                 break;
             case CheckFormat.Battle:
                 // The boss: 8 questions from the lesson - a hard review.
-                _battle = new BattleRun(SchoolService.PickQuestions(s.ClassId, s.Level, s.LessonIndex, 8, rng), rng);
+                _battle = new BattleRun(SchoolService.PickQuestions(s.ClassId, s.Level, s.LessonIndex, BattleRun.Questions, rng), rng);
                 break;
             case CheckFormat.Activity:
                 // A negative lesson index, such as a review day with no lesson, is mapped to the
@@ -450,7 +450,7 @@ public sealed class ClassSessionScreen : QuizScreenBase
         int minute = SchoolService.MinuteOfDay(save);
         // Minutes left until noon (720), kept between 1 and 50. At 11:40 (700) it moves 20; at or
         // after noon it still moves 1.
-        int toNoon = Math.Clamp(720 - minute, 1, 50);
+        int toNoon = Math.Clamp(Timetable.SchoolEnd - minute, 1, Timetable.ClassMinutes);
         GameState.Instance.Clock.AdvanceGameMinutes(toNoon);
         // Time in class wears on the student's needs as well.
         _needs.Tick(save, toNoon);

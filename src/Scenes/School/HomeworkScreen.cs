@@ -126,13 +126,13 @@ public sealed class HomeworkScreen : QuizScreenBase
             Text(def.Name, row.X + 14, row.Y + 8, Theme.Text);
             Text(next.Kind == StepKind.Test ? "Next test: " + next.Label : "Next: " + next.Label, row.X + 250, row.Y + 8, Theme.TextMuted);
             Text(rec.StudyBoost > 0 ? $"+{rec.StudyBoost:0} pts" : "-", row.X + 560, row.Y + 8, rec.StudyBoost > 0 ? Theme.Success : Theme.TextMuted);
-            if (Btn($"study{rec.ClassId}", "Study", new Rectangle(row.Right - 170, row.Y + 2, 160, 36), ButtonStyle.Secondary, !tired && rec.StudyBoost < 15d))
+            if (Btn($"study{rec.ClassId}", "Study", new Rectangle(row.Right - 170, row.Y + 2, 160, 36), ButtonStyle.Secondary, !tired && rec.StudyBoost < Coursework.MaxStudyBoost))
             {
                 var msg = Coursework.Study(save, rec.ClassId);
                 // The clock and needs advance by the same 45 minutes the text promises, so a
                 // session costs game time as well as the boost.
-                GameState.Instance.Clock.AdvanceGameMinutes(45d);
-                _needs.Tick(save, 45d);
+                GameState.Instance.Clock.AdvanceGameMinutes(Coursework.StudyMinutes);
+                _needs.Tick(save, Coursework.StudyMinutes);
                 Say(msg, true);
             }
             y += 44;

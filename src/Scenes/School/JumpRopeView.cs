@@ -17,7 +17,7 @@ public sealed class JumpRopeView : WorkView
     private double _cycle;
     private double _airborne;
     private int _passed;
-    private int _hits;
+    private int _cleared;
     private double _prevPhase;
     private double _flashTime;
     private string _flash = "";
@@ -56,7 +56,7 @@ public sealed class JumpRopeView : WorkView
             // A pass counts as cleared only if the jump is still running at the instant the rope
             // reaches the feet; with Air at 0.42 s the jump must begin less than 0.42 s before.
             bool cleared = _airborne > 0;
-            if (cleared) _hits++;
+            if (cleared) _cleared++;
             _flash = cleared ? "Clear!" : "Tripped";
             _flashTime = 0.5;
             AudioService.PlaySfx(cleared ? "success" : "fail", 0.4f);
@@ -86,12 +86,12 @@ public sealed class JumpRopeView : WorkView
         }
     }
 
-    protected override void Finish() => Complete(_hits / (double)Passes, $"You cleared the rope {_hits} of {Passes} times.");
+    protected override void Finish() => Complete(_cleared / (double)Passes, $"You cleared the rope {_cleared} of {Passes} times.");
     /// <summary>
     /// Dividing by the larger of Passes and _passed keeps the fraction at most 1 even if more
     /// passes were counted than planned.
     /// </summary>
-    protected override void TimeUp() => Complete(_hits / (double)System.Math.Max(Passes, _passed), $"Time ran out. You cleared the rope {_hits} times.");
+    protected override void TimeUp() => Complete(_cleared / (double)System.Math.Max(Passes, _passed), $"Time ran out. You cleared the rope {_cleared} times.");
 
     public override void Draw(SpriteBatch sb)
     {
@@ -121,7 +121,7 @@ public sealed class JumpRopeView : WorkView
             Fill(sb, new Rectangle(x - 3, y - 3, 6, 6), new Color(230, 190, 90));
         }
 
-        SmallText(sb, $"Passes {_passed} of {Passes}     Cleared {_hits}", new Rectangle(a.X, a.Y + 6, a.Width, 24), Theme.Text, 1f, true);
+        SmallText(sb, $"Passes {_passed} of {Passes}     Cleared {_cleared}", new Rectangle(a.X, a.Y + 6, a.Width, 24), Theme.Text, 1f, true);
         if (_flashTime > 0) SmallText(sb, _flash, new Rectangle(a.X, a.Y + 40, a.Width, 28), _flash == "Clear!" ? Theme.Success : Theme.Danger, 1.1f, true);
         _jump.Draw(sb, Font);
     }

@@ -168,7 +168,7 @@ public abstract class QuizScreenBase : ImmediateScreen
             if (Btn("pclear", "Clear", new Rectangle(body.X + 182, row, 140, 48), ButtonStyle.Secondary,
                     run.Selected.Count > 0)) run.Clear();
             if (run.LastWrong)
-                Text($"Not quite. {3 - run.Attempts} {(3 - run.Attempts == 1 ? "try" : "tries")} left.",
+                Text($"Not quite. {BuildRun.MaxAttempts - run.Attempts} {(BuildRun.MaxAttempts - run.Attempts == 1 ? "try" : "tries")} left.",
                     body.X + 340, row + 12, Theme.Warning);
         }
         else
@@ -573,7 +573,7 @@ public abstract class QuizScreenBase : ImmediateScreen
         Bar(new Rectangle(x + 150, y + 4, 360, 18), battle.Hp / 5f, Theme.Danger);
         // Lives are clamped at zero, and the stars and dashes always add up to three marks.
         TextRight("Lives: " + new string('*', Math.Max(0, battle.LivesLeft))
-            + new string('-', 3 - Math.Max(0, battle.LivesLeft)), area.Right, y, Theme.Success);
+            + new string('-', BattleRun.Lives - Math.Max(0, battle.LivesLeft)), area.Right, y, Theme.Success);
         var quiz = new Rectangle(area.X, area.Y + 44, area.Width, area.Height - 44);
         QuestionSession? current = battle.Quiz.Current;
 

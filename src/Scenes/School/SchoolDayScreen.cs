@@ -42,10 +42,9 @@ public sealed class SchoolDayScreen : ImmediateScreen
     {
         if (_spots != null)
         {
-            var _spotList = _spots.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
-            foreach (var _spot in _spotList)
+            foreach (var spot in _spots.Update((float)gameTime.ElapsedGameTime.TotalSeconds))
             {
-                WelneLia.Core.Audio.AudioService.PlaySfx(_spot.Name, _spot.Volume, 0.05f, _spot.Pan);
+                WelneLia.Core.Audio.AudioService.PlaySfx(spot.Name, spot.Volume, 0.05f, spot.Pan);
             }
         }
         BeginFrame();
@@ -176,8 +175,7 @@ public sealed class SchoolDayScreen : ImmediateScreen
             }
             else
             {
-                // 480 is 8:00, the start of school.
-                TextRight(now < 480 ? "Later" : (log.Skipped ? "Skipped" : "Missed"), row.Right - 16, row.Y + 14, Theme.TextMuted);
+                TextRight(now < Timetable.SchoolStart ? "Later" : (log.Skipped ? "Skipped" : "Missed"), row.Right - 16, row.Y + 14, Theme.TextMuted);
             }
             y += rowH;
         }
@@ -295,9 +293,9 @@ public sealed class SchoolDayScreen : ImmediateScreen
             y += 52;
         }
 
-        if (now < 8 * 60 && !log.Skipped)
+        if (now < Timetable.SchoolStart && !log.Skipped)
         {
-            int wait = 8 * 60 - now;
+            int wait = Timetable.SchoolStart - now;
             if (Btn("wait", $"Wait for school to start ({wait} min)", new Rectangle(x, p.Bottom - 70, 360, 44), ButtonStyle.Secondary))
             {
                 State.GameState.Instance.Clock.AdvanceGameMinutes(wait);
@@ -307,7 +305,7 @@ public sealed class SchoolDayScreen : ImmediateScreen
             }
         }
 
-        else if (now >= 12 * 60)
+        else if (now >= Timetable.SchoolEnd)
         {
             Text("School is over for today.", x, p.Bottom - 120, Theme.TextMuted);
         }

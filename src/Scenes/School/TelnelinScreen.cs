@@ -131,7 +131,7 @@ public sealed class TelnelinScreen : QuizScreenBase
                 StartLesson(i);
             y += 62;
         }
-        Wrapped($"Strategy boosts add up to at most {15d:0} points on a mark.", x, p.Bottom - 50, w - 290, Theme.TextMuted);
+        Wrapped($"Strategy boosts add up to at most {StrategyBoosts.Cap:0} points on a mark.", x, p.Bottom - 50, w - 290, Theme.TextMuted);
 
         if (Btn("lasapp", "Open the TELNELIN app", new Rectangle(p.Right - 30 - 260, p.Bottom - 62, 260, 44), ButtonStyle.Secondary))
             PlatformBridge.OpenUrl("https://study-app.example/download");
@@ -236,7 +236,7 @@ public sealed class TelnelinScreen : QuizScreenBase
         _result = $"You answered {_correct} of {_asked} questions right. " + TelnelinCatalog.Complete(save, _lesson, pct);
         // This 60% pass line decides which button UpdateResult shows. TelnelinCatalog.Complete may
         // apply its own rule.
-        _passed = pct >= 60d;
+        _passed = pct >= TelnelinCatalog.PassPercent;
         _mode = Mode.Result;
         GameState.Instance.SaveToDisk();
     }
