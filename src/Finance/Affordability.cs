@@ -25,7 +25,7 @@ public static class Affordability
         var f = save.Finance;
         // Only active 28-day bills not tied to a loan count, so loan payments are taken from Loans
         // and not counted twice.
-        var monthly = f.Bills.Where(b => b.Active && b.LoanId == null && b.IntervalDays == 28).Sum(b => b.Amount)
+        var monthly = f.Bills.Where(b => b.Active && b.LoanId == null && b.IntervalDays == GameCalendar.DaysPerMonth).Sum(b => b.Amount)
             + f.Loans.Where(l => !l.PaidOff).Sum(l => l.MonthlyPayment)
             + f.Cards.Where(c => !c.Closed).Sum(c => c.MinimumDue);
         return monthly;
@@ -64,7 +64,7 @@ public static class Affordability
         var savings = f.TotalBalance;
         var lines = new List<AffordabilityLine>
         {
-            new("Income at least 3 times the rent", Money.Format(rent * 3) + " a month", Money.Format(income) + " a month", income >= rent * 3),
+            new("Income at least 3 times the rent", Money.Format(rent * RentIncomeMultiple) + " a month", Money.Format(income) + " a month", income >= rent * RentIncomeMultiple),
             new("Credit score", report.HasScore ? $"{RentMinimumScore} or more, or a bigger deposit" : "A score, or a bigger deposit", report.HasScore ? report.Score.ToString() : "No score yet", report.HasScore && report.Score >= RentMinimumScore),
             new("Security deposit (" + (deposit == rent ? "1 month" : "2 months, because of weak credit") + ")", Money.Format(deposit), Money.Format(savings), savings >= deposit),
             new("No account in collections", "None", f.Cards.Any(c => c.InCollections) ? "One" : "None", !f.Cards.Any(c => c.InCollections)),
@@ -104,7 +104,7 @@ public static class Affordability
         var cashNeeded = down + closing + emergency;
         var lines = new List<AffordabilityLine>
         {
-            new("Housing cost under 28% of income", Money.Format(income * 0.28m) + " a month", Money.Format(mortgage) + " a month", mortgage <= income * 0.28m),
+            new("Housing cost under 28% of income", Money.Format(income * HousingShare) + " a month", Money.Format(mortgage) + " a month", mortgage <= income * HousingShare),
             new("All debt under 36% of income", Money.Format(income * TotalDebtShare) + " a month", Money.Format(mortgage + otherDebt) + " a month", mortgage + otherDebt <= income * TotalDebtShare),
             new("Credit score", $"{MortgageMinimumScore} or more", report.HasScore ? report.Score.ToString() : "No score yet", report.HasScore && report.Score >= MortgageMinimumScore),
             new("Down payment and closing costs", Money.Format(down + closing), Money.Format(savings), savings >= down + closing),
@@ -113,7 +113,7 @@ public static class Affordability
         var ok = lines.All(l => l.Ok);
         // The income needed is worked back from the 28% housing line only, not the 36% total-debt
         // line.
-        var needed = mortgage / 0.28m;
+        var needed = mortgage / HousingShare;
         var summary = ok
             ? $"A lender would approve you at {Money.Percent(rate)}: {Money.Format(mortgage)} a month for 30 years."
             : $"A lender would say no. At {Money.Percent(rate)} this home costs {Money.Format(mortgage)} a month, so you would need an income of about {Money.Format(needed)} a month, plus {Money.Format(cashNeeded)} saved.";

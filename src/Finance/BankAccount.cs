@@ -6,7 +6,7 @@ namespace WelneLia.Core.Finance;
 
 /// <summary>
 /// One line of history. Balance, amount and date are stored, never inferred, because losing track
-/// of money is the most common real-world money mistake (requirement 15e).
+/// of money is the most common real-world money mistake.
 /// </summary>
 public sealed class Transaction
 {
@@ -42,7 +42,7 @@ public sealed class BankAccount
     public List<Transaction> Transactions { get; set; } = new();
     public List<MonthlyStatement> Statements { get; set; } = new();
 
-    // Running totals for the statement being accumulated (requirement 15g).
+    // Running totals for the statement being accumulated.
     public decimal MonthOpeningBalance { get; set; }
     public decimal MonthDeposits { get; set; }
     /// <summary>

@@ -101,9 +101,9 @@ namespace WelneLia.Core.Finance
             if (offer.Kind == PurchaseKind.Tuition)
             {
                 var reasons = new List<string>();
-                if (principal > 5500m)
-                    reasons.Add("Student loans are limited to " + Money.Format(5500m) + " a year");
-                return (new LoanDecision(reasons.Count == 0, 0.0652m, reasons), LoanService.Quote(principal, 0.0652m, 120), down);
+                if (principal > LoanService.StudentAnnualLimit)
+                    reasons.Add("Student loans are limited to " + Money.Format(LoanService.StudentAnnualLimit) + " a year");
+                return (new LoanDecision(reasons.Count == 0, LoanService.StudentRate, reasons), LoanService.Quote(principal, LoanService.StudentRate, 120), down);
             }
 
             LoanDecision decision = LoanService.DecideAuto(save, principal, months, coSigner);
@@ -175,7 +175,7 @@ namespace WelneLia.Core.Finance
                 // Registration recurs every 336 days and is first due 336 days after purchase. It
                 // is required and uses a fixed id, so a second car resets the same bill rather
                 // than adding another.
-                BillService.AddBill(save, "bill_registration", "Vehicle registration", RegistrationFee, save.Days + 336, 336, false, null, SpendCategory.Bills, false);
+                BillService.AddBill(save, "bill_registration", "Vehicle registration", RegistrationFee, save.Days + GameCalendar.DaysPerYear, GameCalendar.DaysPerYear, false, null, SpendCategory.Bills, false);
                 NotificationCenter.Post(save, NotificationKind.Info, "You bought a " + offer.Name.ToLowerInvariant(),
                     how + " Owning a car means more bills: insurance (required by law before you drive), a yearly registration fee, fuel and repairs. Get an insurance policy in online banking before you drive it.");
                 FinanceEvents.Raise("car_bought");

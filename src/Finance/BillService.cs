@@ -31,7 +31,7 @@ namespace WelneLia.Core.Finance
         /// <summary>
         /// 28 days is one game month.
         /// </summary>
-        public int IntervalDays { get; set; } = 28;
+        public int IntervalDays { get; set; } = GameCalendar.DaysPerMonth;
         public string LoanId { get; set; }
         public string Category { get; set; } = "Bills";
         public bool OneTime { get; set; }
@@ -102,11 +102,11 @@ namespace WelneLia.Core.Finance
             // already passed.
             int nextDue = GameCalendar.FirstDayOfMonth(GameCalendar.MonthIndex(save.Days)) + dueDay - 1;
             if (nextDue < save.Days)
-                nextDue += 28;
+                nextDue += GameCalendar.DaysPerMonth;
             // Early in a new game, the first due date is pushed a further month out so bills do
             // not fall due straight away.
-            if (save.Days < 28)
-                nextDue += 28;
+            if (save.Days < GameCalendar.DaysPerMonth)
+                nextDue += GameCalendar.DaysPerMonth;
             save.Finance.Bills.Add(new RecurringBill
             {
                 Id = id,

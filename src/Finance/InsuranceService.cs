@@ -61,7 +61,7 @@ public static class InsuranceService
         if (premium > 0)
         {
             // The bill first falls due 28 days out and repeats every 28 days.
-            var bill = BillService.AddBill(save, "bill_ins_" + plan.Kind, plan.Name, premium, save.Days + 28, 28, false, null, "Bills", false);
+            var bill = BillService.AddBill(save, "bill_ins_" + plan.Kind, plan.Name, premium, save.Days + GameCalendar.DaysPerMonth, GameCalendar.DaysPerMonth, false, null, "Bills", false);
             policy.BillId = bill.Id;
         }
         f.Policies.Add(policy);

@@ -132,11 +132,11 @@ public static class LoanService
         };
 
         // No flat grace period: the first instalment falls due 4 weeks after the loan opens.
-        int firstDue = save.Days + 28;
+        int firstDue = save.Days + GameCalendar.DaysPerMonth;
         // The bill recurs every 28 days for the fixed instalment. Its id is kept so Close can
         // switch it off.
         loan.BillId = BillService.AddBill(save, "bill_" + loan.Id, name + " payment", loan.MonthlyPayment,
-            firstDue, 28, false, loan.Id, "Bills").Id;
+            firstDue, GameCalendar.DaysPerMonth, false, loan.Id, "Bills").Id;
         f.Loans.Add(loan);
 
         // Only a loan the player signed alone starts the credit history clock. A co-signed one

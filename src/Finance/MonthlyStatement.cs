@@ -23,7 +23,7 @@ public sealed class MonthlyStatement
     public decimal Closing { get; set; }
 
     /// <summary>
-    /// Whether the player has looked at this statement (requirement 15g).
+    /// Whether the player has looked at this statement.
     /// </summary>
     public bool Viewed { get; set; }
 }

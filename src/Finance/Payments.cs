@@ -155,8 +155,8 @@ public static class Payments
                 // this path. The $10 fee comes out of savings, which can push savings below zero.
                 Bank.Post(save, savings, -shortfall, TransactionKind.TransferOut, "Overdraft transfer to checking");
                 Bank.Post(save, acc, shortfall, TransactionKind.TransferIn, "Overdraft transfer from savings");
-                Bank.Post(save, savings, -10m, TransactionKind.Fee, "Overdraft transfer fee");
-                fee = 10m;
+                Bank.Post(save, savings, -Bank.OverdraftTransferFee, TransactionKind.Fee, "Overdraft transfer fee");
+                fee = Bank.OverdraftTransferFee;
                 notice = $"The bank moved {Money.Format(shortfall)} from savings ({Money.Format(fee)} fee).";
                 Bank.Post(save, acc, -amount, TransactionKind.Purchase, memo);
                 return new PayResult(true, notice, fee);

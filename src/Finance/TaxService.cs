@@ -61,7 +61,7 @@ namespace WelneLia.Core.Finance
         public const int SeasonMonths = 3;
 
         /// <summary>Game-day index where <paramref name="year"/> begins.</summary>
-        public static int YearStart(int year) => year * 336;
+        public static int YearStart(int year) => year * GameCalendar.DaysPerYear;
 
         /// <summary>Last game day a return for <paramref name="year"/> may be filed clear of penalty:
         /// the last day of the third month of the following year.</summary>
@@ -222,8 +222,8 @@ namespace WelneLia.Core.Finance
             FinanceState f = save.Finance;
             // Every 336 days a year ends; day 336 closes year 0. Day 0 is skipped because no year
             // has ended yet.
-            if (day > 0 && day % 336 == 0)
-                IssueW2(save, day / 336 - 1);
+            if (day > 0 && day % GameCalendar.DaysPerYear == 0)
+                IssueW2(save, day / GameCalendar.DaysPerYear - 1);
             // Catch-up: a player who loads after the year already ended must
             // still get those W-2s.
             while (f.TaxYear < GameCalendar.Year(day)) IssueW2(save, f.TaxYear);

@@ -38,11 +38,11 @@ public static class ProgressionService
     {
         var def = JobCatalog.Get(e.JobId);
         // Levels run 0 to 4, so level 4 has no next level; an unknown job id also yields null.
-        return def != null && e.Level < 4 ? def.Level(e.Level + 1) : null;
+        return def != null && e.Level < JobCatalog.MaxLevel ? def.Level(e.Level + 1) : null;
     }
 
     /// <summary>How many well-done tasks your next promotion needs (0 at the first two levels).</summary>
-    public static int SkillTasksNeeded(Employment e) => e.Level < 4 ? SkillTasksForLevel[e.Level + 1] : 0;
+    public static int SkillTasksNeeded(Employment e) => e.Level < JobCatalog.MaxLevel ? SkillTasksForLevel[e.Level + 1] : 0;
 
     public static double AttendanceRate(SaveModel save)
     {
@@ -97,7 +97,7 @@ public static class ProgressionService
         var cert = ExamBank.Required(e.JobId, e.Level + 1);
         // The level check comes after Required is called with Level + 1, so Required also runs for
         // a level 4 employee even though the result is then false.
-        return e.Level < 4 && !ExamBank.Has(save.Jobs, cert)
+        return e.Level < JobCatalog.MaxLevel && !ExamBank.Has(save.Jobs, cert)
             && save.Days >= save.Jobs.ExamRetryDay.GetValueOrDefault(cert);
     }
 
@@ -117,7 +117,7 @@ public static class ProgressionService
         save.Jobs.ExamRetryDay[cert] = save.Days + ExamRetryDays;
         // The shown pass mark is computed here separately from ExamBank.Passed. Example: total 12
         // gives Ceiling(9.6) = 10.
-        return new HireResult(false, $"{correct} of {total}. You need {(int)Math.Ceiling(total * 0.8)}. Study and try again tomorrow.");
+        return new HireResult(false, $"{correct} of {total}. You need {(int)Math.Ceiling(total * ExamBank.PassShare)}. Study and try again tomorrow.");
     }
 
     /// <summary>Formal review. You must earn the next level by proving the hours, certificate and skill work.</summary>

@@ -33,8 +33,8 @@ public static class ReminderService
         if (save.School.Active && day >= save.School.StartDay && save.School.StartDay >= 0
             && ShiftService.IsWeekday(day % 7) && save.SchoolRemindedDay != day)
         {
-            // 480 minutes is 8:00, matching SchoolStartHour.
-            var lessonStart = day * ShiftService.MinutesPerDay + 480;
+            // Timetable.SchoolStart is 8:00, matching SchoolStartHour.
+            var lessonStart = day * ShiftService.MinutesPerDay + Timetable.SchoolStart;
             // The window runs from an hour before until two hours after the start.
             if (now >= lessonStart - LeadMinutes && now <= lessonStart + 120)
             {

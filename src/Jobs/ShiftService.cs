@@ -101,7 +101,7 @@ public static class ShiftService
             return $"{def.Employer} is not open for that whole shift.";
 
         // Child labour law for under-18s.
-        if (save.Finance.PlayerAge < MinorWeekMaxHours)
+        if (save.Finance.PlayerAge < HiringService.AdultAge)
         {
             // School days get a per-day cap and a latest end hour; weekend days only get the
             // larger per-day cap.
@@ -121,7 +121,7 @@ public static class ShiftService
         // No double booking.
         foreach (var other in Active(save))
         {
-            if (start < other.StartMinute + other.Hours * NoShowAfterMinutes && other.StartMinute < start + hours * NoShowAfterMinutes)
+            if (start < other.StartMinute + other.Hours * 60 && other.StartMinute < start + hours * 60)
                 return $"You already have a shift at that time.";
         }
         // Null means bookable; callers treat any string as the refusal text.
@@ -135,7 +135,7 @@ public static class ShiftService
         int hours = def.Id is "grocery" or "fastfood" ? 4 : 3;
         // Weekday shifts are capped for minors so that auto-booking does not hit the school-day
         // limit; weekend shifts keep the full length.
-        int weekdayHours = save.Finance.PlayerAge < MinorWeekMaxHours ? Math.Min(hours, MinorWeekdayMaxHours) : hours;
+        int weekdayHours = save.Finance.PlayerAge < HiringService.AdultAge ? Math.Min(hours, MinorWeekdayMaxHours) : hours;
         return
         [
             (2, 16, weekdayHours),
@@ -259,7 +259,7 @@ public static class ShiftService
         decimal pay = Money.Round(def.Level(job.Level).HourlyPay * slot.Hours * (1 + slot.Premium));
         // Example: a task score of 0.8 with multiplier 1, arriving late, gives 80 - 10 = 70; the
         // result stays within 0 to 100.
-        double shiftScore = Math.Clamp(taskScore * 100 * NeedsSystem.PerformanceMultiplier(save) - (wasLate ? LateGraceMinutes : 0), 0, 100);
+        double shiftScore = Math.Clamp(taskScore * 100 * NeedsSystem.PerformanceMultiplier(save) - (wasLate ? 10 : 0), 0, 100);
 
         // A late shift is still paid, but its status keeps the lateness on record.
         slot.Status = wasLate ? ShiftStatus.Late : ShiftStatus.Done;

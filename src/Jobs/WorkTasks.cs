@@ -325,10 +325,9 @@ public static class WorkTasks
         switch (level)
         {
             case 1:
-                var drinkTitle = "Make the drink";
                 // The recipe order is spelled out in the prompt. The task tests dragging the steps
                 // in order, not recalling the recipe.
-                return Sequence(drinkTitle, $"Ticket: {drink}. Drag the steps onto the cup in the order of the recipe: {string.Join(", then ", steps.Select(s => s.Item1.ToLowerInvariant()))}.", "Follow the recipe order so every drink tastes the same.", steps.Select((s, i) => (s.Item1, s.Item2, i)).ToList(), SequenceStyle.Cup, rng);
+                return Sequence("Make the drink", $"Ticket: {drink}. Drag the steps onto the cup in the order of the recipe: {string.Join(", then ", steps.Select(s => s.Item1.ToLowerInvariant()))}.", "Follow the recipe order so every drink tastes the same.", steps.Select((s, i) => (s.Item1, s.Item2, i)).ToList(), SequenceStyle.Cup, rng);
             case 2:
                 var (opts, correct) = Shuffle("Start the latte first, then make the drip coffee while it brews", new[] { "Make the drip coffee first, then start the latte", "Make both at the same time with one cup", "Ask the second customer to wait for the first" }, rng);
                 return new ChoiceTask("Two orders", "A latte (3 minutes) and a drip coffee (30 seconds) both come in. How do you work?", opts, correct, "Start the long task first and fill the gaps with the quick ones, so both customers wait less.") { TimeLimit = 25 };

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace WelneLia.Core.School;
 
-/// <summary>Slice 21 — one Build generator instance. The pool is the exact
+/// <summary>One Build generator instance. The pool is the exact
 /// pieces (shuffled) plus this round's distractors; tap to pick, tap a pick
 /// to unpick, Check contributes once (1 → 0.6 → 0.3 across attempts).</summary>
 public sealed class BuildRun : ActivityRun

@@ -27,7 +27,7 @@ public static class ClassCatalog
 
     private static bool _watchingUnits, _loadedFromContent;
 
-    // [v5.14.34] make the question bank imperial-native and show its
+    // Make the question bank imperial-native and show its
     // figures in the player's unit system (metric shows the asked
     // conversions), so every screen and sentence agrees.
     private static string ReadLocalized(Stream stream)
@@ -123,7 +123,7 @@ public static class ClassCatalog
                 qs[c.Id] = qf.Questions;
             }
         }
-        // [v5.1.1] any class authored with flat units gets the high
+        // Any class authored with flat units gets the high
         // school band, so levels and school years work for every class.
         foreach (ClassDef c in file.Classes.Where(c =>
             c.Levels.Count == 0 && c.Units.Count > 0))
@@ -140,7 +140,7 @@ public static class ClassCatalog
 
     public static void LoadFromContent()
     {
-        // [v5.14.34] re-localize on a live unit change, so the question
+        // Re-localize on a live unit change, so the question
         // bank follows the player's unit system.
         if (!_watchingUnits)
         {
@@ -173,7 +173,7 @@ public static class ClassCatalog
     // For the command-line tools, which run outside MonoGame's content pipeline.
     public static void LoadFromDirectory(string folder)
     {
-        // [v5.14.34] direct loads are not re-localized on a unit change.
+        // Direct loads are not re-localized on a unit change.
         _loadedFromContent = false;
         Load(File.OpenRead(Path.Combine(folder, "classes.json")),
             id => File.Exists(Path.Combine(folder, $"questions_{id}.json"))

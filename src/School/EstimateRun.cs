@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace WelneLia.Core.School;
 
-/// <summary>Slice 21 Estimate — an approximate-answer activity. Each round a
+/// <summary>Estimate — an approximate-answer activity. Each round a
 /// target value appears; the player sets an estimate on the round's own scale
 /// (fraction → value, snapped to the round's step) and locks it in. Scored by
 /// closeness — within tolerance 1.0, within 2× 0.7, within 3× 0.4, beyond

@@ -9,7 +9,7 @@ public enum StepKind { Lesson, Test, Review }
 public sealed record CourseStep(
     StepKind Kind, int LessonIndex, string TestKey, string Label, int[] Units, int QuestionCount);
 
-// The app-wide app promos (manual v5.1.31): TELNELIN app features
+// The app-wide app promos: TELNELIN app features
 // that are always available and worth remembering.
 public static class AppPromos
 {
@@ -88,12 +88,12 @@ public static class AppPromos
     // The freedom lessons map to the method they teach.
     public static Promo ForTelnelinLesson(int lesson) => Get(lesson switch
     {
-        0 => "beliefs",
-        1 => "brain",
-        2 => "reading",
-        3 => "understanding",
-        4 => "virtual_reading",
-        5 => "revise",
+        StrategyBoosts.Beliefs => "beliefs",
+        StrategyBoosts.BrainAndMind => "brain",
+        StrategyBoosts.Reading => "reading",
+        StrategyBoosts.Understanding => "understanding",
+        StrategyBoosts.VirtualReading => "virtual_reading",
+        StrategyBoosts.Revising => "revise",
         _ => "learn_any",
     });
 

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace WelneLia.Core.School;
 
-/// <summary>Slice 21 — a Scenario/Choices straight pass: step choices
+/// <summary>A Scenario/Choices straight pass: step choices
 /// accumulate toward a fixed best, so there is no failing. The percent is
 /// the share of that best.</summary>
 public sealed class ScenarioRun : ActivityRun

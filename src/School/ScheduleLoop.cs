@@ -7,7 +7,7 @@ namespace WelneLia.Core.School;
 /// <summary>How a class day's checkpoint is played.</summary>
 public enum CheckFormat { Quiz, RapidFire, Memory, Battle, Practical, Activity }
 
-/// <summary>Slice 21 — which generator format drives a class day's checkpoint.</summary>
+/// <summary>Which generator format drives a class day's checkpoint.</summary>
 public static class CheckFormats
 {
     /// <summary>The format of a class day's checkpoint. PE is always an
@@ -29,7 +29,7 @@ public static class CheckFormats
         CheckFormat c = ((((lessonIndex + day + period) % 4) + 4) % 4)
             switch { 3 => CheckFormat.Memory, 1 => CheckFormat.RapidFire, _ => CheckFormat.Quiz };
         if (c == CheckFormat.RapidFire
-            && RapidFireRun.Build(classId, level, lessonIndex, 6,
+            && RapidFireRun.Build(classId, level, lessonIndex, RapidFireRun.Statements,
                 new Random(1)) is null) return CheckFormat.Quiz;
         if (c == CheckFormat.Memory
             && MemoryGame.Build(classId, level, lessonIndex,
@@ -38,7 +38,7 @@ public static class CheckFormats
     }
 }
 
-/// <summary>Slice 21 — one RapidFire run. Items are true/false claims
+/// <summary>One RapidFire run. Items are true/false claims
 /// ("is the answer: 14?" — yes/no), at least 4 and at most the requested
 /// count per run. There is no fail gate, every item resolves.
 /// Percent = correct/total, each item's verdict shown after answering.</summary>
@@ -113,7 +113,7 @@ public sealed class RapidFireRun
     }
 }
 
-/// <summary>Slice 21 — a Memory run: face-down pairs, at most two cards open
+/// <summary>A Memory run: face-down pairs, at most two cards open
 /// at a time. Pairs come from the lesson's covered match questions, shuffled.
 /// A matched pair stays face up; a mismatch stays open until cleared. Turns
 /// count each pair turned; a board finished in the fewest turns reports 100,
@@ -206,7 +206,7 @@ public sealed class MemoryGame
     private readonly bool[] _matched;
 }
 
-/// <summary>Slice 21 — a Battle run: a right answer damages the boss, a
+/// <summary>A Battle run: a right answer damages the boss, a
 /// wrong one costs a life; the fight ends when the boss falls, the lives
 /// run out or the questions do. The lesson's percent is correct over asked
 /// (at least five), so a lesson is never failed outright.</summary>

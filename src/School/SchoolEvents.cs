@@ -165,7 +165,7 @@ public static class SchoolEvents
                 SchoolService.AddParticipation(save, subject, Math.Clamp(c.Part.Value, 0, 1), 1);
             // The boost never goes above 15, so a boost of 12 plus 5 becomes 15.
             if (c.Study > 0) rec.StudyBoost = Math.Min(
-                15, rec.StudyBoost + c.Study);
+                Coursework.MaxStudyBoost, rec.StudyBoost + c.Study);
         }
         return c.Result;
     }

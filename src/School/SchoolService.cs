@@ -40,7 +40,7 @@ public static class SchoolService
     /// <summary>
     /// 1440 minutes make one day. The modulo gives the minute within today.
     /// </summary>
-    public static int MinuteOfDay(SaveModel save) => (int)(ShiftService.NowMinute(save) % 1440);
+    public static int MinuteOfDay(SaveModel save) => (int)(ShiftService.NowMinute(save) % ShiftService.MinutesPerDay);
     public static int GameDay(SaveModel save) => ShiftService.DayOf(ShiftService.NowMinute(save));
     public static int Weekday(SaveModel save) => GameDay(save) % 7;
 
@@ -84,7 +84,7 @@ public static class SchoolService
         // Weekday 1 is the first school day of the week. Enrolling then before 8:00 starts school
         // the same day. Otherwise it starts on the next day whose number mod 7 is 1, e.g. day 15
         // gives day 22.
-        if (day % 7 == 1 && MinuteOfDay(save) < 8 * 60) return day;
+        if (day % 7 == 1 && MinuteOfDay(save) < Timetable.SchoolStart) return day;
         int d = day + 1;
         while (d % 7 != 1) d++;
         return d;
@@ -162,7 +162,7 @@ public static class SchoolService
         int minute = MinuteOfDay(save);
         // Classes run from 480 (8:00) up to 710, which is 11:50. Attendance itself still counts
         // until 12:00.
-        if (minute < 480) return "School has not started yet.";
+        if (minute < Timetable.SchoolStart) return "School has not started yet.";
         if (minute >= 710) return "School is over for today.";
         return null;
     }
@@ -172,7 +172,7 @@ public static class SchoolService
     {
         if (!save.School.Active || !Timetable.IsSchoolDay(Weekday(save))) return;
         int minute = MinuteOfDay(save);
-        if (minute < 8 * 60 || minute >= 12 * 60) return;
+        if (minute < Timetable.SchoolStart || minute >= Timetable.SchoolEnd) return;
         var log = Log(save, GameDay(save));
         if (log.Skipped || log.Closed) return;
         log.Present = true;
@@ -315,7 +315,7 @@ public static class SchoolService
             // Today closes only once the clock reaches noon, the same minute MarkPresent stops
             // counting arrivals. Closing a morning still in progress would record the day as
             // absent before the student could arrive.
-            if (day == today && minute < 12 * 60) break;
+            if (day == today && minute < Timetable.SchoolEnd) break;
             if (Timetable.IsSchoolDay(day % 7))
             {
                 var log = Log(save, day);

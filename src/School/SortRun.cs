@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace WelneLia.Core.School;
 
-/// <summary>Slice 21 — one Sort generator instance: items dealt in shuffled
+/// <summary>One Sort generator instance: items dealt in shuffled
 /// order, placed one at a time into group piles. Wrong group = gentle shake,
 /// the item stays to be placed again; the lesson's percent is the share placed
 /// right on the first try.</summary>

@@ -145,12 +145,12 @@ public static class ModelCatalog
         ["ToiletPaper"] = new("House/Prop_Bathroom_Toilet_Paper_Dispenser", White),
 
         // The tree statics import lying down; PitchDegrees pitches them upright.
-        ["OakTree"] = new("Nature/CommonTree_1", White, new Vector3(0.4f), 0.243f, PitchDegrees: -90f),
-        ["PineTree"] = new("Nature/Pine_1", White, new Vector3(0.4f), 0.235f, PitchDegrees: -90f),
-        ["TallPine"] = new("Nature/Pine_3", White, new Vector3(0.5f), 0.235f, PitchDegrees: -90f),
+        ["OakTree"] = new("Nature/CommonTree_1", White, new Vector3(0.4f), 0.243f, PitchDegrees: StandUpPitch),
+        ["PineTree"] = new("Nature/Pine_1", White, new Vector3(0.4f), 0.235f, PitchDegrees: StandUpPitch),
+        ["TallPine"] = new("Nature/Pine_3", White, new Vector3(0.5f), 0.235f, PitchDegrees: StandUpPitch),
         // Bushes came out lying down too.
-        ["RoseBush"] = new("Nature/Bush_Common_Flowers", White, new Vector3(0.5f), 0.235f, PitchDegrees: -90f),
-        ["GreenBush"] = new("Nature/Bush_Common", White, new Vector3(0.5f), 0.235f, PitchDegrees: -90f),
+        ["RoseBush"] = new("Nature/Bush_Common_Flowers", White, new Vector3(0.5f), 0.235f, PitchDegrees: StandUpPitch),
+        ["GreenBush"] = new("Nature/Bush_Common", White, new Vector3(0.5f), 0.235f, PitchDegrees: StandUpPitch),
     };
 
     /// Surface heights of furniture that other pieces can be placed on, in world units.
