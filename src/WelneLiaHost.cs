@@ -148,11 +148,11 @@ public class WelneLiaHost : Game
         // The canvas height is fixed at 720 while its width follows Layout.Width, so only a width
         // change or a missing canvas reallocates it; calling this every frame is cheap when
         // nothing changed.
-        if (_canvas == null || _canvas.Width != Layout.Width || _canvas.Height != 720)
+        if (_canvas == null || _canvas.Width != Layout.Width || _canvas.Height != Layout.Height)
         {
             // Dispose the old target before replacing it, or each resize would leak a GPU surface.
             _canvas?.Dispose();
-            _canvas = new RenderTarget2D(GraphicsDevice, Layout.Width, 720,
+            _canvas = new RenderTarget2D(GraphicsDevice, Layout.Width, Layout.Height,
                 false, SurfaceFormat.Color, CanvasDepthFormat());
         }
         GraphicsDevice.SetRenderTarget(_canvas);

@@ -9,14 +9,14 @@ using WelneLia.Core.State;
 namespace WelneLia.Core.Health;
 
 /// <summary>
-/// The medical life simulation (requirement 25). Health is computed from habits: it is never a
+/// The medical life simulation. Health is computed from habits: it is never a
 /// single hard-coded score, so an educator can show the player why it changed.
 ///
 ///   Health score = nutrition 25% + rest 20% + hygiene 15% + exercise 20% + mood 20%
 ///
 /// Falling sick is driven by how unhealthy you have been, so bad habits visibly lead to more
-/// sickness (requirement 25c). While sick you can stay at home instead of attending school or
-/// work, and a visit to the clinic helps you recover sooner (requirement 25d).
+/// sickness. While sick you can stay at home instead of attending school or
+/// work, and a visit to the clinic helps you recover sooner.
 /// </summary>
 public static class HealthService
 {
@@ -245,7 +245,7 @@ public static class HealthService
 
     /// <summary>
     /// Calling in sick: school that day is excused and so is any shift, and neither costs XP or
-    /// money. Absence rules always make allowances for illness (requirement 25d), so staying home
+    /// money. Absence rules always make allowances for illness, so staying home
     /// while you are unwell is the sensible thing to do and is never punished.
     /// </summary>
     public static string CallInSick(SaveModel save)
@@ -269,10 +269,10 @@ public static class HealthService
         }
 
         // Today's own shifts are cancelled without penalty, because you are genuinely unwell.
-        long startOfDay = (long)today * 1440;
+        long startOfDay = (long)today * ShiftService.MinutesPerDay;
         // ToList takes a snapshot first, so cancelling does not change the sequence being
         // enumerated. Each cancelled shift adds its own note.
-        foreach (var slot in ShiftService.Active(save).Where(s => s.StartMinute >= startOfDay && s.StartMinute < startOfDay + 1440).ToList())
+        foreach (var slot in ShiftService.Active(save).Where(s => s.StartMinute >= startOfDay && s.StartMinute < startOfDay + ShiftService.MinutesPerDay).ToList())
         {
             ShiftService.Cancel(save, slot, sick: true);
             notes.Add("your shift was cancelled without penalty");
@@ -348,7 +348,7 @@ public static class MedicalService
         var result = Payments.Charge(save, quote.YouPay, "Doctor visit", "Health");
         if (!result.Approved) return result.Message;
         HealthService.RecordVisit(save);
-        GameState.Instance.Clock.AdvanceGameMinutes(CheckupPrice);   // one clock: the visit costs time too
+        GameState.Instance.Clock.AdvanceGameMinutes(45d);   // one clock: the visit costs time too
         if (save.Health.InjuryDaysLeft > 0)
         {
             // A doctor visit takes two days off an injury, with a floor of 0.
@@ -414,7 +414,7 @@ public static class MedicalService
         var rng = new Random(today * 104729 + 5);
         if (rng.NextDouble() >= ComplicationChance) return;
 
-        // Same price for everyone; insurance decides how much of it you pay (requirement 26c).
+        // Same price for everyone; insurance decides how much of it you pay.
         var plan = InsuranceService.Policy(save.Finance, InsuranceKind.Health);
         // The gross cost is the same for everyone. Only the patient's share after the plan goes on
         // the bill.

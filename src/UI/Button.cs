@@ -44,7 +44,7 @@ namespace WelneLia.Core.UI
             {
                 // Pads each axis up to 44 px, half per side: a 30x20 button gets Inflate(7, 12)
                 // and hits as 44x44. Sizes already 44 or more get zero extra.
-                Point extra = new Point(Math.Max(0, 44 - Bounds.Width) / 2, Math.Max(0, 44 - Bounds.Height) / 2);
+                Point extra = new Point(Math.Max(0, Theme.MinTouchTarget - Bounds.Width) / 2, Math.Max(0, Theme.MinTouchTarget - Bounds.Height) / 2);
                 Rectangle hit = Bounds;
                 hit.Inflate(extra.X, extra.Y);
                 return hit;

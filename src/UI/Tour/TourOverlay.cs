@@ -146,12 +146,12 @@ public sealed class TourOverlay
         _hole = target is { Width: > 0 } t ? Inflated(t, 8) : null;
 
         // Prefer the bottom band; move to the top band when the spotlight overlaps it.
-        var rightSpace = new Rectangle(96, 452, Math.Max(380, vw - 96 - 290), 184);
+        var below = new Rectangle(96, 452, Math.Max(380, vw - 96 - 290), 184);
         var above = new Rectangle(320, 56, Math.Max(380, vw - 320 - 210), 184);
-        Rectangle space = rightSpace;
+        Rectangle space = below;
         // The overlap test uses a margin 14 wider than the hole, so the bubble moves up even when
         // the spotlight only comes near the bottom band.
-        if (_hole is { } h && Inflated(h, 14).Intersects(rightSpace))
+        if (_hole is { } h && Inflated(h, 14).Intersects(below))
             space = above;
 
         // 124 is Bolt's card width plus gap; the bubble is capped at 640 wide.
@@ -162,7 +162,7 @@ public sealed class TourOverlay
         int height = 14 + lines * (font.LineSpacing + 4) + 10 + 40 + 12;
         // In the bottom band the bubble sits on the band's bottom edge; in the top band it hangs
         // from the top edge.
-        int y = space == rightSpace ? space.Bottom - height : space.Y;
+        int y = space == below ? space.Bottom - height : space.Y;
         int x = space.X + 124 + Math.Max(0, (space.Width - 124 - w) / 2);
         _bubble = new Rectangle(x, y, w, height);
         // Bolt stands to the bubble's left, aligned to its bottom edge.
@@ -206,7 +206,7 @@ public sealed class TourOverlay
 
         if (_offering)
         {
-            sb.Draw(px, new Rectangle(0, 0, Layout.Width, 720), Color.Black * 0.55f);
+            sb.Draw(px, new Rectangle(0, 0, Layout.Width, Layout.Height), Color.Black * 0.55f);
             DrawBubble(sb, font, "Want a quick tour?",
                 "Hi, I'm Bolt! I can show you around: how to walk, move the camera and use your phone. It only takes a couple of minutes, and you can skip it any time.",
                 null);
@@ -226,7 +226,7 @@ public sealed class TourOverlay
             // Dim everything around the spotlight.
             var dim = Color.Black * 0.55f;
             sb.Draw(px, new Rectangle(0, 0, Layout.Width, Math.Max(0, hole.Top)), dim);
-            sb.Draw(px, new Rectangle(0, hole.Bottom, Layout.Width, Math.Max(0, 720 - hole.Bottom)), dim);
+            sb.Draw(px, new Rectangle(0, hole.Bottom, Layout.Width, Math.Max(0, Layout.Height - hole.Bottom)), dim);
             sb.Draw(px, new Rectangle(0, hole.Top, Math.Max(0, hole.Left), hole.Height), dim);
             sb.Draw(px, new Rectangle(hole.Right, hole.Top, Math.Max(0, Layout.Width - hole.Right), hole.Height), dim);
             // Alpha pulses between 0.1 and 1.0, 1.5 times per second.
