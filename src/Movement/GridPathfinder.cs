@@ -60,8 +60,8 @@ public static class GridPathfinder
                 return BuildPath(cameFrom, start, goal);
 
             // A diagonal step is only a real move if the edges towards both of the
-            // orthogonal neighbours it passes between are crossable too, so it
-            // cannot cut a corner.
+            // orthogonal neighbours it passes between, and from them into the
+            // neighbour, are crossable too, so it cannot cut a corner.
             foreach (Point dir in Directions)
             {
                 Point neighbour = new Point(current.X + dir.X, current.Y + dir.Y);
@@ -76,6 +76,8 @@ public static class GridPathfinder
                     if (!canCrossEdge(current, corner1))
                         continue;
                     if (!canCrossEdge(current, corner2))
+                        continue;
+                    if (!canCrossEdge(corner1, neighbour) || !canCrossEdge(corner2, neighbour))
                         continue;
                 }
                 else if (!canCrossEdge(current, neighbour))

@@ -30,7 +30,7 @@ public partial class PlayerHomeScreen : GameScreen
         float z0 = c.Y + offsets.Min(p => p.Y), z1 = c.Y + offsets.Max(p => p.Y);
         // Alpha scales with the level, so the water is fully transparent when empty and at 150
         // when full.
-        Color water = new(90,160,220,(int)(150*MathHelper.Clamp(_batheWaterLevel,0,1)));
+        Color water = new Color(90,160,220,150)*MathHelper.Clamp(_batheWaterLevel,0,1);
         _billboardVerts[0]=new VertexPositionColorTexture(new Vector3(x0,y,z0),water,Vector2.Zero);
         _billboardVerts[1]=new VertexPositionColorTexture(new Vector3(x0,y,z1),water,Vector2.Zero);
         _billboardVerts[2]=new VertexPositionColorTexture(new Vector3(x1,y,z0),water,Vector2.Zero);

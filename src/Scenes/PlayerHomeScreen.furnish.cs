@@ -99,12 +99,21 @@ public partial class PlayerHomeScreen
         List<Point> cells = ComputeFloorDragRect();
         SaveModel save = GameState.Instance.Save;
         int placed = 0;
+        int skipped = 0;
         var created = new List<PlacedItem>();
         foreach (Point cell in cells)
         {
             if (!Payments.CanAfford(save, item.Price))
             {
                 break;
+            }
+            // A cell outside the lot, or one that already has this floor, costs nothing and does
+            // not stop the rectangle.
+            if (ValidatePlacement(item.Category, item.Key, cell.X, cell.Y, 0) is not null
+                || save.PlacedFurniture.Any(p => p.Kind == item.Key && p.Col == cell.X && p.Row == cell.Y))
+            {
+                skipped++;
+                continue;
             }
             var piece = new PlacedItem { Kind = item.Key, Col = cell.X, Row = cell.Y, RotationTurns = 0 };
             save.PlacedFurniture.Add(piece);
@@ -118,7 +127,7 @@ public partial class PlayerHomeScreen
         }
         if (placed == 0)
         {
-            _insufficientFundsMessage = "Insufficient funds!";
+            _insufficientFundsMessage = skipped > 0 ? "Space occupied!" : "Insufficient funds!";
             _insufficientFundsSecondsRemaining = 2.0;
         }
         else
@@ -617,13 +626,14 @@ public partial class PlayerHomeScreen
         int deltaRow = b.Y - a.Y;
         if (deltaCol != 0 && deltaRow != 0)
         {
-            // Diagonal: both orthogonal steps out of the start cell must pass,
-            // so a wall can never be stepped through diagonally.
+            // Diagonal: both orthogonal steps out of the start cell and both into the end cell
+            // must pass, so a wall can never be stepped through diagonally.
             var viaCol = new Point(b.X, a.Y);
             var viaRow = new Point(a.X, b.Y);
-            // A diagonal step must pass both orthogonal neighbours from the start cell. A wall on
-            // either side therefore blocks cutting its corner.
-            return CanWalkBetween(a, viaCol) && CanWalkBetween(a, viaRow);
+            // A diagonal step must pass both orthogonal neighbours, from the start cell and into
+            // the end cell. A wall on any of the four edges therefore blocks cutting its corner.
+            return CanWalkBetween(a, viaCol) && CanWalkBetween(a, viaRow)
+                && CanWalkBetween(viaCol, b) && CanWalkBetween(viaRow, b);
         }
         int doorCol;
         int doorRow;

@@ -67,10 +67,11 @@ public static class SchoolService
             .Concat(chosen)
             .Select(id => new ClassRecord { ClassId = id })
             .ToList();
-        school.Enrolled = true;
+        // EnsureStarted runs before Enrolled is set, so that StartDay exists and an unset one
+        // becomes the first school day. If StartDay was already set earlier, EnrolledDay copies
+        // that earlier value instead.
         EnsureStarted(save);
-        // EnsureStarted runs first so that StartDay exists. If StartDay was already set earlier,
-        // EnrolledDay copies that earlier value instead.
+        school.Enrolled = true;
         school.EnrolledDay = school.StartDay;
         FinanceEvents.Raise("school_enrolled");
         return new(true, "Your classes are chosen. See you in class!");

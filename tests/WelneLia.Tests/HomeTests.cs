@@ -232,8 +232,14 @@ public class HomeTests
         _game.Click(ButtonOf(home, "_tabFloorsButton").Bounds.Center);
         _game.Click(new Point(20 + 44, 650));
         Assert.Equal("carpet_floor", Field<string>(home, "_selectedObject"));
+        // The bedroom's carpet already covers (1..2, 3): a rectangle there buys nothing.
         _game.Click(ScreenOf(home, 1, 3));
         _game.Click(ScreenOf(home, 2, 3));
+        _game.Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
+        Assert.Equal(house + 6, save.PlacedFurniture.Count);
+        Assert.Equal("Space occupied!", Field<string>(home, "_insufficientFundsMessage"));
+        _game.Click(ScreenOf(home, 0, -1));
+        _game.Click(ScreenOf(home, 1, -1));
         _game.Click(ButtonOf(home, "_confirmPlaceButton").Bounds.Center);
         Assert.Equal(house + 8, save.PlacedFurniture.Count);
         Assert.Equal(500 - 6 * 40 - 2 * 38, save.Wallet);
@@ -266,6 +272,39 @@ public class HomeTests
 
     [Fact]
     public void TheShowerRestoresHygiene() => Use(9, 0, 1f, s => s.Hygiene = 10, s => s.Hygiene == 100);
+
+    [Fact]
+    public void AnAlmostEmptyBathDrawsNoWater()
+    {
+        var home = Use(9, 0, 1f, s => s.Hygiene = 10, s => s.Hygiene == 100);
+        FramesUntil(() => Field<object?>(home, "_interactionKind") == null);
+        Color[] Drawn(float level)
+        {
+            home.GetType().GetField("_batheWaterLevel", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(home, level);
+            Color[] pixels = null!;
+            _game.Run(() =>
+            {
+                var device = _game.GraphicsDevice;
+                using var batch = new SpriteBatch(device);
+                _game.Screens.Draw(new GameTime(), batch);
+                pixels = new Color[device.PresentationParameters.BackBufferWidth * device.PresentationParameters.BackBufferHeight];
+                device.GetBackBufferData(pixels);
+            });
+            return pixels;
+        }
+        Assert.Equal(Drawn(0f), Drawn(0.001f));
+    }
+
+    [Fact]
+    public void APathNeverCutsACornerIntoACellWalledOnTheSidesItComesFrom()
+    {
+        // (1, 1) is walled on its north and west edges, so from (0, 0) it is reached round the walls.
+        var walls = new[] { (new Point(1, 0), new Point(1, 1)), (new Point(0, 1), new Point(1, 1)) };
+        var path = WelneLia.Core.Movement.GridPathfinder.FindPath(Point.Zero, new Point(1, 1), new Rectangle(-3, -3, 7, 7),
+            _ => false, (a, b) => !walls.Contains((a, b)) && !walls.Contains((b, a)));
+        Assert.Equal(new Point(1, 1), path![^1]);
+        Assert.True(path.Count > 2, string.Join(" ", path));
+    }
 
     [Fact]
     public void UsingTheTelevisionLiftsTheMood()

@@ -148,6 +148,7 @@ public class SchoolTests : IDisposable
     public void EnrolPicksTwoElectivesOnTheScreen()
     {
         var save = NewGame();
+        At(save, 20, 10 * 60);   // a Saturday: school starts on Monday, day 22
         Open("Enrol");
         Click("elspanish");
         Click("elcs");
@@ -156,6 +157,7 @@ public class SchoolTests : IDisposable
 
         Assert.Equal(new[] { "english", "math", "science", "social", "pe", "health", "spanish", "cs" },
             save.School.Classes.Select(c => c.ClassId));
+        Assert.Equal((22, 22), (save.School.StartDay, save.School.EnrolledDay));
         Assert.True(QuestService.Instance.IsCompleted("school_enrol"));
     }
 
@@ -397,7 +399,7 @@ public class SchoolTests : IDisposable
         SchoolService.MarkPresent(save);
         At(save, 1, 11 * 60);
         SchoolService.CatchUp(save);
-        Assert.Equal(0, save.School.LastClosedDay);   // today stays open until noon
+        Assert.Equal(-1, save.School.LastClosedDay);   // school began today, and today stays open until noon
 
         At(save, 6, 13 * 60);
         SchoolService.CatchUp(save);
